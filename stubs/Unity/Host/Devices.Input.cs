@@ -1,0 +1,15 @@
+// Stand-in for the engine's input devices (engine host): press/release buttons and set value controls by control path, e.g. "<Keyboard>/tab", "<Mouse>/delta".
+using UnityEngine;
+
+namespace Host
+{
+    public static partial class Devices
+    {
+        public static void Press(string controlPath) => InputRuntime.Set(controlPath, new Vector2(1, 0), true);
+        public static void Release(string controlPath) => InputRuntime.Set(controlPath, new Vector2(0, 0), false);
+        public static void Tap(string controlPath) { Press(controlPath); Release(controlPath); }
+        public static void SetValue(string controlPath, float x, float y = 0) => InputRuntime.Set(controlPath, new Vector2(x, y), false);
+        public static bool IsPressed(string controlPath) { var v = InputRuntime.Read(controlPath); return v.x != 0 || v.y != 0; }
+        public static Vector2 GetValue(string controlPath) => InputRuntime.Read(controlPath);
+    }
+}

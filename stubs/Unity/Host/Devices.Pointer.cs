@@ -1,0 +1,77 @@
+// Stand-in for Unity's pointer (engine host): moves the mouse and sends UI Toolkit pointer events to the picked element.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace Host
+{
+    public static partial class Devices
+    {
+        static Vector2 pointerAt;
+        static VisualElement pointerHovered, pointerPressed;
+
+        public static Vector2 PointerPosition => pointerAt;
+
+        internal static void ResetPointer() { pointerAt = new Vector2(0, 0); pointerHovered = pointerPressed = null; }
+
+        static Vector3 PointerAt3 => new Vector3(pointerAt.x, pointerAt.y, 0);
+        static VisualElement PointerPicked => Panel.Shared.Pick(pointerAt);
+
+        // Moves the mouse; the element under it gets PointerMove, and Enter/Leave when that element changes.
+        public static void Point(float x, float y)
+        {
+            pointerAt = new Vector2(x, y);
+            SetValue("<Mouse>/position", x, y);
+            var now = PointerPicked;
+            if (now != pointerHovered)
+            {
+                var before = PointerChain(pointerHovered); var after = PointerChain(now);
+                foreach (var e in before) if (!after.Contains(e)) VisualElement.Dispatch(e, new PointerLeaveEvent { position = PointerAt3 });
+                for (int i = after.Count - 1; i >= 0; i--) if (!before.Contains(after[i])) VisualElement.Dispatch(after[i], new PointerEnterEvent { position = PointerAt3 });
+                pointerHovered = now;
+            }
+            if (now != null) VisualElement.Dispatch(now, new PointerMoveEvent { position = PointerAt3 });
+        }
+
+        public static void PointerDown() => PointerDownOn(PointerPicked);
+        public static void PointerUp() => PointerUpOn(PointerPicked);
+
+        // Finds the named element on the shown documents (last enabled first), points at its centre and clicks it.
+        public static bool Click(string elementName)
+        {
+            var docs = Panel.Shared.visualTree.kids.ToArray();
+            for (int i = docs.Length - 1; i >= 0; i--)
+            {
+                var el = docs[i].Query<VisualElement>(elementName).ToList().Find(e => e.ShownInHierarchy());
+                if (el == null) continue;
+                var c = el.worldBound.center;
+                Point(c.x, c.y);
+                PointerDownOn(el);
+                PointerUpOn(el);
+                return true;
+            }
+            return false;
+        }
+
+        static void PointerDownOn(VisualElement target)
+        {
+            pointerPressed = target;
+            if (target != null) VisualElement.Dispatch(target, new PointerDownEvent { position = PointerAt3 });
+        }
+
+        static void PointerUpOn(VisualElement target)
+        {
+            if (target == null) { pointerPressed = null; return; }
+            VisualElement.Dispatch(target, new PointerUpEvent { position = PointerAt3 });
+            if (target == pointerPressed) VisualElement.Dispatch(target, new ClickEvent { position = PointerAt3 });
+            pointerPressed = null;
+        }
+
+        static List<VisualElement> PointerChain(VisualElement e)
+        {
+            var l = new List<VisualElement>();
+            for (; e != null; e = e.parent) l.Add(e);
+            return l;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Unity.Burst (engine host): the Burst marker attribute; code runs as plain .NET here.
+using System;
+
+namespace Unity.Burst
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
+    public partial class BurstCompileAttribute : Attribute { }
+}
+
+namespace Unity.Burst.Intrinsics
+{
+    /// <summary>A 128-bit SIMD value, as job chunk masks use.</summary>
+    public partial struct v128 { public ulong ULong0, ULong1; }
+}

@@ -1,0 +1,118 @@
+// Stand-in for Unity's UI Toolkit (engine host): UIDocument builds its tree from a UXML file on enable and drops it on disable.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using UnityEngine;
+
+namespace UnityEngine.UIElements
+{
+    public partial class UIDocument : MonoBehaviour
+    {
+        VisualTreeAsset asset;
+        VisualElement root;
+
+        // Setting another asset while the document is shown rebuilds its tree.
+        public VisualTreeAsset visualTreeAsset
+        {
+            get => asset;
+            set { asset = value; if (root != null) { OnDisable(); Build(); } }
+        }
+
+        // Built on first use while enabled too, as the real component enables before other scripts.
+        public VisualElement rootVisualElement
+        {
+            get { if (root == null && enabled && gameObject.activeInHierarchy) Build(); return root; }
+        }
+
+        void OnEnable() { if (root == null) Build(); }
+        void OnDisable() { root?.RemoveFromHierarchy(); root = null; }
+
+        void Build()
+        {
+            root = new TemplateContainer { name = gameObject.name + "-container", fillsParent = true, pickingMode = PickingMode.Ignore };
+            asset?.CloneTree(root);
+            Panel.Shared.visualTree.Add(root);
+        }
+    }
+
+    public partial class VisualTreeAsset : UnityEngine.Object
+    {
+        XElement xml;
+
+        // Host-only: reads a UXML file (path relative to the program's folder, e.g. "UI/Options.uxml").
+        public static VisualTreeAsset FromFile(string path) =>
+            new VisualTreeAsset { xml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, path)).Root };
+
+        public TemplateContainer Instantiate() { var t = new TemplateContainer(); CloneTree(t); return t; }
+
+        public void CloneTree(VisualElement target)
+        {
+            if (xml != null) foreach (var x in xml.Elements()) { var e = Create(x); if (e != null) target.Add(e); }
+        }
+
+        static VisualElement Create(XElement x)
+        {
+            string A(string n) => (string)x.Attribute(n);
+            float F(string n, float d) => A(n) != null ? float.Parse(A(n), CultureInfo.InvariantCulture) : d;
+            VisualElement e;
+            switch (x.Name.LocalName)
+            {
+                case "Template": case "Style": return null;
+                case "Label": e = new Label(A("text") ?? ""); break;
+                case "Button": e = new Button { text = A("text") ?? "" }; break;
+                case "TextElement": e = new TextElement { text = A("text") ?? "" }; break;
+                case "Slider":
+                    var s = new Slider { label = A("label"), lowValue = F("low-value", 0), highValue = F("high-value", 10) };
+                    s.SetValueWithoutNotify(F("value", 0)); e = s; break;
+                case "ProgressBar":
+                    var pb = new ProgressBar { title = A("title") ?? "", lowValue = F("low-value", 0), highValue = F("high-value", 100) };
+                    pb.SetValueWithoutNotify(F("value", 0)); e = pb; break;
+                case "Toggle":
+                    var t = new Toggle { label = A("label") };
+                    t.SetValueWithoutNotify(A("value") == "true"); e = t; break;
+                case "Foldout":
+                    var f = new Foldout { text = A("text") ?? "" };
+                    f.SetValueWithoutNotify(A("value") != "false"); e = f; break;
+                case "DropdownField":
+                    var d = new DropdownField { label = A("label") };
+                    if (A("choices") != null) d.choices = A("choices").Split(',').Select(c => c.Trim()).ToList();
+                    d.SetValueWithoutNotify(A("value") ?? (A("index") != null && int.TryParse(A("index"), out int i) && i >= 0 && i < d.choices.Count ? d.choices[i] : null));
+                    e = d; break;
+                case "ScrollView": e = new ScrollView(); break;
+                default: e = new VisualElement(); break;
+            }
+            e.name = A("name");
+            if (A("class") != null) foreach (var c in A("class").Split(' ', StringSplitOptions.RemoveEmptyEntries)) e.AddToClassList(c);
+            if (A("picking-mode") == "Ignore") e.pickingMode = PickingMode.Ignore;
+            if (A("style") != null) ApplyStyle(e.style, A("style"));
+            foreach (var c in x.Elements()) { var k = Create(c); if (k != null) e.Add(k); }
+            return e;
+        }
+
+        // Inline style: position, left, top, width, height (px or %), display, visibility, flex-direction.
+        static void ApplyStyle(IStyle st, string css)
+        {
+            foreach (var decl in css.Split(';'))
+            {
+                var kv = decl.Split(':');
+                if (kv.Length != 2) continue;
+                string k = kv[0].Trim(), v = kv[1].Trim();
+                StyleLength L() => v.EndsWith("%") ? Length.Percent(float.Parse(v.TrimEnd('%'), CultureInfo.InvariantCulture))
+                                                   : (StyleLength)float.Parse(v.Replace("px", ""), CultureInfo.InvariantCulture);
+                switch (k)
+                {
+                    case "position": st.position = v == "absolute" ? Position.Absolute : Position.Relative; break;
+                    case "left": st.left = L(); break;
+                    case "top": st.top = L(); break;
+                    case "width": st.width = L(); break;
+                    case "height": st.height = L(); break;
+                    case "display": st.display = v == "none" ? DisplayStyle.None : DisplayStyle.Flex; break;
+                    case "visibility": st.visibility = v == "hidden" ? Visibility.Hidden : Visibility.Visible; break;
+                    case "flex-direction": st.flexDirection = v == "row" ? FlexDirection.Row : FlexDirection.Column; break;
+                }
+            }
+        }
+    }
+}

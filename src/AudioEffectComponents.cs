@@ -17,7 +17,7 @@ public struct AudioEffect : IComponentData
     /// Consumed and removed by AudioEffectPresenterSystem on the first frame the audio manager is
     /// ready; one-shot and loop requests both last one update.
     /// </summary>
-    public int type;
+    public SoundType type;
     public AudioEffectMode mode;
     public float3 offset;
 

@@ -1,4 +1,3 @@
-using CaltaNia.Rabbit;
 using Unity.Assertions;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

@@ -74,7 +74,7 @@ public partial class WeaponEffectPlaybackSystem : SystemBase
                     }
 
                     // 独立开火音效冷却驱动
-                    if (ew.attacking && audioReady && vfx.ValueRO.fireSfxType != AudioType3D.None)
+                    if (ew.attacking && audioReady && vfx.ValueRO.fireSfxType != SoundType.None)
                     {
                         // The timer only advances while attacking with audio ready and a sound
                         // set. Otherwise it holds its value.

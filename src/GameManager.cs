@@ -1,0 +1,47 @@
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+
+/// <summary>
+/// Game-wide state of the persistent core scene: save path, global volume, main-menu flag,
+/// player lock, gravity and the scene-loaded event.
+/// </summary>
+public class GameManager : MonoBehaviour
+{
+    public static GameManager instance;
+
+    [SerializeField] private Volume globalVolume;
+
+    [Tooltip("Inventory that picked-up items go to.")]
+    public PlayerInventory defaultInventory;
+
+    [Tooltip("While set, the player does not move, jump or look.")]
+    public bool Locked;
+
+    [Tooltip("Vertical acceleration, negative = down.")]
+    public float gravity = -9.81f;
+
+    [Tooltip("Fired by LevelManager when a level and its SubScenes are ready.")]
+    public UnityEvent SceneLoaded = new UnityEvent();
+
+    private bool mainMenu;
+
+    /// <summary>Root folder of all save files (FileManager resolves under it).</summary>
+    public string persistentPath => Application.persistentDataPath;
+
+    void Awake()
+    {
+        if (instance != null && instance != this)
+        {
+            Debug.LogError("GameManager darf nur einmal existieren.");
+            Destroy(this);
+        }
+        else
+            instance = this;
+    }
+
+    public Volume GetGlobalVolume() => globalVolume;
+
+    public void SetMainMenu(bool value) => mainMenu = value;
+    public bool IsMainMenu() => mainMenu;
+}

@@ -31,11 +31,12 @@ namespace UnityEngine.Events
             return all.ToArray();
         }
 
-        /// <summary>Instantiate's copy: persistent listeners stay, runtime listeners do not.</summary>
-        internal UnityEventBase CloneEvent()
+        /// <summary>Instantiate's copy: persistent listeners stay, aimed at the clone's objects where their target was cloned; runtime listeners do not.</summary>
+        internal UnityEventBase CloneEvent(Func<object, object> remap)
         {
             var c = (UnityEventBase)MemberwiseClone();
-            c.persistent = persistent == null ? null : new List<Delegate>(persistent);
+            c.persistent = persistent?.ConvertAll(d => d.Target is Object o && remap(o) is object t && !ReferenceEquals(t, o)
+                ? Delegate.CreateDelegate(d.GetType(), t, d.Method) : d);
             c.runtime = null;
             return c;
         }

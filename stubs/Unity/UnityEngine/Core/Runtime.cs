@@ -270,7 +270,7 @@ namespace UnityEngine
             if (v == null) return null;
             if (v is Object uo) return map.TryGetValue(uo, out var m) ? m : v;
             if (!serialized || depth > 7) return v;
-            if (v is UnityEventBase ev) return ev.CloneEvent();
+            if (v is UnityEventBase ev) return ev.CloneEvent(o => o is Object x && map.TryGetValue(x, out var y) ? y : o);
             if (v is Array a)
             {
                 var b = (Array)a.Clone();

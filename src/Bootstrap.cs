@@ -1,0 +1,403 @@
+using System;
+using System.IO;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.UIElements;
+using Host;
+
+/// <summary>
+/// The start: builds the persistent core scene as the editor's scene held it (inactive, serialized
+/// fields set, then activated, so Awake sees a filled scene), registers the scenes LevelManager
+/// loads and the assets under their Addressables labels, and wires menu buttons and input actions
+/// to the game's public handlers, as the scene's UnityEvents were.
+/// </summary>
+public static partial class Bootstrap
+{
+    public const string LevelName = "Level01";
+    public const string PlaceablesLabel = "Placeables";
+
+    /// <summary>Boots the host player with the core scene; the game then runs frame by frame.</summary>
+    public static void Boot() => Player.Boot(BuildCoreScene);
+
+    // Runs the given wiring each time the object's UIDocument is enabled (its tree is new then).
+    private class DocumentWiring : MonoBehaviour
+    {
+        public Action<VisualElement> wire;
+        private void OnEnable() => wire?.Invoke(GetComponent<UIDocument>().rootVisualElement);
+    }
+
+    private static GameObject Child(GameObject parent, string name, bool active = true)
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent.transform, false);
+        go.SetActive(active);
+        return go;
+    }
+
+    private static T Set<T>(T target, params (string field, object value)[] fields)
+    {
+        foreach (var (field, value) in fields)
+            Serializer.Set(target, field, value);
+        return target;
+    }
+
+    private static FileManager File(string name) => Set(new FileManager(), ("fileName", name));
+
+    private static UIDocument Document(GameObject go, string view, Action<VisualElement> wire = null)
+    {
+        var doc = go.AddComponent<UIDocument>();
+        doc.visualTreeAsset = VisualTreeAsset.FromFile(Path.Combine("UI", view + ".uxml"));
+        if (wire != null) go.AddComponent<DocumentWiring>().wire = wire;
+        return doc;
+    }
+
+    private static Button Wire(VisualElement root, string name, Action onClick, bool confirm = false, bool cancel = false)
+    {
+        var button = root.Q<Button>(name);
+        button.clicked += onClick;
+        button.Hover();
+        if (confirm) button.Confirm();
+        else if (cancel) button.Cancel();
+        else button.Click();
+        return button;
+    }
+
+    private static void BuildCoreScene()
+    {
+        Scenes.Register("MainMenu", () => { });
+        Scenes.Register(LevelName, BuildLevelScene);
+        RegisterAssets();
+
+        var core = new GameObject("Core");
+        core.SetActive(false);
+
+        // --- Global volume with the overrides VideoManager and the glitch drive ---
+        var volumeGo = Child(core, "Global Volume");
+        var volume = volumeGo.AddComponent<Volume>();
+        volume.isGlobal = true;
+        volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
+        volume.profile.Add<LiftGammaGain>();
+        volume.profile.Add<Bloom>();
+        volume.profile.Add<MotionBlur>();
+        volume.profile.Add<GlitchPostProcess>();
+
+        var gameManager = Set(Child(core, "GameManager").AddComponent<GameManager>(), ("globalVolume", volume));
+        var time = Child(core, "TimeManager").AddComponent<TimeManager>();
+        Child(core, "EconomyManager").AddComponent<EconomyManager>();
+
+        // --- Audio ---
+        var audioGo = Child(core, "AudioManager");
+        var uiSounds = new System.Collections.Generic.List<AudioManager.UISound>();
+        foreach (UISoundType type in Enum.GetValues(typeof(UISoundType)))
+            uiSounds.Add(new AudioManager.UISound { type = type, clip = Blank(type.ToString()) });
+        Set(audioGo.AddComponent<AudioManager>(),
+            ("uiSource", audioGo.AddComponent<AudioSource>()),
+            ("musicSource", audioGo.AddComponent<AudioSource>()),
+            ("backgroundSource", audioGo.AddComponent<AudioSource>()),
+            ("uiSounds", uiSounds),
+            ("fileManager", File("audio")));
+
+        // --- Dialog and progress pop-ups ---
+        var dialogGo = Child(core, "DialogSystem");
+        var dialogUi = Child(dialogGo, "Dialog").AddComponent<UIDialogSystem>();
+        Set(dialogUi, ("document", Document(dialogUi.gameObject, "Dialog")));
+        var progressUi = Child(dialogGo, "ProgressBar").AddComponent<UIProgressBarSystem>();
+        Set(progressUi, ("document", Document(progressUi.gameObject, "ProgressBar")));
+        Set(dialogGo.AddComponent<DialogSystem>(), ("dialogSystem", dialogUi), ("progressBarSystem", progressUi));
+
+        Child(core, "InteractionSystem").AddComponent<InteractionSystem>();
+        Child(core, "VisibilityCheck").AddComponent<VisibilityCheck>();
+        Child(core, "FpsCounter").AddComponent<FpsCounter>();
+
+        var video = Child(core, "VideoManager").AddComponent<VideoManager>();
+        Set(video, ("globalVolume", volume), ("fileManager", File("video")));
+
+        // --- The floor the player stands on (top face at y = 0) and the player ---
+        var ground = Child(core, "Ground");
+        ground.transform.position = new Vector3(0, -0.5f, 0);
+        ground.AddComponent<BoxCollider>().size = new Vector3(400, 1, 400);
+        var player = BuildPlayer(core, gameManager);
+        Set(Child(core, "AudioManager3D").AddComponent<AudioManager3D>(),
+            ("sounds", BuildSoundObjects()), ("listener", player.camera.transform));
+
+        // --- Controls ---
+        var controlGo = Child(core, "ControlManager");
+        var input = controlGo.AddComponent<PlayerInput>();
+        input.actions = InputActionAsset.FromJson(System.IO.File.ReadAllText(
+            Path.Combine(AppContext.BaseDirectory, "Settings", "Controls.inputactions")));
+        Set(controlGo.AddComponent<ControlManager>(),
+            ("inputSettings", BuildInputSettings()),
+            ("playerInput", input),
+            ("defaultMapping", File("controls_default")),
+            ("customMapping", File("controls_custom")));
+
+        // --- Inspector ---
+        var inspector = BuildInspector(core);
+
+        // --- Placement, enemies, glitch ---
+        var placement = Child(core, "PlacementManager").AddComponent<PlacementManager>();
+        Set(placement,
+            ("validMaterial", new Material(Shader.Find("HDRP/Lit")) { name = "Valid" }),
+            ("invalidMaterial", new Material(Shader.Find("HDRP/Lit")) { name = "Invalid" }),
+            ("placementObstructionLayer", (LayerMask)(~0)),
+            ("prefabLabel", new AssetLabelReference { labelString = PlaceablesLabel }),
+            ("placementSaveFile", File("placements")));
+        placement.placementOrigin = player.placementOrigin.transform;
+
+        var director = Child(core, "EnemyDirector").AddComponent<EnemyDirector>();
+        Set(director, ("timeManager", time));
+        Child(core, "CameraGlitchController").AddComponent<CameraGlitchController>();
+
+        // --- Menus (UIManager) ---
+        var ui = BuildMenus(core, player, inspector);
+
+        WireInput(input, player, ui, inspector);
+
+        var loading = Child(core, "LoadingScreen", false);
+        Document(loading, "Loading");
+        var levelManager = Child(core, "LevelManager").AddComponent<LevelManager>();
+        Set(levelManager, ("loadingScreen", loading));
+
+        Child(core, "OnStartUp").AddComponent<OnStartUp>();
+        core.SetActive(true);
+    }
+
+    private class PlayerRig
+    {
+        public GameObject root, camera, placementOrigin;
+        public PlayerControl control;
+        public PlayerInventory inventory;
+        public WeaponSlotUseController weapons;
+    }
+
+    private static PlayerRig BuildPlayer(GameObject core, GameManager gameManager)
+    {
+        var rig = new PlayerRig { root = Child(core, "Player") };
+        var controller = rig.root.AddComponent<CharacterController>();
+        controller.center = new Vector3(0, 1, 0);
+        var animator = rig.root.AddComponent<Animator>();
+        rig.inventory = rig.root.AddComponent<PlayerInventory>();
+        gameManager.defaultInventory = rig.inventory;
+
+        var cameraY = Child(rig.root, "Camera_Y");
+        cameraY.transform.localPosition = new Vector3(0, 1.7f, 0);
+        var cameraX = Child(cameraY, "Camera_X");
+        rig.camera = Child(cameraX, "MainCamera");
+        rig.camera.AddComponent<Camera>();
+        rig.placementOrigin = Child(rig.camera, "PlacementOrigin");
+        rig.placementOrigin.transform.localPosition = new Vector3(0, -1.7f, 3f);
+
+        // Equipment anchors: one per slot plus the hands, registered with the inventory on Awake.
+        var anchorsGo = Child(rig.root, "Anchors");
+        var anchors = anchorsGo.AddComponent<EquipmentAnchorSet>();
+        foreach (var field in new[] { "handSlotR", "handSlotL", "helmet", "gogglesMask", "vest", "suit", "gloves", "pants",
+                     "shoes", "belt", "backpack", "sidePouch", "primaryA", "primaryB", "secondaryA", "secondaryB" })
+            Serializer.Set(anchors, field, Child(anchorsGo, field).transform);
+        Set(anchorsGo.AddComponent<EquipmentAnchorRegister>(), ("anchors", anchors), ("inventory", rig.inventory));
+        rig.weapons = Set(rig.root.AddComponent<WeaponSlotUseController>(), ("playerInventory", rig.inventory), ("anchors", anchors));
+
+        rig.control = rig.root.AddComponent<PlayerControl>();
+        Set(rig.control,
+            ("crouchSpeedCurve", AnimationCurve.EaseInOut(0, 0, 0.2f, 1)),
+            ("leanSpeedCurve", AnimationCurve.EaseInOut(0, 0, 0.2f, 1)));
+        rig.control.SetPlayer(rig.root, ScriptableObject.CreateInstance<Player_Obj>(), rig.camera, controller);
+        rig.control.SetCamera(rig.camera, cameraX, cameraY);
+        rig.control.SetPlacement(rig.placementOrigin);
+        rig.control.SetAnimator(animator);
+        return rig;
+    }
+
+    private static InputSettings BuildInputSettings()
+    {
+        var settings = ScriptableObject.CreateInstance<InputSettings>();
+        // Page order: menus, then movement, then weapons (the controls page's brackets).
+        foreach (var (action, display, part) in new[]
+                 {
+                     ("Pause", "Pause", BindingPart.None), ("Inventory", "Inventory", BindingPart.None),
+                     ("Interact", "Interact", BindingPart.None), ("InventoryRotate", "Rotate Item", BindingPart.None),
+                     ("Jump", "Jump", BindingPart.None), ("Sprint", "Sprint", BindingPart.None),
+                     ("Walk", "Walk", BindingPart.None), ("Crouch", "Crouch", BindingPart.None),
+                     ("Crawl", "Crawl", BindingPart.None), ("Alt", "Free Cursor", BindingPart.None),
+                     ("Lean", "Lean Left", BindingPart.Negative), ("Lean", "Lean Right", BindingPart.Positive),
+                     ("Weapon1", "Primary A", BindingPart.None), ("Weapon2", "Primary B", BindingPart.None),
+                     ("Weapon3", "Secondary A", BindingPart.None), ("Weapon4", "Secondary B", BindingPart.None),
+                 })
+            settings.buttonBindings.Add(new ButtonBinding { actionName = action, displayName = display, bindingPart = part });
+        return settings;
+    }
+
+    private static Inspector BuildInspector(GameObject core)
+    {
+        var go = Child(core, "Inspector");
+        var inspector = go.AddComponent<Inspector>();
+        Camera Cam(string name)
+        {
+            var camera = Child(go, name, false).AddComponent<Camera>();
+            camera.transform.localPosition = new Vector3(-2, 0, 0);
+            camera.transform.localRotation = Quaternion.Euler(0, 90, 0);
+            return camera;
+        }
+        var pos = Child(go, "Pos");
+        Set(inspector,
+            ("mask", 5),
+            ("lighting", Child(go, "Lighting", false)),
+            ("background", Child(go, "Background", false)),
+            ("cam", Cam("InspectorCamera")),
+            ("cam_icon", Cam("IconCamera")),
+            ("cam_ortho", Cam("OrthoCamera")),
+            ("Pos", pos),
+            ("offset", 1.2f),
+            ("render", new RenderTexture(256, 256, 24)),
+            ("RenderTextureSize", new Vector2Int(256, 256)));
+        inspector.properties = Inspector_Properties.light | Inspector_Properties.background;
+        go.AddComponent<Inspector_Handle>();
+        return inspector;
+    }
+
+    private static UIManager BuildMenus(GameObject core, PlayerRig player, Inspector inspector)
+    {
+        var uiGo = Child(core, "UIManager");
+        var menus = Child(uiGo, "Menus");
+        var popUps = Child(uiGo, "PopUps");
+        GameObject Menu(string name, string view, Action<VisualElement> wire = null)
+        {
+            var menu = Child(menus, name, false);
+            Document(menu, view, wire);
+            return menu;
+        }
+        UIManager ui = null;
+        var level = LevelName;
+
+        var main = Menu("MainMenu", "MainMenu", root =>
+        {
+            Wire(root, "Play", () => LevelManager.instance.LoadLevel(level), confirm: true);
+            Wire(root, "Options", () => ui.OpenOptions());
+            Wire(root, "Research", () => ui.GetComponent<SimpleResearchSetup>().OnResearch());
+        });
+
+        // Options: the tab buttons switch the page objects; each page moves its document into the
+        // options document's "Container" while enabled.
+        var options = Child(menus, "Options", false);
+        var optionsDoc = Document(options, "Options");
+        var pages = new System.Collections.Generic.List<GameObject>();
+        GameObject Page(string name, string view)
+        {
+            var page = Child(options, name, false);
+            pages.Add(page);
+            Document(page, view);
+            return page;
+        }
+        var audioPage = Page("Audio", "AudioOptions");
+        Set(audioPage.AddComponent<UIAudioControl>(), ("parentDocument", optionsDoc), ("audioDocument", audioPage.GetComponent<UIDocument>()));
+        var videoPage = Page("Video", "VideoOptions");
+        Set(videoPage.AddComponent<UIVideoControl>(), ("parentDocument", optionsDoc), ("videoDocument", videoPage.GetComponent<UIDocument>()));
+        var controlsPage = Page("Controls", "ControlOptions");
+        var prompt = Child(core, "RebindPrompt", false);
+        Document(prompt, "RebindPrompt");
+        var success = Child(core, "RebindSuccess", false);
+        Document(success, "RebindSuccess");
+        Set(controlsPage.AddComponent<UIControlOptions>(),
+            ("parentDocument", optionsDoc), ("controlDocument", controlsPage.GetComponent<UIDocument>()),
+            ("rebindPromptDocument", prompt), ("rebindSuccessDocument", success),
+            ("brackets", new[] { 4, 12, 16 }));
+        options.AddComponent<DocumentWiring>().wire = root =>
+        {
+            foreach (var page in pages)
+            {
+                var shown = page;
+                Wire(root, page.name, () => { foreach (var p in pages) p.SetActive(p == shown); });
+            }
+            Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true);
+        };
+
+        Menu("Loading", "Loading");
+        Menu("Saving", "Loading");
+        var pause = Menu("Pause", "Pause", root =>
+        {
+            Wire(root, "Resume", () => ui.CloseMenu(), cancel: true);
+            Wire(root, "Options", () => ui.OpenOptions());
+        });
+        var research = Menu("Research", "Research", root => Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true));
+        var placement = Menu("Placement", "Research");
+        var inventory = BuildInventoryMenu(menus, player);
+        var fullscreen = Child(menus, "InspectorFullscreen", false);
+        var windowed = Child(core, "InspectorWindowed", false);
+        Set(Child(core, "UI_Inspector").AddComponent<UI_Inspector>(),
+            ("Fullscreen", Document(fullscreen, "Inspector")), ("Windowed", Document(windowed, "Inspector")),
+            ("texture", new RenderTexture(256, 256, 24)));
+
+        var confirmPopUp = Child(popUps, "ConfirmPopUp", false).AddComponent<ConfirmPopUp>();
+        var researchPopUp = Child(popUps, "ResearchPopUp", false).AddComponent<ResearchPopUp>();
+
+        var debug = Child(core, "DebugMovement", false);
+        Set(debug.AddComponent<UIDebugMovement>(), ("control", player.control));
+
+        ui = uiGo.AddComponent<UIManager>();
+        uiGo.AddComponent<SimpleResearchSetup>();
+        Set(ui,
+            ("timer", Child(core, "Timer")), ("Ressources", Child(core, "Ressources")), ("Debugging", Child(core, "Debugging")),
+            ("menus", menus), ("debugMenu", debug),
+            ("mainMenu", main), ("optionsMenu", options), ("loadingMenu", menus.transform.Find("Loading").gameObject),
+            ("savingMenu", menus.transform.Find("Saving").gameObject), ("pauseMenu", pause),
+            ("inventoryMenu", inventory), ("researchMenu", research), ("placementMenu", placement),
+            ("inspectorFullscreen", fullscreen), ("popUps", popUps),
+            ("confirmPopUp", confirmPopUp), ("researchPopUp", researchPopUp),
+            ("PlacementOverlay", Child(core, "PlacementOverlay", false)));
+        return ui;
+    }
+
+    private static GameObject BuildInventoryMenu(GameObject menus, PlayerRig player)
+    {
+        var menu = Child(menus, "Inventory", false);
+        var doc = Document(menu, "Inventory");
+        var dragDrop = menu.AddComponent<UIPlayerInventoryDragDrop>();
+        Set(menu.AddComponent<UIPlayerInventory>(), ("uiDocument", doc), ("dragDrop", dragDrop), ("playerInventory", player.inventory));
+
+        var equipment = Child(menu, "Equipment");
+        var equipmentDoc = Document(equipment, "Equipment");
+        Set(equipment.AddComponent<UIPlayerEquipment>(),
+            ("uiDocument", equipmentDoc), ("playerInventory", player.inventory), ("dragDrop", dragDrop));
+
+        var interact = menu.AddComponent<UIInventoryInteract>();
+        Interaction Action(string title, Action run)
+        {
+            var interaction = new Interaction { Title = title, Interact = new UnityEngine.Events.UnityEvent<int, float, string>() };
+            interaction.Interact.AddPersistentListener((a, b, c) => run());
+            return interaction;
+        }
+        Set(interact,
+            ("uiDocument", doc), ("playerInventory", player.inventory),
+            ("popupTemplate", VisualTreeAsset.FromFile(Path.Combine("UI", "InventoryPopup.uxml"))),
+            ("unequipInteraction", Action("Unequip", interact.OnUnequip)),
+            ("dropInteraction", Action("Drop", interact.OnDrop)));
+        return menu;
+    }
+
+    private static void WireInput(PlayerInput input, PlayerRig player, UIManager ui, Inspector inspector)
+    {
+        void On(string action, Action<InputAction.CallbackContext> handler) => input.GetEvent(action).AddPersistentListener(handler);
+        var pc = player.control;
+        var handle = inspector.GetComponent<Inspector_Handle>();
+        var menus = ui.transform.Find("Menus/Inventory");
+        On("Move", pc.OnMove); On("Move", handle.OnMove);
+        On("Look", pc.OnLook); On("Look", handle.OnPoint);
+        On("Jump", pc.OnJump); On("Sprint", pc.OnSprint); On("Walk", pc.OnWalk);
+        On("Crouch", pc.OnCrouch); On("Crawl", pc.OnCrawl); On("Lean", pc.OnLean); On("Alt", pc.OnAlt);
+        On("CrouchAdjust", pc.OnCrouchAdjust); On("CrouchAdjust", handle.OnScrollWheel);
+        On("Click", handle.OnClick);
+        On("Pause", ui.OpenPause); On("Inventory", ui.OpenInventory);
+        On("Interact", menus.GetComponent<UIInventoryInteract>().OnInteract);
+        On("InventoryRotate", ctx => { if (ctx.performed) menus.GetComponent<UIPlayerInventoryDragDrop>().OnRotate(); });
+        for (int i = 1; i <= 4; i++)
+        {
+            int index = i;
+            On("Weapon" + i, ctx => { if (ctx.performed) player.weapons.OnUse(index); });
+        }
+    }
+
+    /// <summary>A blank placeholder clip (missing art): a short silent clip with that name.</summary>
+    internal static AudioClip Blank(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
+}

@@ -97,9 +97,9 @@ public class EnemyDirector : MonoBehaviour
                 wavesSpawnedToday++;
             }
 
-            // The time wraps into 0..24; e.g. 22 + 3 = 25 becomes 1.
+            // Past the day's last slot (e.g. 22 + 3 = 25) no wave is due until OnNewDay restarts
+            // the schedule at firstWaveHour.
             nextWaveTime += waveIntervalHours;
-            while (nextWaveTime >= 24f) nextWaveTime -= 24f;
         }
     }
 

@@ -64,7 +64,7 @@ public partial struct EntityCleanupSystem : ISystem
                 value = ce.score
             });
 
-            ECB.AddComponent(sortKey, killEventEntity, new ScavengeScoreEvent
+            ECB.AddComponent(sortKey, ECB.CreateEntity(sortKey), new ScavengeScoreEvent
             {
                 value = ce.score
             });

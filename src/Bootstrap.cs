@@ -273,7 +273,7 @@ public static partial class Bootstrap
 
         var main = Menu("MainMenu", "MainMenu", root =>
         {
-            Wire(root, "Play", () => LevelManager.instance.LoadLevel(level), confirm: true);
+            Wire(root, "Play", () => { ui.CloseMenu(); LevelManager.instance.LoadLevel(level); }, confirm: true);
             Wire(root, "Options", () => ui.OpenOptions());
             Wire(root, "Research", () => ui.GetComponent<SimpleResearchSetup>().OnResearch());
         });

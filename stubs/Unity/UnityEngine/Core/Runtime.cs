@@ -73,10 +73,13 @@ namespace UnityEngine
             Send(c, want ? "OnEnable" : "OnDisable");
         }
 
+        /// <summary>Activation wakes a parent before its children; deactivation disables the children first, so their OnDisable still finds the parent intact.</summary>
         internal static void RefreshTree(GameObject g)
         {
-            foreach (var c in g.comps.ToArray()) Refresh(c);
+            bool active = g.activeInHierarchy;
+            if (active) foreach (var c in g.comps.ToArray()) Refresh(c);
             foreach (var ch in g.tr.m_Children.ToArray()) RefreshTree(ch.m_Go);
+            if (!active) foreach (var c in g.comps.ToArray()) Refresh(c);
         }
 
         static int Order(Type t)

@@ -325,7 +325,9 @@ public static partial class Bootstrap
         var inventory = BuildInventoryMenu(menus, player);
         var fullscreen = Child(menus, "InspectorFullscreen", false);
         var windowed = Child(core, "InspectorWindowed", false);
-        Set(Child(core, "UI_Inspector").AddComponent<UI_Inspector>(),
+        var uiInspector = Child(core, "UI_Inspector").AddComponent<UI_Inspector>();
+        inspector.Inspecting.AddPersistentListener((step, progress, text, windowed) => uiInspector.Inspect(windowed));
+        Set(uiInspector,
             ("Fullscreen", Document(fullscreen, "Inspector")), ("Windowed", Document(windowed, "Inspector")),
             ("texture", new RenderTexture(256, 256, 24)));
 
@@ -356,23 +358,27 @@ public static partial class Bootstrap
         var dragDrop = menu.AddComponent<UIPlayerInventoryDragDrop>();
         Set(menu.AddComponent<UIPlayerInventory>(), ("uiDocument", doc), ("dragDrop", dragDrop), ("playerInventory", player.inventory));
 
-        var equipment = Child(menu, "Equipment");
-        var equipmentDoc = Document(equipment, "Equipment");
-        Set(equipment.AddComponent<UIPlayerEquipment>(),
-            ("uiDocument", equipmentDoc), ("playerInventory", player.inventory), ("dragDrop", dragDrop));
+        // The equipment panel is part of the inventory document, so the item menu sees its tiles.
+        Set(menu.AddComponent<UIPlayerEquipment>(),
+            ("uiDocument", doc), ("playerInventory", player.inventory), ("dragDrop", dragDrop));
 
         var interact = menu.AddComponent<UIInventoryInteract>();
-        Interaction Action(string title, Action run)
+        Interaction Action(string title, string done, string failed, Action run)
         {
-            var interaction = new Interaction { Title = title, Interact = new UnityEngine.Events.UnityEvent<int, float, string>() };
+            var interaction = new Interaction
+            {
+                Title = title,
+                info_text = new InteractionInfo { general = done, error = failed },
+                Interact = new UnityEngine.Events.UnityEvent<int, float, string>()
+            };
             interaction.Interact.AddPersistentListener((a, b, c) => run());
             return interaction;
         }
         Set(interact,
             ("uiDocument", doc), ("playerInventory", player.inventory),
             ("popupTemplate", VisualTreeAsset.FromFile(Path.Combine("UI", "InventoryPopup.uxml"))),
-            ("unequipInteraction", Action("Unequip", interact.OnUnequip)),
-            ("dropInteraction", Action("Drop", interact.OnDrop)));
+            ("unequipInteraction", Action("Unequip", "Item unequipped", "No room to unequip the item", interact.OnUnequip)),
+            ("dropInteraction", Action("Drop", "Item dropped", "The item could not be dropped", interact.OnDrop)));
         return menu;
     }
 

@@ -155,7 +155,7 @@ public class Inspector : MonoBehaviour
     /// Inspect the GameObject on a seperate RenderTexture.
     /// </summary>
     /// <param name="item">The GameObject being inspected.</param>
-    public void Inspect_Windowed(GameObject item) => Inspect(item, cam, false);
+    public void Inspect_Windowed(GameObject item) => Inspect(item, cam, true);
 
     /// <summary>
     /// Instantiates a snapshot of the given GameObject at the designated position in the Inspector.

@@ -1,0 +1,616 @@
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.UIElements;
+using Xunit;
+
+/// <summary>Shared steps of the inventory, interaction and world-object tests.</summary>
+public abstract class InventoryTestBase : GameTest
+{
+    protected static PlayerInventory Inv => GameManager.instance.defaultInventory;
+
+    /// <summary>A copy of one of the start's item prefabs, active in the world.</summary>
+    protected static Item Spawn(GameObject prefab, int stack = 0)
+    {
+        var item = UnityEngine.Object.Instantiate(prefab).GetComponent<Item>();
+        if (stack > 0) Serializer.Set(item, "stackSize", stack);
+        return item;
+    }
+
+    /// <summary>The root of the shown document on the GameObject of that name.</summary>
+    protected static VisualElement Doc(string name) => UnityEngine.Object
+        .FindObjectsByType<UIDocument>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+        .FirstOrDefault(d => d.name == name)?.rootVisualElement;
+
+    protected static string Screen => ScreenText.Dump();
+    protected static string DialogClass => Enum.GetNames(typeof(Dialog_Type)).FirstOrDefault(Doc("Dialog").Q("Dialog").ClassListContains);
+
+    /// <summary>
+    /// xunit installs its own SynchronizationContext after the constructor booted the game; the first
+    /// frame puts the player's main-thread context back, so the game's awaits resume in frames.
+    /// </summary>
+    protected static void Begin() => Frames(1);
+
+    protected static void PointAt(VisualElement e) => Devices.Point(e.worldBound.center.x, e.worldBound.center.y);
+
+    protected static void ClickOn(VisualElement e)
+    {
+        PointAt(e);
+        Devices.PointerDown();
+        Devices.PointerUp();
+    }
+
+    /// <summary>UI sounds played so far (the AudioManager's first source is the UI source).</summary>
+    protected static string LastUiSound => AudioManager.Instance.GetComponents<AudioSource>()[0].OneShots.LastOrDefault()?.name;
+
+    protected static Transform Anchor(string name) => Inv.transform.Find("Anchors/" + name);
+}
+
+/// <summary>
+/// Jobs 9–16, 22–24, 26 and 28 (JOBS.md): picking up, the inventory screen and its context menu,
+/// interactions, inspecting, icons, placement, weapons, camera glitch, control panel, siren,
+/// resources and visibility, each started as the player or a caller starts it.
+/// </summary>
+public class InventoryJobsTests : InventoryTestBase
+{
+    [Fact]
+    public void Job09_PickingUpItems_WearablesEquipStackablesStackOthersTakeAFreeSpot()
+    {
+        Begin();
+        var backpack = Spawn(Bootstrap.BackpackPrefab);
+        var backpack2 = Spawn(Bootstrap.BackpackPrefab);
+        var belt = Spawn(Bootstrap.BeltPrefab);
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        var rifle2 = Spawn(Bootstrap.RiflePrefab);
+        var ammo = Spawn(Bootstrap.AmmoPrefab);
+        var ammo2 = Spawn(Bootstrap.AmmoPrefab);
+        Frames(1);
+
+        backpack.OnTake();
+        Assert.Same(backpack, Inv.Get(EquipmentSlot.Backpack));
+        var pack = Inv.GetContainer(EquipmentSlot.Backpack);
+        Assert.Equal(new Vector2Int(5, 6), pack.Sections.Single().Size);
+        Assert.Contains("Picking up 1 Backpack", Screen);
+        belt.OnTake();
+        Assert.Same(belt, Inv.Get(EquipmentSlot.Belt));
+        Assert.Equal(new[] { "Main", "Quick" }, Inv.GetContainer(EquipmentSlot.Belt).Sections.Select(s => s.Id));
+
+        // Not wearable: first free spot, pouch first; stored items are hidden.
+        rifle.OnTake();
+        Assert.Same(Inv.GetPlayerPouch(), rifle.Container);
+        Assert.Equal(new Vector2Int(0, 0), rifle.GridPos);
+        Assert.False(rifle.gameObject.activeSelf);
+        ammo.OnTake();
+        Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(0, 2)), (ammo.Container, ammo.GridPos));
+        ammo2.OnTake(); // 30 + 30 of 60 join one stack
+        Frames(1);
+        Assert.Equal(60, ammo.StackSize);
+        Assert.True(ammo2 == null);
+        // Neither pouch nor belt holds a second 4x2 rifle: the backpack does.
+        rifle2.OnTake();
+        Assert.Equal((pack, new Vector2Int(0, 0)), (rifle2.Container, rifle2.GridPos));
+        // A wearable whose slot is taken is stored like any item.
+        backpack2.OnTake();
+        Assert.Equal((pack, new Vector2Int(0, 2)), (backpack2.Container, backpack2.GridPos));
+
+        // Full inventory: nothing moves, the player is told.
+        var crate = Spawn(Bootstrap.CratePrefab);
+        Serializer.Set(crate, "width", 6);
+        Serializer.Set(crate, "height", 7);
+        crate.OnTake();
+        Assert.Null(crate.Container);
+        Assert.True(crate.gameObject.activeSelf);
+        Assert.Contains("Not enough space in Inventory", Screen);
+        Assert.Equal("error", DialogClass);
+    }
+
+    [Fact]
+    public void Job10_InventoryScreen_ShowsContainersRedrawsAndDragsWithRotation()
+    {
+        Begin();
+        var backpack = Spawn(Bootstrap.BackpackPrefab);
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        var ammo = Spawn(Bootstrap.AmmoPrefab);
+        Frames(1);
+        backpack.Take();
+        rifle.Take();
+        LoadLevel();
+
+        Devices.Tap("<Keyboard>/tab");
+        Frames(1);
+        var root = Doc("Inventory");
+        Assert.Equal(new[] { "Foldout_pouch", "Foldout_backpack" }, root.Query<Foldout>().ToList().Select(f => f.name));
+        VisualElement Grid(string key) => root.Q<Foldout>("Foldout_" + key).Q(className: "inventory-grid");
+        Assert.Equal((160f, 160f), (Grid("pouch").worldBound.width, Grid("pouch").worldBound.height));
+        Assert.Equal((200f, 240f), (Grid("backpack").worldBound.width, Grid("backpack").worldBound.height));
+        Assert.NotNull(Grid("pouch").Q("Rifle"));
+        Assert.NotNull(Doc("Inventory").Q("Equipment").Q("Backpack").Q(className: "equipment-item"));
+
+        ammo.Take(); // a change while open is drawn
+        Assert.NotNull(Grid("pouch").Q("Ammo Box"));
+
+        // Drag the rifle by its first cell, turn it with R, drop it on the backpack's cell (1,0).
+        var tile = Grid("pouch").Q("Rifle");
+        Devices.Point(tile.worldBound.x + 5, tile.worldBound.y + 5);
+        Devices.PointerDown();
+        Devices.Tap("<Keyboard>/r");
+        var bag = Grid("backpack");
+        Devices.Point(bag.worldBound.x + 45, bag.worldBound.y + 5);
+        Devices.PointerUp();
+        Assert.Same(Inv.GetContainer(EquipmentSlot.Backpack), rifle.Container);
+        Assert.Equal((new Vector2Int(1, 0), true, 2, 4), (rifle.GridPos, rifle.Rotated, rifle.W, rifle.H));
+        Assert.Null(Grid("pouch").Q("Rifle"));
+        Assert.NotNull(Grid("backpack").Q("Rifle"));
+
+        // Drag it onto an equipment slot.
+        PointAt(Grid("backpack").Q("Rifle"));
+        Devices.PointerDown();
+        PointAt(Doc("Inventory").Q("Equipment").Q("PrimaryA"));
+        Devices.PointerUp();
+        Assert.Same(rifle, Inv.Get(EquipmentSlot.PrimaryA));
+        Assert.NotNull(Doc("Inventory").Q("Equipment").Q("PrimaryA").Q(className: "equipment-item"));
+
+        Devices.Tap("<Keyboard>/tab");
+        Assert.Null(Doc("Inventory"));
+    }
+
+    [Fact]
+    public void Job11_ItemContextMenu_FOverATileListsInteractionsAndDropRuns()
+    {
+        Begin();
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        Frames(1);
+        rifle.Take();
+        LoadLevel();
+        Devices.Tap("<Keyboard>/tab");
+        Frames(1);
+        var root = Doc("Inventory");
+
+        var tile = root.Q("Rifle");
+        PointAt(tile);
+        Devices.Tap("<Keyboard>/f");
+        var popup = root.Q("InventoryPopup");
+        Assert.NotNull(popup);
+        Assert.Equal("Rifle", popup.Q<Label>("Title").text);
+        Assert.Equal(tile.worldBound.center.x + 4, popup.worldBound.x, 1);
+        Assert.Equal(new[] { "Take", "Inspect", "Drop" }, popup.Q("Container").Query<Button>().ToList().Select(b => b.text));
+
+        ClickOn(popup.Q("Container").Query<Button>().ToList().Last());
+        Assert.Null(root.Q("InventoryPopup"));
+        Assert.Null(rifle.Container);
+        Assert.True(rifle.gameObject.activeSelf);
+        Assert.Null(root.Q("Rifle"));
+    }
+
+    [Fact]
+    public void Job12_Interactions_QuickTimedLockedDisabledAndPreset()
+    {
+        Begin();
+        var ammo = Spawn(Bootstrap.AmmoPrefab);
+        Frames(2);
+        var interactable = ammo.GetComponent<Interactable>();
+        int selected = 0;
+        interactable.OnSelected.AddListener(() => selected++);
+        interactable.OnDeselected.AddListener(() => selected += 10);
+        interactable.Select(true);
+        interactable.Select(false);
+        Assert.Equal(11, selected);
+
+        // The quick interaction (first entry) of a picked-up copy takes that copy.
+        Assert.Same(interactable.Interactions[0], interactable.quickInteract);
+        interactable.quickInteract.Execute(0, 0, "");
+        Assert.Same(Inv.GetPlayerPouch(), ammo.Container);
+
+        // Timed: the event runs at once, the progress pop-up counts to 100 and ends with the completion text.
+        int ran = 0;
+        Interaction Make(Inter_State state, float time = 0f)
+        {
+            var i = new Interaction
+            {
+                Title = "Repair", state = state, time = time, Interact = new UnityEvent<int, float, string>(),
+                info_text = new InteractionInfo { tooltip = "Tip " + state, progressBar = "Repairing", completion = "Repaired" }
+            };
+            i.Interact.AddListener((a, b, c) => ran++);
+            return i;
+        }
+        var timed = Make(Inter_State.none, 0.5f);
+        timed.Execute(1, 0f, "");
+        Assert.Equal(1, ran);
+        Frames(2);
+        Assert.Contains("Repairing", Screen);
+        Assert.InRange(timed.GetProgress(), 1f, 99f);
+        Assert.True(Until(() => Screen.Contains("Repaired")));
+        Assert.Equal(100f, timed.GetProgress());
+        Assert.Contains("100%", Screen);
+        Assert.True(Until(() => !Screen.Contains("Repaired")));
+
+        // Locked and disabled show their tooltip as error / warning and skip the event.
+        Make(Inter_State.locked).Execute(0, 0, "");
+        Assert.Contains("Tip locked", Screen);
+        Assert.Equal("error", DialogClass);
+        Make(Inter_State.disabled).Execute(0, 0, "");
+        Assert.Contains("Tip disabled", Screen);
+        Assert.Equal("warning", DialogClass);
+        Assert.Equal(1, ran);
+
+        // Preset data copied over the interaction.
+        var preset = ScriptableObject.CreateInstance<Interaction_ScriptObj>();
+        preset.Title = "Open";
+        preset.state = Inter_State.locked;
+        preset.time = 2f;
+        preset.key_id = 7;
+        preset.progress_set = Progress_Setting.lockPlayer;
+        preset.info_text.tooltip = "Needs a key";
+        var fromPreset = new Interaction();
+        Serializer.Set(fromPreset, "scriptObj", preset);
+        var task = fromPreset.SetDataAsync();
+        Assert.True(Until(() => task.IsCompleted));
+        Assert.Equal(("Open", Inter_State.locked, 2f, 7, Progress_Setting.lockPlayer, "Needs a key"),
+            (fromPreset.Title, fromPreset.state, fromPreset.time, fromPreset.key_id, fromPreset.progress_set, fromPreset.info_text.tooltip));
+    }
+
+    [Fact]
+    public void Job13_InspectingAnItem_SnapshotSizedThenMovedTurnedZoomedWhileBusy()
+    {
+        Begin();
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        Frames(1);
+        var inspector = Inspector.Instance;
+        var data = rifle.GetComponent<snapshot_data>();
+        Vector3 size = data.Size, offset = data.Offset;
+
+        rifle.OnInspect();
+        Assert.True(inspector.busy);
+        Assert.Same(rifle.gameObject, inspector.GetItem());
+        var pos = inspector.transform.Find("Pos");
+        var snapshot = pos.GetChild(0);
+        var cam = inspector.transform.Find("InspectorCamera").GetComponent<Camera>();
+        Assert.True(cam.gameObject.activeSelf);
+        float half = cam.fieldOfView * Mathf.Deg2Rad / 2;
+        float horizontal = size.x * 1.2f * 0.5f / Mathf.Tan(Mathf.Atan(Mathf.Tan(half) * cam.aspect));
+        float vertical = size.y * 0.5f / Mathf.Tan(half);
+        Assert.Equal(Mathf.Max(horizontal, vertical) - 2 + size.z / 2, snapshot.localPosition.x, 3);
+        Assert.Equal(-offset.y / 2, snapshot.localPosition.y, 3);
+
+        // While busy: keys move it, a held click with pointer motion turns it, the wheel zooms it.
+        var start = snapshot.position;
+        Devices.Press("<Keyboard>/d");
+        Frames(3);
+        Devices.Release("<Keyboard>/d");
+        Assert.NotEqual(start.z, snapshot.position.z, 3);
+        var turned = snapshot.rotation;
+        Devices.Press("<Mouse>/leftButton");
+        Devices.SetValue("<Mouse>/delta", 40, 0);
+        Devices.SetValue("<Mouse>/delta", 0, 0);
+        Devices.Release("<Mouse>/leftButton");
+        Assert.NotEqual(turned, snapshot.rotation);
+        float x = snapshot.position.x;
+        Devices.SetValue("<Mouse>/scroll", 0, 1);
+        Assert.NotEqual(x, snapshot.position.x, 4);
+
+        inspector.Clear();
+        Frames(1);
+        Assert.Equal(0, pos.childCount);
+        Assert.False(cam.gameObject.activeSelf);
+        Assert.False(inspector.busy);
+    }
+
+    [Fact]
+    public void Job13_InspectingAnItem_UiShowsTitleAndCloses()
+    {
+        Begin();
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        Frames(1);
+        rifle.GetComponent<Interactable>().Inspect();
+        Frames(2);
+        Assert.Equal("Rifle", Doc("InspectorFullscreen")?.Q<Label>("Title").text);
+        Assert.True(Devices.Click("Close"));
+        Frames(1);
+        Assert.Null(Doc("InspectorFullscreen"));
+        Assert.False(Inspector.Instance.busy);
+        Assert.Equal(0, Inspector.Instance.transform.Find("Pos").childCount);
+    }
+
+    [Fact]
+    public void Job14_ItemIcons_CaptureAtRenderSizeStoredAsIsoIconThenCleared()
+    {
+        Begin();
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        Frames(1);
+        var inspector = Inspector.Instance;
+        var iconCam = inspector.transform.Find("IconCamera").GetComponent<Camera>();
+        var pos = inspector.transform.Find("Pos");
+
+        rifle.GenerateIcon();
+        Assert.True(inspector.busy);
+        Assert.Equal(1, pos.childCount);
+        Assert.True(Until(() => rifle.IconIso != null));
+        Assert.Equal((256, 256), (rifle.IconIso.width, rifle.IconIso.height));
+        Assert.Equal(1, iconCam.RenderCount);
+        Assert.True(Until(() => pos.childCount == 0));
+        Assert.False(inspector.busy);
+        Assert.False(iconCam.gameObject.activeSelf);
+        Assert.Null(iconCam.targetTexture);
+
+        var iso = inspector.CaptureIso(rifle.gameObject);
+        Assert.True(Until(() => iso.IsCompleted));
+#pragma warning disable xUnit1031 // completed above
+        Assert.Equal((256, 256), (iso.Result.width, iso.Result.height));
+#pragma warning restore xUnit1031
+        Assert.Equal(2, iconCam.RenderCount);
+        Frames(1);
+        Assert.Equal(0, pos.childCount);
+        Assert.False(inspector.busy);
+    }
+
+    [Fact]
+    public void Job15_Placement_GhostOnGroundConfirmCancelUndoClearSaveLoad()
+    {
+        Begin();
+        LoadLevel();
+        var pm = PlacementManager.Instance;
+        GameObject[] Placed(string name) => Player.Components<BoxCollider>()
+            .Where(c => c.name == name && c.GetComponent<PlacementTriggerReporter>() == null).Select(c => c.gameObject).ToArray();
+
+        pm.StartPlacing(Bootstrap.SandbagsPrefab);
+        Frames(2);
+        var ghost = Player.Components<PlacementTriggerReporter>().Single().gameObject;
+        var origin = pm.placementOrigin.position;
+        Assert.Equal((origin.x, 0f, origin.z), (ghost.transform.position.x, (float)Math.Round(ghost.transform.position.y, 3), ghost.transform.position.z));
+        Assert.True(pm.IsValidPlacement);
+        Assert.Equal("Valid", ghost.GetComponent<MeshRenderer>().sharedMaterial.name);
+
+        // Obstructed: invalid, confirm only plays the error sound.
+        var rock = new GameObject("Rock");
+        rock.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+        rock.transform.position = origin + new Vector3(0, 0.3f, 0);
+        Frames(3);
+        Assert.False(pm.IsValidPlacement);
+        Assert.Equal("Invalid", ghost.GetComponent<MeshRenderer>().sharedMaterial.name);
+        pm.Confirm();
+        Assert.Equal("Error", LastUiSound);
+        Assert.Empty(Placed("Sandbags(Clone)"));
+        UnityEngine.Object.Destroy(rock);
+        Frames(3);
+        Assert.True(pm.IsValidPlacement);
+        var spot = ghost.transform.position;
+        pm.Confirm();
+        Frames(1);
+        Assert.Equal("Placed", LastUiSound);
+        Assert.Empty(Player.Components<PlacementTriggerReporter>());
+        Assert.Equal(spot, Placed("Sandbags(Clone)").Single().transform.position);
+
+        // Cancel plays its sound and leaves nothing; undo takes the last placement away.
+        pm.StartPlacing(Bootstrap.SandbagsPrefab);
+        pm.Cancel();
+        Frames(1);
+        Assert.Equal("Cancel", LastUiSound);
+        Assert.Empty(Player.Components<PlacementTriggerReporter>());
+        pm.RemoveLastPlaced();
+        Frames(1);
+        Assert.Empty(Placed("Sandbags(Clone)"));
+
+        // An item from the inventory is moved out and set down itself.
+        var crate = Spawn(Bootstrap.CratePrefab);
+        Frames(1);
+        crate.Take();
+        crate.OnPlace();
+        Frames(2);
+        Assert.True(pm.IsValidPlacement);
+        pm.Confirm();
+        Frames(1);
+        Assert.Null(crate.Container);
+        Assert.True(crate.gameObject.activeSelf);
+        Assert.Equal(spot.ToString(), crate.transform.position.ToString());
+
+        // Save, clear, load: the placement comes back from the label's prefabs.
+        string file = Path.Combine(dataDir, "Saves", "placements.ledzip");
+        pm.TestSave();
+        Assert.True(Until(() => File.Exists(file) && new FileInfo(file).Length > 2));
+        pm.ClearAllPlacements();
+        Frames(1);
+        Assert.True(crate == null);
+        pm.TestLoad();
+        Assert.True(Until(() => Placed("Supply Crate").Length == 1));
+        Assert.Equal(spot.ToString(), Placed("Supply Crate")[0].transform.position.ToString());
+    }
+
+    [Fact]
+    public void Job16_Keys1To4_DrawAndHolsterWeapons()
+    {
+        Begin();
+        var rifle = Spawn(Bootstrap.RiflePrefab);
+        var pistol = Spawn(Bootstrap.RiflePrefab);
+        Serializer.Set(pistol.GetComponent<Weapon>(), "handType", WeaponHandType.OneHand);
+        Frames(1);
+        Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryA, rifle));
+        Assert.True(Inv.EquipAtSlot(EquipmentSlot.SecondaryA, pistol));
+        Anchor("handSlotR").localPosition = new Vector3(0.4f, 1.2f, 0.5f);
+        Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+
+        Devices.Tap("<Keyboard>/1");
+        Frames(4);
+        Assert.InRange(rifle.transform.position.y - Anchor("primaryA").position.y, 0.01f, 1.19f); // on its way
+        Frames(12);
+        Assert.Same(Anchor("handSlotR"), rifle.transform.parent);
+        Assert.Equal(Vector3.zero, rifle.transform.localPosition);
+
+        // A secondary: the primary is holstered first, then the secondary drawn.
+        Devices.Tap("<Keyboard>/3");
+        Frames(30);
+        Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+        Assert.Same(Anchor("handSlotR"), pistol.transform.parent);
+        Devices.Tap("<Keyboard>/3");
+        Frames(15);
+        Assert.Same(Anchor("secondaryA"), pistol.transform.parent);
+    }
+
+    [Fact]
+    public void Job22_CameraGlitch_RisesResetsAndRenders()
+    {
+        Begin();
+        GameManager.instance.GetGlobalVolume().profile.TryGet(out GlitchPostProcess glitch);
+        var controller = UnityEngine.Object.FindFirstObjectByType<CameraGlitchController>();
+
+        controller.TriggerGlitch();
+        Frames(20);
+        Assert.Equal(1f, glitch.intensity.value, 3);
+        Assert.Equal(1.4f, glitch.scanlines.value, 3);
+        Assert.Equal(1.8f, glitch.chromaSplit.value, 3);
+        Assert.True(Until(() => glitch.intensity.value == 0f, 60));
+        Assert.Equal(0f, glitch.exposureFlash.value);
+
+        var cam = Camera.main;
+        glitch.intensity.value = 0.5f;
+        cam.Render();
+        var blit = cam.LastCommands.Blits.Single();
+        Assert.Equal(0.5f, blit.material.GetFloat("_Intensity"));
+        Assert.Equal(1.4f, blit.material.GetFloat("_Scanlines"), 3);
+        Assert.Same(Texture2D.whiteTexture, blit.material.GetTexture("_NoiseTex"));
+        glitch.intensity.value = 0f; // inactive: the pass is skipped
+        cam.Render();
+        Assert.Empty(cam.LastCommands.Blits);
+
+        // Without its material the pass copies the image through.
+        var bare = ScriptableObject.CreateInstance<GlitchPostProcess>();
+        var cmd = new CommandBuffer();
+        bare.Render(cmd, null, null, null);
+        Assert.Null(cmd.Blits.Single().material);
+    }
+
+    [Fact]
+    public void Job23_ControlPanel_LightsFollowStateTriggerOnlyReadyAndPowered()
+    {
+        Begin();
+        var go = new GameObject("Panel");
+        go.SetActive(false);
+        MeshRenderer Lamp(string name)
+        {
+            var lamp = new GameObject(name);
+            lamp.transform.SetParent(go.transform);
+            var r = lamp.AddComponent<MeshRenderer>();
+            r.sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Lamp" };
+            return r;
+        }
+        var ready = Lamp("ReadyLamp");
+        var offline = Lamp("OfflineLamp");
+        var panel = go.AddComponent<ControlPanel>();
+        Serializer.Set(panel, "lights", new[]
+        {
+            new ControlPanel.LightEntry { lightObject = ready.gameObject, supportedStates = PanelLightState.Ready },
+            new ControlPanel.LightEntry { lightObject = offline.gameObject, supportedStates = PanelLightState.Offline },
+        });
+        int fired = 0;
+        var trigger = new UnityEvent();
+        trigger.AddListener(() => fired++);
+        Serializer.Set(panel, "trigger", trigger);
+        go.SetActive(true);
+        Frames(1);
+
+        Assert.Equal(PanelLightState.Ready | PanelLightState.Powered, panel.State);
+        bool Glows(MeshRenderer r) => r.sharedMaterial.name == "Emissioned" && r.sharedMaterial.IsKeywordEnabled("_EMISSION") && r.sharedMaterial.GetFloat("_On") == 1f;
+        Assert.True(Glows(ready));
+        Assert.False(Glows(offline));
+        Assert.Equal(0f, offline.sharedMaterial.GetFloat("_On"));
+
+        panel.Trigger();
+        panel.AddFlag(PanelLightState.InUse);
+        panel.Trigger();
+        panel.RemoveFlag(PanelLightState.InUse);
+        panel.Trigger();
+        panel.RemoveFlag(PanelLightState.Powered);
+        panel.Trigger();
+        Assert.Equal(2, fired);
+
+        panel.Offline();
+        Assert.False(Glows(ready));
+        Assert.True(Glows(offline));
+    }
+
+    [Fact]
+    public void Job24_Siren_GeneratesATwoSecondLoopAndPlaysIt()
+    {
+        Begin();
+        var go = new GameObject("Siren");
+        go.SetActive(false);
+        var source = go.AddComponent<AudioSource>();
+        var siren = go.AddComponent<SirenGenerator>();
+        go.SetActive(true);
+
+        siren.GenerateAndPlayLoop();
+        Assert.True(source.loop);
+        Assert.True(source.isPlaying);
+        Assert.Equal((88200, 1, 44100), (source.clip.samples, source.clip.channels, source.clip.frequency));
+        Assert.Equal(2f, source.clip.length, 3);
+        var samples = new float[88200];
+        source.clip.GetData(samples, 0);
+        Assert.Equal(0f, samples[0]);
+        Assert.InRange(Math.Abs(samples[^1]), 0f, 0.001f);
+        Assert.InRange(samples.Max(Math.Abs), 0.2f, 0.26f);
+    }
+
+    [Fact]
+    public void Job26_ResourcesAndMissions_Arithmetic()
+    {
+        Begin();
+        var stock = new ResourceBundle { metal = 10, food = 5, ammoSmall = 20, people = 2 };
+        var cost = new ResourceBundle { metal = 3, food = 7 };
+        var sum = stock + cost;
+        var rest = stock - cost;
+        Assert.Equal((13, 12, 20), (sum.metal, sum.food, sum.ammoSmall));
+        Assert.Equal((7, -2, 20), (rest.metal, rest.food, rest.ammoSmall));
+        Assert.True(stock.HasEnough(new ResourceBundle { metal = 10, people = 2, fuel = -1 }));
+        Assert.False(stock.HasEnough(cost));
+        Assert.Equal(37, stock.Total());
+        stock.ConvertAmmo(AmmoConversion.SmallToMedium);
+        Assert.Equal((0, 8), (stock.ammoSmall, stock.ammoMedium));
+
+        var mission = new ScavengeMissionResult { lootValue = 5, rarityScore = 2, peopleStarted = 4, peopleLost = 1, peopleSurvived = 3 };
+        Assert.True(mission.IsSuccess);
+        Assert.Equal(0.25f, mission.LossRatio);
+        Assert.Equal("Loot: 5, Rare: 2, Lost: 1/4", mission.ToString());
+        var empty = new ScavengeMissionResult();
+        Assert.False(empty.IsSuccess);
+        Assert.Equal(1f, empty.LossRatio);
+    }
+
+    [Fact]
+    public void Job28_VisibilityQueries_FromCameraAndFromAPoint()
+    {
+        Begin();
+        var cam = Camera.main.transform;
+        GameObject Box(string name, Vector3 at, Vector3 size)
+        {
+            var go = new GameObject(name);
+            go.transform.position = at;
+            go.transform.rotation = cam.rotation;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
+        }
+        var ahead = Box("Ahead", cam.position + cam.forward * 6, Vector3.one);
+        var behind = Box("Behind", cam.position - cam.forward * 6, Vector3.one);
+        Frames(1);
+        Assert.True(ahead.IsVisible());
+        Assert.Equal(100f, ahead.IsPercentage());
+        Assert.False(behind.IsVisible());
+        Assert.Equal(0f, behind.IsPercentage());
+
+        // A wall hides the left half of the corners but not the centre: 5 of 9 points.
+        Box("Wall", cam.position + cam.forward * 3 - cam.right * 1.05f, new Vector3(1.9f, 4f, 0.2f));
+        Frames(1);
+        Assert.Equal(500f / 9f, ahead.IsPercentage(), 2);
+
+        var pov = new GameObject("Eye");
+        pov.transform.position = cam.position + cam.right * 4 + cam.forward * 6;
+        pov.transform.rotation = cam.rotation * Quaternion.Euler(0, -90, 0);
+        Assert.True(ahead.IsVisible(pov, 10f, 60f));
+        Assert.Equal(100f, ahead.IsPercentage(pov, 10f, 60f));
+        Assert.False(ahead.IsVisible(pov, 2f, 60f));
+        pov.transform.rotation = cam.rotation;
+        Assert.False(ahead.IsVisible(pov, 10f, 60f));
+    }
+}

@@ -115,8 +115,8 @@ public static class DamageMath
 {
     /// <summary>
     /// Damage left after armour: each armour point counts against 100, so armour 100 halves a hit
-    /// and 300 quarters it; armour never blocks a hit entirely. Truncated, e.g. 30 against armour
-    /// 50 gives 20.
+    /// and 300 quarters it. Truncated, e.g. 30 against armour 50 gives 20 (so a hit of 1 against
+    /// any armour gives 0).
     /// </summary>
     public static int Calculate(Damage damage, Resistance resistance)
     {

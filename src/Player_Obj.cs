@@ -15,7 +15,7 @@ public class Player_Obj : ScriptableObject
     public float speed_jump = 4f;
 
     [Header("Crouch")]
-    [Min(1)] public int crouch_steps = 4;
+    [Min(1)] public int crouch_steps = 10;
 
     [Header("Jump")]
     [Tooltip("Upward speed at the start of a jump.")]

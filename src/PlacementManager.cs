@@ -418,6 +418,7 @@ public class PlacementManager : MonoBehaviour
         // Clears the list without destroying the objects in it, so objects already placed stay in
         // the scene but can no longer be undone or saved.
         placedObjects.Clear();
+        var loaded = new List<(string id, Vector3 position, Quaternion rotation)>();
         await file.LoadAsync(reader =>
         {
             ushort count = reader.ReadUInt16();
@@ -431,12 +432,19 @@ public class PlacementManager : MonoBehaviour
                 float ry = reader.ReadSingle();
                 float rz = reader.ReadSingle();
                 float rw = reader.ReadSingle();
+                loaded.Add((id, new Vector3(px, py, pz), new Quaternion(rx, ry, rz, rw)));
+            }
+        });
 
+        // The load callback runs on a thread-pool thread, so the objects are created here, back
+        // on the main thread.
+        foreach (var (id, position, rotation) in loaded)
+        {
                 // Unknown IDs are skipped after their fields are read, so the rest of the file
                 // still lines up.
                 if (prefabLookup.TryGetValue(id, out var prefab))
                 {
-                    GameObject instance = Instantiate(prefab, new Vector3(px, py, pz), new Quaternion(rx, ry, rz, rw));
+                    GameObject instance = Instantiate(prefab, position, rotation);
                     var data = new PlacedObjectData
                     {
                         prefabID = id,
@@ -450,8 +458,7 @@ public class PlacementManager : MonoBehaviour
                 {
                     Debug.LogWarning($"Prefab mit ID '{id}' nicht gefunden.");
                 }
-            }
-        });
+        }
 
     }
 

@@ -50,7 +50,6 @@ public partial struct UnitTargetingSystem : ISystem
             DeltaTime = state.WorldUnmanaged.Time.DeltaTime,
             Seed = (uint)UnityEngine.Random.Range(1, int.MaxValue)
         };
-        job.ScheduleParallel(enemyBuilderDep).Complete();
         state.Dependency = job.ScheduleParallel(enemyBuilderDep);
     }
 

@@ -149,6 +149,7 @@ public static partial class Bootstrap
 
         var director = Child(core, "EnemyDirector").AddComponent<EnemyDirector>();
         Set(director, ("timeManager", time));
+        gameManager.SceneLoaded.AddPersistentListener(director.SyncLevelLoaded);
         Child(core, "CameraGlitchController").AddComponent<CameraGlitchController>();
 
         // --- Menus (UIManager) ---

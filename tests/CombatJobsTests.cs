@@ -16,7 +16,11 @@ public abstract class CombatTestBase : GameTest
     protected CombatTestBase()
     {
         LoadLevel();
-        Frames(1);
+        // The level load restarts the wave schedule at the first wave hour, so the waves already
+        // due by the morning clock come at once; they are cleared to start from an empty field.
+        Frames(3);
+        foreach (var e in All<Enemy>().Concat(All<SpawnRequest>()).Concat(All<SpawnStreamRequest>()).Concat(All<TrailVFXInstance>()))
+            Em.DestroyEntity(e);
         TimeManager.instance.PauseTime(true);
     }
 
@@ -82,6 +86,15 @@ public abstract class CombatTestBase : GameTest
 public class CombatJobsTests : CombatTestBase
 {
     // Job 18
+    [Fact]
+    public void AfterALevelReloadTheDirectorFindsTheNewCatalogAndWavesComeAgain()
+    {
+        LoadLevel();
+        Frames(3);
+        Assert.NotEmpty(All<Enemy>());
+        Assert.Equal(7f, Director.NextWaveHour);
+    }
+
     [Fact]
     public void WaveHourSendsSpawnRequestsThenEnemiesAppearAtTheLaneSpawnPoints()
     {

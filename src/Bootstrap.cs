@@ -315,14 +315,14 @@ public static partial class Bootstrap
         };
 
         Menu("Loading", "Loading");
-        Menu("Saving", "Loading");
+        Menu("Saving", "Saving");
         var pause = Menu("Pause", "Pause", root =>
         {
             Wire(root, "Resume", () => ui.CloseMenu(), cancel: true);
             Wire(root, "Options", () => ui.OpenOptions());
         });
         var research = Menu("Research", "Research", root => Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true));
-        var placement = Menu("Placement", "Research");
+        var placement = Menu("Placement", "Placement");
         var inventory = BuildInventoryMenu(menus, player);
         var fullscreen = Child(menus, "InspectorFullscreen", false);
         var windowed = Child(core, "InspectorWindowed", false);

@@ -54,7 +54,7 @@ public static partial class Bootstrap
         return doc;
     }
 
-    private static Button Wire(VisualElement root, string name, Action onClick, bool confirm = false, bool cancel = false)
+    private static void Wire(VisualElement root, string name, Action onClick, bool confirm = false, bool cancel = false)
     {
         var button = root.Q<Button>(name);
         button.clicked += onClick;
@@ -62,7 +62,6 @@ public static partial class Bootstrap
         if (confirm) button.Confirm();
         else if (cancel) button.Cancel();
         else button.Click();
-        return button;
     }
 
     private static void BuildCoreScene()
@@ -270,11 +269,10 @@ public static partial class Bootstrap
             return menu;
         }
         UIManager ui = null;
-        var level = LevelName;
 
         var main = Menu("MainMenu", "MainMenu", root =>
         {
-            Wire(root, "Play", () => { ui.CloseMenu(); LevelManager.instance.LoadLevel(level); }, confirm: true);
+            Wire(root, "Play", () => { ui.CloseMenu(); LevelManager.instance.LoadLevel(LevelName); }, confirm: true);
             Wire(root, "Options", () => ui.OpenOptions());
             Wire(root, "Research", () => ui.GetComponent<SimpleResearchSetup>().OnResearch());
         });
@@ -282,8 +280,16 @@ public static partial class Bootstrap
         // Options: the tab buttons switch the page objects; each page moves its document into the
         // options document's "Container" while enabled.
         var options = Child(menus, "Options", false);
-        var optionsDoc = Document(options, "Options");
         var pages = new System.Collections.Generic.List<GameObject>();
+        var optionsDoc = Document(options, "Options", root =>
+        {
+            foreach (var page in pages)
+            {
+                var shown = page;
+                Wire(root, page.name, () => { foreach (var p in pages) p.SetActive(p == shown); });
+            }
+            Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true);
+        });
         GameObject Page(string name, string view)
         {
             var page = Child(options, name, false);
@@ -304,18 +310,8 @@ public static partial class Bootstrap
             ("parentDocument", optionsDoc), ("controlDocument", controlsPage.GetComponent<UIDocument>()),
             ("rebindPromptDocument", prompt), ("rebindSuccessDocument", success),
             ("brackets", new[] { 4, 12, 16 }));
-        options.AddComponent<DocumentWiring>().wire = root =>
-        {
-            foreach (var page in pages)
-            {
-                var shown = page;
-                Wire(root, page.name, () => { foreach (var p in pages) p.SetActive(p == shown); });
-            }
-            Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true);
-        };
-
-        Menu("Loading", "Loading");
-        Menu("Saving", "Saving");
+        var loadingMenu = Menu("Loading", "Loading");
+        var savingMenu = Menu("Saving", "Saving");
         var pause = Menu("Pause", "Pause", root =>
         {
             Wire(root, "Resume", () => ui.CloseMenu(), cancel: true);
@@ -327,7 +323,7 @@ public static partial class Bootstrap
         var fullscreen = Child(menus, "InspectorFullscreen", false);
         var windowed = Child(core, "InspectorWindowed", false);
         var uiInspector = Child(core, "UI_Inspector").AddComponent<UI_Inspector>();
-        inspector.Inspecting.AddPersistentListener((step, progress, text, windowed) => uiInspector.Inspect(windowed));
+        inspector.Inspecting.AddPersistentListener((step, progress, text, inWindow) => uiInspector.Inspect(inWindow));
         Set(uiInspector,
             ("Fullscreen", Document(fullscreen, "Inspector")), ("Windowed", Document(windowed, "Inspector")),
             ("texture", new RenderTexture(256, 256, 24)));
@@ -343,8 +339,8 @@ public static partial class Bootstrap
         Set(ui,
             ("timer", Child(core, "Timer")), ("Ressources", Child(core, "Ressources")), ("Debugging", Child(core, "Debugging")),
             ("menus", menus), ("debugMenu", debug),
-            ("mainMenu", main), ("optionsMenu", options), ("loadingMenu", menus.transform.Find("Loading").gameObject),
-            ("savingMenu", menus.transform.Find("Saving").gameObject), ("pauseMenu", pause),
+            ("mainMenu", main), ("optionsMenu", options), ("loadingMenu", loadingMenu),
+            ("savingMenu", savingMenu), ("pauseMenu", pause),
             ("inventoryMenu", inventory), ("researchMenu", research), ("placementMenu", placement),
             ("inspectorFullscreen", fullscreen), ("popUps", popUps),
             ("confirmPopUp", confirmPopUp), ("researchPopUp", researchPopUp),
@@ -364,22 +360,11 @@ public static partial class Bootstrap
             ("uiDocument", doc), ("playerInventory", player.inventory), ("dragDrop", dragDrop));
 
         var interact = menu.AddComponent<UIInventoryInteract>();
-        Interaction Action(string title, string done, string failed, Action run)
-        {
-            var interaction = new Interaction
-            {
-                Title = title,
-                info_text = new InteractionInfo { general = done, error = failed },
-                Interact = new UnityEngine.Events.UnityEvent<int, float, string>()
-            };
-            interaction.Interact.AddPersistentListener((a, b, c) => run());
-            return interaction;
-        }
         Set(interact,
             ("uiDocument", doc), ("playerInventory", player.inventory),
             ("popupTemplate", VisualTreeAsset.FromFile(Path.Combine("UI", "InventoryPopup.uxml"))),
-            ("unequipInteraction", Action("Unequip", "Item unequipped", "No room to unequip the item", interact.OnUnequip)),
-            ("dropInteraction", Action("Drop", "Item dropped", "The item could not be dropped", interact.OnDrop)));
+            ("unequipInteraction", MakeInteraction("Unequip", "Item unequipped", interact.OnUnequip, "No room to unequip the item")),
+            ("dropInteraction", MakeInteraction("Drop", "Item dropped", interact.OnDrop, "The item could not be dropped")));
         return menu;
     }
 
@@ -388,7 +373,7 @@ public static partial class Bootstrap
         void On(string action, Action<InputAction.CallbackContext> handler) => input.GetEvent(action).AddPersistentListener(handler);
         var pc = player.control;
         var handle = inspector.GetComponent<Inspector_Handle>();
-        var menus = ui.transform.Find("Menus/Inventory");
+        var inventory = ui.transform.Find("Menus/Inventory");
         On("Move", pc.OnMove); On("Move", handle.OnMove);
         On("Look", pc.OnLook); On("Look", handle.OnPoint);
         On("Jump", pc.OnJump); On("Sprint", pc.OnSprint); On("Walk", pc.OnWalk);
@@ -396,8 +381,8 @@ public static partial class Bootstrap
         On("CrouchAdjust", pc.OnCrouchAdjust); On("CrouchAdjust", handle.OnScrollWheel);
         On("Click", handle.OnClick);
         On("Pause", ui.OpenPause); On("Inventory", ui.OpenInventory);
-        On("Interact", menus.GetComponent<UIInventoryInteract>().OnInteract);
-        On("InventoryRotate", ctx => { if (ctx.performed) menus.GetComponent<UIPlayerInventoryDragDrop>().OnRotate(); });
+        On("Interact", inventory.GetComponent<UIInventoryInteract>().OnInteract);
+        On("InventoryRotate", ctx => { if (ctx.performed) inventory.GetComponent<UIPlayerInventoryDragDrop>().OnRotate(); });
         for (int i = 1; i <= 4; i++)
         {
             int index = i;

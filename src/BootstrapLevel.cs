@@ -79,11 +79,11 @@ public static partial class Bootstrap
             var prefabs = BakeLevel(em, muzzleVfx, trailVfx, explosionVfx);
             // The baker left the catalog buffer empty: the entries come from the EnemyEntry objects.
             using var catalogs = em.CreateEntityQuery(ComponentType.ReadOnly<EnemyCatalogTag>());
+            var entries = new[] { walker, hover, flyer };
             foreach (var catalog in catalogs.ToEntityArray(Allocator.Temp))
             {
                 var buffer = em.GetBuffer<EnemyTypeEntry>(catalog);
                 if (buffer.Length > 0) continue;
-                var entries = new[] { walker, hover, flyer };
                 for (int i = 0; i < entries.Length; i++)
                     buffer.Add(new EnemyTypeEntry
                     {
@@ -317,12 +317,13 @@ public static partial class Bootstrap
         return go;
     }
 
-    private static Interaction MakeInteraction(string title, string text, Action call)
+    /// <summary>An interaction whose event calls the given method; text is reported on success, error on failure.</summary>
+    private static Interaction MakeInteraction(string title, string text, Action call, string error = null)
     {
         var interaction = new Interaction
         {
             Title = title,
-            info_text = new InteractionInfo { general = text, tooltip = text },
+            info_text = new InteractionInfo { general = text, tooltip = text, error = error },
             Interact = new UnityEngine.Events.UnityEvent<int, float, string>()
         };
         interaction.Interact.AddPersistentListener(call);

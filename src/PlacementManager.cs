@@ -440,24 +440,24 @@ public class PlacementManager : MonoBehaviour
         // on the main thread.
         foreach (var (id, position, rotation) in loaded)
         {
-                // Unknown IDs are skipped after their fields are read, so the rest of the file
-                // still lines up.
-                if (prefabLookup.TryGetValue(id, out var prefab))
+            // Unknown IDs are skipped after their fields are read, so the rest of the file
+            // still lines up.
+            if (prefabLookup.TryGetValue(id, out var prefab))
+            {
+                GameObject instance = Instantiate(prefab, position, rotation);
+                var data = new PlacedObjectData
                 {
-                    GameObject instance = Instantiate(prefab, position, rotation);
-                    var data = new PlacedObjectData
-                    {
-                        prefabID = id,
-                        position = instance.transform.position,
-                        rotation = instance.transform.rotation,
-                        instance = instance
-                    };
-                    placedObjects.Add(data);
-                }
-                else
-                {
-                    Debug.LogWarning($"Prefab mit ID '{id}' nicht gefunden.");
-                }
+                    prefabID = id,
+                    position = instance.transform.position,
+                    rotation = instance.transform.rotation,
+                    instance = instance
+                };
+                placedObjects.Add(data);
+            }
+            else
+            {
+                Debug.LogWarning($"Prefab mit ID '{id}' nicht gefunden.");
+            }
         }
 
     }

@@ -50,6 +50,29 @@ public static partial class Bootstrap
         var muzzleVfx = Child(templates, "MuzzleVFX").AddComponent<VisualEffect>();
         var trailVfx = Child(templates, "TrailVFX").AddComponent<VisualEffect>();
 
+        // The control panel at the player's right, a step back from the items in front: one lamp
+        // per light state, its trigger sounds the siren beside it, "Use" (quick interaction) triggers it.
+        var panelGo = Child(level, "ControlPanel");
+        panelGo.transform.position = new Vector3(2, 0, -1);
+        Shape(panelGo, new Vector3(0.2f, 1.2f, 0.8f));
+        var lights = new List<ControlPanel.LightEntry>();
+        foreach (PanelLightState state in Enum.GetValues(typeof(PanelLightState)))
+        {
+            if (state == PanelLightState.None) continue;
+            var lamp = Child(panelGo, state + "Lamp");
+            lamp.transform.localPosition = new Vector3(-0.11f, 1f, 0.3f - 0.2f * lights.Count);
+            lamp.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = lamp.name };
+            lights.Add(new ControlPanel.LightEntry { lightObject = lamp, supportedStates = state });
+        }
+        var sirenGo = Child(level, "Siren");
+        sirenGo.transform.position = new Vector3(2, 0, -2);
+        var siren = sirenGo.AddComponent<SirenGenerator>();
+        var panel = panelGo.AddComponent<ControlPanel>();
+        var trigger = new UnityEngine.Events.UnityEvent();
+        trigger.AddPersistentListener(siren.GenerateAndPlayLoop);
+        Set(panel, ("lights", lights.ToArray()), ("trigger", trigger));
+        panelGo.AddComponent<Interactable>().Interactions = new List<Interaction> { MakeInteraction("Use", "Use the control panel", panel.Trigger) };
+
         var subGo = Child(level, "Level SubScene");
         var sub = subGo.AddComponent<SubScene>();
         Serializer.Set(sub, "_SceneGUID", new Unity.Entities.Hash128(LevelSceneGuid));

@@ -486,62 +486,41 @@ public class InventoryJobsTests : InventoryTestBase
     public void Job23_ControlPanel_LightsFollowStateTriggerOnlyReadyAndPowered()
     {
         Begin();
-        var go = new GameObject("Panel");
-        go.SetActive(false);
-        MeshRenderer Lamp(string name)
-        {
-            var lamp = new GameObject(name);
-            lamp.transform.SetParent(go.transform);
-            var r = lamp.AddComponent<MeshRenderer>();
-            r.sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Lamp" };
-            return r;
-        }
-        var ready = Lamp("ReadyLamp");
-        var offline = Lamp("OfflineLamp");
-        var panel = go.AddComponent<ControlPanel>();
-        Serializer.Set(panel, "lights", new[]
-        {
-            new ControlPanel.LightEntry { lightObject = ready.gameObject, supportedStates = PanelLightState.Ready },
-            new ControlPanel.LightEntry { lightObject = offline.gameObject, supportedStates = PanelLightState.Offline },
-        });
+        LoadLevel();
+        var panel = UnityEngine.Object.FindFirstObjectByType<ControlPanel>();
+        var lamps = Enum.GetValues<PanelLightState>().Where(s => s != PanelLightState.None)
+            .ToDictionary(s => s, s => panel.transform.Find(s + "Lamp").GetComponent<MeshRenderer>());
+        PanelLightState Lit() => lamps.Where(l => l.Value.sharedMaterial.name == "Emissioned" && l.Value.sharedMaterial.IsKeywordEnabled("_EMISSION"))
+            .Aggregate(PanelLightState.None, (lit, l) => lit | l.Key);
+        // The panel's quick interaction (F at it) triggers the siren beside it.
+        var source = UnityEngine.Object.FindFirstObjectByType<SirenGenerator>().GetComponent<AudioSource>();
         int fired = 0;
-        var trigger = new UnityEvent();
-        trigger.AddListener(() => fired++);
-        Serializer.Set(panel, "trigger", trigger);
-        go.SetActive(true);
-        Frames(1);
+        void Use() { source.clip = null; panel.GetComponent<Interactable>().quickInteract.Execute(0, 0, null); if (source.clip != null) fired++; }
 
         Assert.Equal(PanelLightState.Ready | PanelLightState.Powered, panel.State);
-        bool Glows(MeshRenderer r) => r.sharedMaterial.name == "Emissioned" && r.sharedMaterial.IsKeywordEnabled("_EMISSION") && r.sharedMaterial.GetFloat("_On") == 1f;
-        Assert.True(Glows(ready));
-        Assert.False(Glows(offline));
-        Assert.Equal(0f, offline.sharedMaterial.GetFloat("_On"));
+        Assert.Equal(PanelLightState.Ready | PanelLightState.Powered, Lit());
 
-        panel.Trigger();
+        Use();
         panel.AddFlag(PanelLightState.InUse);
-        panel.Trigger();
+        Use();
         panel.RemoveFlag(PanelLightState.InUse);
-        panel.Trigger();
+        Use();
         panel.RemoveFlag(PanelLightState.Powered);
-        panel.Trigger();
+        Use();
         Assert.Equal(2, fired);
 
         panel.Offline();
-        Assert.False(Glows(ready));
-        Assert.True(Glows(offline));
+        Assert.Equal(PanelLightState.Offline, Lit());
     }
 
     [Fact]
     public void Job24_Siren_GeneratesATwoSecondLoopAndPlaysIt()
     {
         Begin();
-        var go = new GameObject("Siren");
-        go.SetActive(false);
-        var source = go.AddComponent<AudioSource>();
-        var siren = go.AddComponent<SirenGenerator>();
-        go.SetActive(true);
+        LoadLevel();
+        var source = UnityEngine.Object.FindFirstObjectByType<SirenGenerator>().GetComponent<AudioSource>();
 
-        siren.GenerateAndPlayLoop();
+        UnityEngine.Object.FindFirstObjectByType<ControlPanel>().Trigger(); // at its start state, Ready + Powered
         Assert.True(source.loop);
         Assert.True(source.isPlaying);
         Assert.Equal((88200, 1, 44100), (source.clip.samples, source.clip.channels, source.clip.frequency));

@@ -499,6 +499,7 @@ public class InventoryJobsTests : InventoryTestBase
 
         Assert.Equal(PanelLightState.Ready | PanelLightState.Powered, panel.State);
         Assert.Equal(PanelLightState.Ready | PanelLightState.Powered, Lit());
+        Assert.DoesNotContain(lamps.Values, l => l.sharedMaterial.HasProperty("_On")); // plain lamp materials get no "_On"
 
         Use();
         panel.AddFlag(PanelLightState.InUse);

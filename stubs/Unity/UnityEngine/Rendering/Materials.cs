@@ -29,7 +29,7 @@ namespace UnityEngine
         internal static void ResetStatics() => found.Clear();
     }
 
-    /// <summary>Properties are kept by id; the stand-in shader declares every property asked for.</summary>
+    /// <summary>Properties are kept by id; a material has the properties set on it or copied from its source.</summary>
     public partial class Material : Object
     {
         public Shader shader;
@@ -46,7 +46,7 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public bool HasProperty(string name) => true;
+        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
 
         T Get<T>(int id) => values.TryGetValue(id, out var v) && v is T t ? t : default;
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;

@@ -1,4 +1,5 @@
 // Stand-in for Unity's Input System runtime (engine host): device control state, the enabled actions, the pending interactive rebind.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -34,7 +35,10 @@ namespace Host
             controls[key] = v;
             foreach (var a in live.ToArray())
                 if (a.enabled && a.Binds(key)) a.Refresh(true);
-            if (press && pendingRebind != null) pendingRebind.Complete(path);
+            // An exception in the completion callback is logged and the game goes on, as in Unity.
+            if (press && pendingRebind != null)
+                try { pendingRebind.Complete(path); }
+                catch (Exception e) { Debug.LogException(e); }
         }
     }
 }

@@ -176,7 +176,7 @@ public class InventoryJobsTests : InventoryTestBase
         var popup = root.Q("InventoryPopup");
         Assert.NotNull(popup);
         Assert.Equal("Rifle", popup.Q<Label>("Title").text);
-        Assert.Equal(tile.worldBound.center.x + 4, popup.worldBound.x, 1);
+        Assert.Equal((tile.worldBound.center.x + 4, tile.worldBound.center.y + 4), (popup.worldBound.x, popup.worldBound.y));
         Assert.Equal(new[] { "Take", "Inspect", "Drop" }, popup.Q("Container").Query<Button>().ToList().Select(b => b.text));
 
         ClickOn(popup.Q("Container").Query<Button>().ToList().Last());

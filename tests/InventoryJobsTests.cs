@@ -40,8 +40,7 @@ public abstract class InventoryTestBase : GameTest
     protected static void ClickOn(VisualElement e)
     {
         PointAt(e);
-        Devices.PointerDown();
-        Devices.PointerUp();
+        Devices.Tap("<Mouse>/leftButton");
     }
 
     /// <summary>UI sounds played so far (the AudioManager's first source is the UI source).</summary>
@@ -136,11 +135,11 @@ public class InventoryJobsTests : InventoryTestBase
         // Drag the rifle by its first cell, turn it with R, drop it on the backpack's cell (1,0).
         var tile = Grid("pouch").Q("Rifle");
         Devices.Point(tile.worldBound.x + 5, tile.worldBound.y + 5);
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         Devices.Tap("<Keyboard>/r");
         var bag = Grid("backpack");
         Devices.Point(bag.worldBound.x + 45, bag.worldBound.y + 5);
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Assert.Same(Inv.GetContainer(EquipmentSlot.Backpack), rifle.Container);
         Assert.Equal((new Vector2Int(1, 0), true, 2, 4), (rifle.GridPos, rifle.Rotated, rifle.W, rifle.H));
         Assert.Null(Grid("pouch").Q("Rifle"));
@@ -148,9 +147,9 @@ public class InventoryJobsTests : InventoryTestBase
 
         // Drag it onto an equipment slot.
         PointAt(Grid("backpack").Q("Rifle"));
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         PointAt(Doc("Inventory").Q("Equipment").Q("PrimaryA"));
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Assert.Same(rifle, Inv.Get(EquipmentSlot.PrimaryA));
         Assert.NotNull(Doc("Inventory").Q("Equipment").Q("PrimaryA").Q(className: "equipment-item"));
 

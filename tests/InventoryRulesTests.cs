@@ -202,33 +202,32 @@ public class InventoryRulesTests : InventoryTestBase
 
         Devices.Tap("<Keyboard>/r"); // nothing carried: no effect
         PointAt(grid.Q("Ammo Box"));
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         Cell(1, 0); // on the rifle
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Assert.Equal(At(0, 2), ammo.GridPos);
 
         Cell(0, 0);
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         Devices.Tap("<Keyboard>/r"); // 2x4 would overhang from (3,0)
         Cell(3, 0);
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Assert.Equal((At(0, 0), false), (rifle.GridPos, rifle.Rotated));
 
         // Released over nothing, then a new press elsewhere: the drag is over.
         PointAt(grid.Q("Ammo Box"));
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         Devices.Point(900, 900);
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Cell(3, 3);
-        Devices.PointerDown();
-        Devices.PointerUp();
+        Devices.Tap("<Mouse>/leftButton");
         Assert.Equal(At(0, 2), ammo.GridPos);
 
         // A drop on a free cell still moves it.
         PointAt(grid.Q("Ammo Box"));
-        Devices.PointerDown();
+        Devices.Press("<Mouse>/leftButton");
         Cell(3, 3);
-        Devices.PointerUp();
+        Devices.Release("<Mouse>/leftButton");
         Assert.Equal(At(3, 3), ammo.GridPos);
     }
 

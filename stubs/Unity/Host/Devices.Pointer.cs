@@ -33,9 +33,6 @@ namespace Host
             if (now != null) VisualElement.Dispatch(now, new PointerMoveEvent { position = PointerAt3 });
         }
 
-        public static void PointerDown() => PointerDownOn(PointerPicked);
-        public static void PointerUp() => PointerUpOn(PointerPicked);
-
         // Finds the named element on the shown documents (last enabled first), points at its centre and clicks it.
         public static bool Click(string elementName)
         {

@@ -44,6 +44,7 @@ static class Program
                 case "value": Devices.SetValue(parts[1], F(2), parts.Length > 3 ? F(3) : 0f); break;
                 case "point": Devices.Point(F(1), F(2)); break;
                 case "click": if (!Devices.Click(Rest(1))) Console.WriteLine($"no element '{Rest(1)}' on screen"); break;
+                case "set": if (!Devices.Set(parts[1], Rest(2))) Console.WriteLine($"no slider or dropdown '{parts[1]}' on screen taking '{Rest(2)}'"); break;
                 case "wait": Player.RunUntil(() => false, (int)(F(1) / Dt), Dt); break;
                 case "frames": Player.Run(int.Parse(parts[1]), Dt); break;
                 case "screen": Console.WriteLine(ScreenText.Dump()); break;

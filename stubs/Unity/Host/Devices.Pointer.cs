@@ -1,5 +1,6 @@
-// Stand-in for Unity's pointer (engine host): moves the mouse and sends UI Toolkit pointer events to the picked element.
+// Stand-in for Unity's pointer (engine host): moves the mouse and sends UI Toolkit pointer events to the picked element; sets a named slider or dropdown as a drag or a pick does.
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -36,18 +37,34 @@ namespace Host
         // Finds the named element on the shown documents (last enabled first), points at its centre and clicks it.
         public static bool Click(string elementName)
         {
+            var el = Shown(elementName);
+            if (el == null) return false;
+            var c = el.worldBound.center;
+            Point(c.x, c.y);
+            PointerDownOn(el);
+            PointerUpOn(el);
+            return true;
+        }
+
+        // Sets the named slider to a number or picks the named dropdown's choice by its text, through the value setter (ChangeEvent).
+        public static bool Set(string elementName, string value)
+        {
+            var el = Shown(elementName);
+            if (el is Slider slider && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v)) slider.value = v;
+            else if (el is DropdownField dropdown && dropdown.choices.Contains(value)) dropdown.value = value;
+            else return false;
+            return true;
+        }
+
+        static VisualElement Shown(string elementName)
+        {
             var docs = Panel.Shared.visualTree.kids.ToArray();
             for (int i = docs.Length - 1; i >= 0; i--)
             {
                 var el = docs[i].Query<VisualElement>(elementName).ToList().Find(e => e.ShownInHierarchy());
-                if (el == null) continue;
-                var c = el.worldBound.center;
-                Point(c.x, c.y);
-                PointerDownOn(el);
-                PointerUpOn(el);
-                return true;
+                if (el != null) return el;
             }
-            return false;
+            return null;
         }
 
         static void PointerDownOn(VisualElement target)

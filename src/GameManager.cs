@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 /// <summary>
 /// Game-wide state of the persistent core scene: save path, global volume, main-menu flag,
-/// player lock, gravity and the scene-loaded event.
+/// player lock (interactions set it, an open menu holds it too), gravity and the scene-loaded event.
 /// </summary>
 public class GameManager : MonoBehaviour
 {
@@ -16,7 +16,13 @@ public class GameManager : MonoBehaviour
     public PlayerInventory defaultInventory;
 
     [Tooltip("While set, the player does not move, jump or look.")]
-    public bool Locked;
+    [SerializeField] private bool locked;
+
+    // Held apart from locked, so closing a menu does not end an interaction's hold and the reverse.
+    private bool menuOpen;
+
+    /// <summary>Set by timed interactions; also true while a menu is open (UIManager.OnMenuStateChanged).</summary>
+    public bool Locked { get => locked || menuOpen; set => locked = value; }
 
     [Tooltip("Vertical acceleration, negative = down.")]
     public float gravity = -9.81f;
@@ -38,6 +44,11 @@ public class GameManager : MonoBehaviour
         }
         else
             instance = this;
+    }
+
+    void Start()
+    {
+        UIManager.instance.OnMenuStateChanged += open => menuOpen = open;
     }
 
     public Volume GetGlobalVolume() => globalVolume;

@@ -178,11 +178,19 @@ public class CoreJobsTests : CoreTestBase
         Devices.Tap("<Keyboard>/tab");
         Assert.True(Menu("Inventory").activeSelf);
         Assert.False(Menu("Pause").activeSelf);
+        // An open menu holds the player: W and the mouse do nothing until it closes.
+        float yaw = PlayerT.eulerAngles.y;
+        Devices.SetValue("<Mouse>/delta", 20, 0);
+        Devices.SetValue("<Mouse>/delta", 0, 0);
+        Assert.Equal((0f, yaw), (MetresPerSecond("<Keyboard>/w"), PlayerT.eulerAngles.y));
         Devices.Tap("<Keyboard>/escape");
         Assert.False(Menu("Inventory").activeSelf);
         Assert.False(UIManager.instance.IsMenuOpen);
         Frames(1);
         Assert.False(Cursor.visible);
+        Devices.SetValue("<Mouse>/delta", 20, 0);
+        Assert.NotEqual(yaw, PlayerT.eulerAngles.y);
+        Assert.InRange(MetresPerSecond("<Keyboard>/w"), 3.7f, 4.1f);
 
         // OpenLast brings back the inventory; Tab closes it again.
         UIManager.instance.OpenLast();
@@ -369,6 +377,7 @@ public class CoreJobsTests : CoreTestBase
     public void PlayerWalksJumpsAndLooksThroughInput()
     {
         LoadLevel();
+        UIManager.instance.CloseMenu();
         Physics(20);
         float y = PlayerT.position.y, z = PlayerT.position.z;
         Physics(20);

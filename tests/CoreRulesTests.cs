@@ -218,6 +218,7 @@ public class CoreRulesTests : CoreTestBase
         var lean = ControlManager.instance.PlayerInput.actions.FindAction("Lean");
         Assert.True(Until(() => lean.bindings.Any(b => b.name == "negative" && b.overridePath == "<Keyboard>/g")), "override not loaded");
         Assert.Null(lean.bindings.First(b => b.name == "positive").overridePath);
+        UIManager.instance.CloseMenu(); // the main menu holds the player
         Devices.Press("<Keyboard>/g");
         Frames(30);
         Assert.Equal(-1f, Control.GetComponent<Animator>().GetFloat("Lean"));
@@ -352,6 +353,7 @@ public class CoreRulesTests : CoreTestBase
     public void PoseSetsTheSpeedAndSprintScalesIt()
     {
         LoadLevel();
+        UIManager.instance.CloseMenu();
         Physics(20);
         foreach (var (expected, keys) in new[]
                  {
@@ -410,6 +412,7 @@ public class CoreRulesTests : CoreTestBase
     public void CrouchDepthStaysWithinTheLayerWeight()
     {
         LoadLevel();
+        UIManager.instance.CloseMenu();
         Physics(20);
         var animator = Control.GetComponent<Animator>();
         Devices.Press("<Keyboard>/c");

@@ -256,7 +256,8 @@ public class InventoryRulesTests : InventoryTestBase
         Assert.Contains("Tip locked, disabled", Screen); // nothing new shown
         Assert.Equal(1, ran);
 
-        // No pop-up, the player held until it ends.
+        // No pop-up, the player held until it ends (the main menu's hold let go first).
+        UIManager.instance.CloseMenu();
         var quiet = Make(Inter_State.none);
         quiet.time = 0.25f;
         quiet.progress_set = Progress_Setting.hideProgressBar | Progress_Setting.lockPlayer;
@@ -265,6 +266,8 @@ public class InventoryRulesTests : InventoryTestBase
         Assert.True(GameManager.instance.Locked);
         Frames(3);
         Assert.DoesNotContain("Quietly", Screen);
+        UIManager.instance.OpenResearch();
+        UIManager.instance.CloseMenu(); // a menu closed meanwhile keeps the interaction's hold
         Assert.True(GameManager.instance.Locked);
         Assert.True(Until(() => !GameManager.instance.Locked, 60));
         Assert.Equal(100f, quiet.GetProgress());

@@ -182,20 +182,28 @@ public static partial class Bootstrap
         rig.inventory = rig.root.AddComponent<PlayerInventory>();
         gameManager.defaultInventory = rig.inventory;
 
-        var cameraY = Child(rig.root, "Camera_Y");
-        cameraY.transform.localPosition = new Vector3(0, 1.7f, 0);
-        var cameraX = Child(cameraY, "Camera_X");
+        // Yaw turns the player's root (so the walk follows the view), pitch the eye-height pivot.
+        var cameraX = Child(rig.root, "Camera_X");
+        cameraX.transform.localPosition = new Vector3(0, 1.7f, 0);
         rig.camera = Child(cameraX, "MainCamera");
         rig.camera.AddComponent<Camera>();
         rig.placementOrigin = Child(rig.camera, "PlacementOrigin");
         rig.placementOrigin.transform.localPosition = new Vector3(0, -1.7f, 3f);
 
-        // Equipment anchors: one per slot plus the hands, registered with the inventory on Awake.
+        // Equipment anchors: one per slot plus the hands, each at its place on the body (hands in
+        // front, long guns on the back, pistols at the hips), registered with the inventory on Awake.
         var anchorsGo = Child(rig.root, "Anchors");
         var anchors = anchorsGo.AddComponent<EquipmentAnchorSet>();
-        foreach (var field in new[] { "handSlotR", "handSlotL", "helmet", "gogglesMask", "vest", "suit", "gloves", "pants",
-                     "shoes", "belt", "backpack", "sidePouch", "primaryA", "primaryB", "secondaryA", "secondaryB" })
-            Serializer.Set(anchors, field, Child(anchorsGo, field).transform);
+        foreach (var (field, x, y, z) in new[] { ("handSlotR", 0.25f, 1.3f, 0.45f), ("handSlotL", -0.25f, 1.3f, 0.45f),
+                     ("helmet", 0f, 1.75f, 0f), ("gogglesMask", 0f, 1.65f, 0.1f), ("vest", 0f, 1.35f, 0.05f), ("suit", 0f, 1.2f, 0f),
+                     ("gloves", 0.35f, 0.95f, 0f), ("pants", 0f, 0.8f, 0f), ("shoes", 0f, 0.05f, 0f), ("belt", 0f, 1f, 0.1f),
+                     ("backpack", 0f, 1.35f, -0.25f), ("sidePouch", -0.25f, 1f, 0f), ("primaryA", 0.15f, 1.3f, -0.2f),
+                     ("primaryB", -0.15f, 1.3f, -0.2f), ("secondaryA", 0.25f, 0.95f, 0f), ("secondaryB", -0.25f, 0.9f, 0.05f) })
+        {
+            var anchor = Child(anchorsGo, field).transform;
+            anchor.localPosition = new Vector3(x, y, z);
+            Serializer.Set(anchors, field, anchor);
+        }
         Set(anchorsGo.AddComponent<EquipmentAnchorRegister>(), ("anchors", anchors), ("inventory", rig.inventory));
         rig.weapons = Set(rig.root.AddComponent<WeaponSlotUseController>(), ("playerInventory", rig.inventory), ("anchors", anchors));
 
@@ -204,7 +212,7 @@ public static partial class Bootstrap
             ("crouchSpeedCurve", AnimationCurve.EaseInOut(0, 0, 0.2f, 1)),
             ("leanSpeedCurve", AnimationCurve.EaseInOut(0, 0, 0.2f, 1)));
         rig.control.SetPlayer(rig.root, ScriptableObject.CreateInstance<Player_Obj>(), rig.camera, controller);
-        rig.control.SetCamera(rig.camera, cameraX, cameraY);
+        rig.control.SetCamera(rig.camera, cameraX, rig.root);
         rig.control.SetPlacement(rig.placementOrigin);
         rig.control.SetAnimator(animator);
         return rig;

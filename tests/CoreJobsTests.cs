@@ -398,14 +398,19 @@ public class CoreJobsTests : CoreTestBase
         Physics(100);
         Assert.Equal(y, PlayerT.position.y, 2);
 
-        var camY = Core.FindInChildrenByName("Camera_Y").transform;
         var camX = Core.FindInChildrenByName("Camera_X").transform;
         Devices.SetValue("<Mouse>/delta", 1, 0);
-        float yaw = camY.localEulerAngles.y;
+        float yaw = PlayerT.localEulerAngles.y;
         ControlManager.instance.SetMouseSensitivity(2f, 1f);
         Devices.SetValue("<Mouse>/delta", 31, 10);
-        Assert.Equal(yaw + 62f, camY.localEulerAngles.y, 1);
+        Assert.Equal(yaw + 62f, PlayerT.localEulerAngles.y, 1);
         Assert.Equal(350f, camX.localEulerAngles.x, 1);
+
+        // The walk follows the view.
+        Vector3 from = PlayerT.position, view = camX.forward;
+        MetresPerSecond("<Keyboard>/w");
+        Vector3 walked = PlayerT.position - from;
+        Assert.True(Vector3.Angle(new Vector3(walked.x, 0, walked.z), new Vector3(view.x, 0, view.z)) < 1f, walked.ToString());
 
         UIManager.instance.ToggleDebug();
         Devices.Press("<Keyboard>/leftShift");
@@ -506,7 +511,7 @@ public class CoreJobsTests : CoreTestBase
     [Fact]
     public void HelpersFindSetPickAndHoldData()
     {
-        Assert.Same(Core.transform.Find("Player/Camera_Y/Camera_X/MainCamera").gameObject, Core.FindInChildrenByName("MainCamera"));
+        Assert.Same(Core.transform.Find("Player/Camera_X/MainCamera").gameObject, Core.FindInChildrenByName("MainCamera"));
         Assert.False(Core.FindInChildrenByName("Audio").activeInHierarchy); // inactive options page found too
         Assert.Same(Core, Core.FindInChildrenByName("Core"));
         Assert.Null(Core.FindInChildrenByName("Nope"));

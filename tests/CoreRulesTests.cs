@@ -376,7 +376,7 @@ public class CoreRulesTests : CoreTestBase
         UIManager.instance.CloseMenu();
         Physics(20);
         var animator = Control.GetComponent<Animator>();
-        var camY = Core.FindInChildrenByName("Camera_Y").transform;
+        var camY = PlayerT; // the yaw pivot
 
         Devices.Press("<Keyboard>/q");
         Frames(20);

@@ -429,20 +429,22 @@ public class InventoryJobsTests : InventoryTestBase
         Frames(1);
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryA, rifle));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.SecondaryA, pistol));
-        Anchor("handSlotR").localPosition = new Vector3(0.4f, 1.2f, 0.5f);
         Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+        Vector3 holster = rifle.transform.position, hand = Anchor("handSlotR").position;
 
         Devices.Tap("<Keyboard>/1");
         Frames(4);
-        Assert.InRange(rifle.transform.position.y - Anchor("primaryA").position.y, 0.01f, 1.19f); // on its way
+        float way = Vector3.Distance(holster, hand);
+        Assert.InRange(Vector3.Distance(rifle.transform.position, holster), 0.01f, way - 0.01f); // on its way
         Frames(12);
         Assert.Same(Anchor("handSlotR"), rifle.transform.parent);
-        Assert.Equal(Vector3.zero, rifle.transform.localPosition);
+        Assert.Equal((Vector3.zero, hand.ToString()), (rifle.transform.localPosition, rifle.transform.position.ToString()));
 
         // A secondary: the primary is holstered first, then the secondary drawn.
         Devices.Tap("<Keyboard>/3");
         Frames(30);
         Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+        Assert.Equal(holster.ToString(), rifle.transform.position.ToString());
         Assert.Same(Anchor("handSlotR"), pistol.transform.parent);
         Devices.Tap("<Keyboard>/3");
         Frames(15);

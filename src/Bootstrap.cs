@@ -342,10 +342,13 @@ public static partial class Bootstrap
         var debug = Child(core, "DebugMovement", false);
         Set(debug.AddComponent<UIDebugMovement>(), ("control", player.control));
 
+        var timer = Child(core, "Timer");
+        Set(timer.AddComponent<UITimer>(), ("document", Document(timer, "Timer")));
+
         ui = uiGo.AddComponent<UIManager>();
         uiGo.AddComponent<SimpleResearchSetup>();
         Set(ui,
-            ("timer", Child(core, "Timer")), ("Ressources", Child(core, "Ressources")), ("Debugging", Child(core, "Debugging")),
+            ("timer", timer), ("Ressources", Child(core, "Ressources")), ("Debugging", Child(core, "Debugging")),
             ("menus", menus), ("debugMenu", debug),
             ("mainMenu", main), ("optionsMenu", options), ("loadingMenu", loadingMenu),
             ("savingMenu", savingMenu), ("pauseMenu", pause),

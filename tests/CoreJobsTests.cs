@@ -93,6 +93,7 @@ public class CoreJobsTests : CoreTestBase
         Assert.False(EconomyManager.Instance.gameObject.activeSelf);
         Assert.True(Until(() => !Screen.Contains("ProgressBar:")), "progress dialog stays shown");
         Assert.Contains("MainMenu: Play", Screen);
+        Assert.DoesNotContain("Timer:", Screen);
     }
 
     // Job 2
@@ -451,6 +452,17 @@ public class CoreJobsTests : CoreTestBase
         time.timeOfDay = 12f;
         Frames(10);
         Assert.Equal("12:00", time.GetDigitalClockTime());
+
+        // Shown in a level, running on with the time.
+        LoadLevel();
+        Frames(1);
+        Assert.Contains("Timer: Day 30  12:00", Screen);
+        time.PauseTime(false);
+        Frames(30);
+        string clock = time.GetDigitalClockTime(); // the clock's loop runs after Update: shown a frame later
+        Frames(1);
+        Assert.True(time.timeOfDay > 16f);
+        Assert.Contains("Timer: Day 30  " + clock, Screen);
     }
 
     // Job 25

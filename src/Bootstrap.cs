@@ -79,8 +79,8 @@ public static partial class Bootstrap
         volume.isGlobal = true;
         volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
         volume.profile.Add<LiftGammaGain>();
-        volume.profile.Add<Bloom>();
-        volume.profile.Add<MotionBlur>();
+        volume.profile.Add<Bloom>().active = false; // off, as VideoManager's defaults say
+        volume.profile.Add<MotionBlur>().active = false;
         volume.profile.Add<GlitchPostProcess>();
 
         var gameManager = Set(Child(core, "GameManager").AddComponent<GameManager>(), ("globalVolume", volume));

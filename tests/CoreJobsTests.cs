@@ -290,6 +290,11 @@ public class CoreJobsTests : CoreTestBase
         var video = VideoManager.Instance;
         Assert.Equal("1920x1080 @60Hz", El<DropdownField>("Resolution").value);
         Assert.Equal("High", El<DropdownField>("Quality").value);
+        var profile = GameManager.instance.GetGlobalVolume().profile;
+        profile.TryGet<Bloom>(out var bloom);
+        profile.TryGet<MotionBlur>(out var blur);
+        Assert.Equal((false, false), (El<Toggle>("Bloom").value, bloom.active)); // a first start: page and volume agree
+        Assert.Equal((false, false), (El<Toggle>("MotionBlur").value, blur.active));
 
         Assert.True(Devices.Click("Bloom"));
         Assert.True(Devices.Click("Fullscreen"));
@@ -299,8 +304,6 @@ public class CoreJobsTests : CoreTestBase
         El<DropdownField>("Resolution").value = "1280x720 @60Hz";
         El<DropdownField>("Quality").value = "Low";
 
-        var profile = GameManager.instance.GetGlobalVolume().profile;
-        profile.TryGet<Bloom>(out var bloom);
         profile.TryGet<LiftGammaGain>(out var lgg);
         Assert.True(video.GetBloom() && bloom.active);
         Assert.False(UnityEngine.Screen.fullScreen);

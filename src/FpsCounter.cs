@@ -86,6 +86,14 @@ public class FpsCounter : MonoBehaviour
         }
     }
 
+    private void OnGUI()
+    {
+        GUILayout.BeginArea(new Rect(Screen.width - 330, 10, 320, 60));
+        GUILayout.Label($"FPS {CurrentFps:0} ({CurrentMs:0.0} ms)  avg {AvgFps:0}  min {MinFps:0}  max {MaxFps:0}");
+        GUILayout.Label($"1% low {OnePercentLowFps:0}  0.1% low {PointOnePercentLowFps:0}");
+        GUILayout.EndArea();
+    }
+
     /// <summary>
     /// Lows and the average are left as they are. Min starts high so the next frame replaces it.
     /// </summary>

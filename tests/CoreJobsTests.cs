@@ -483,6 +483,8 @@ public class CoreJobsTests : CoreTestBase
         Assert.InRange(fps.AvgFps, 20.5f, 59.5f);
         Assert.Equal(60f, fps.OnePercentLowFps, 1);
         Assert.Equal(20f, fps.PointOnePercentLowFps, 1);
+        Assert.Contains("OnGUI: FPS 20 (50.0 ms)  avg", Screen);
+        Assert.Contains("OnGUI: 1% low 60  0.1% low 20", Screen);
 
         fps.ResetStats();
         Player.Run(1, 1f / 30f);

@@ -93,6 +93,7 @@ public class CoreJobsTests : CoreTestBase
         Assert.False(EconomyManager.Instance.gameObject.activeSelf);
         Assert.True(Until(() => !Screen.Contains("ProgressBar:")), "progress dialog stays shown");
         Assert.Contains("MainMenu: Play", Screen);
+        Assert.DoesNotContain("Timer:", Screen);
     }
 
     // Job 2
@@ -178,11 +179,19 @@ public class CoreJobsTests : CoreTestBase
         Devices.Tap("<Keyboard>/tab");
         Assert.True(Menu("Inventory").activeSelf);
         Assert.False(Menu("Pause").activeSelf);
+        // An open menu holds the player: W and the mouse do nothing until it closes.
+        float yaw = PlayerT.eulerAngles.y;
+        Devices.SetValue("<Mouse>/delta", 20, 0);
+        Devices.SetValue("<Mouse>/delta", 0, 0);
+        Assert.Equal((0f, yaw), (MetresPerSecond("<Keyboard>/w"), PlayerT.eulerAngles.y));
         Devices.Tap("<Keyboard>/escape");
         Assert.False(Menu("Inventory").activeSelf);
         Assert.False(UIManager.instance.IsMenuOpen);
         Frames(1);
         Assert.False(Cursor.visible);
+        Devices.SetValue("<Mouse>/delta", 20, 0);
+        Assert.NotEqual(yaw, PlayerT.eulerAngles.y);
+        Assert.InRange(MetresPerSecond("<Keyboard>/w"), 3.7f, 4.1f);
 
         // OpenLast brings back the inventory; Tab closes it again.
         UIManager.instance.OpenLast();
@@ -281,6 +290,11 @@ public class CoreJobsTests : CoreTestBase
         var video = VideoManager.Instance;
         Assert.Equal("1920x1080 @60Hz", El<DropdownField>("Resolution").value);
         Assert.Equal("High", El<DropdownField>("Quality").value);
+        var profile = GameManager.instance.GetGlobalVolume().profile;
+        profile.TryGet<Bloom>(out var bloom);
+        profile.TryGet<MotionBlur>(out var blur);
+        Assert.Equal((false, false), (El<Toggle>("Bloom").value, bloom.active)); // a first start: page and volume agree
+        Assert.Equal((false, false), (El<Toggle>("MotionBlur").value, blur.active));
 
         Assert.True(Devices.Click("Bloom"));
         Assert.True(Devices.Click("Fullscreen"));
@@ -290,8 +304,6 @@ public class CoreJobsTests : CoreTestBase
         El<DropdownField>("Resolution").value = "1280x720 @60Hz";
         El<DropdownField>("Quality").value = "Low";
 
-        var profile = GameManager.instance.GetGlobalVolume().profile;
-        profile.TryGet<Bloom>(out var bloom);
         profile.TryGet<LiftGammaGain>(out var lgg);
         Assert.True(video.GetBloom() && bloom.active);
         Assert.False(UnityEngine.Screen.fullScreen);
@@ -369,6 +381,7 @@ public class CoreJobsTests : CoreTestBase
     public void PlayerWalksJumpsAndLooksThroughInput()
     {
         LoadLevel();
+        UIManager.instance.CloseMenu();
         Physics(20);
         float y = PlayerT.position.y, z = PlayerT.position.z;
         Physics(20);
@@ -389,14 +402,19 @@ public class CoreJobsTests : CoreTestBase
         Physics(100);
         Assert.Equal(y, PlayerT.position.y, 2);
 
-        var camY = Core.FindInChildrenByName("Camera_Y").transform;
         var camX = Core.FindInChildrenByName("Camera_X").transform;
         Devices.SetValue("<Mouse>/delta", 1, 0);
-        float yaw = camY.localEulerAngles.y;
+        float yaw = PlayerT.localEulerAngles.y;
         ControlManager.instance.SetMouseSensitivity(2f, 1f);
         Devices.SetValue("<Mouse>/delta", 31, 10);
-        Assert.Equal(yaw + 62f, camY.localEulerAngles.y, 1);
+        Assert.Equal(yaw + 62f, PlayerT.localEulerAngles.y, 1);
         Assert.Equal(350f, camX.localEulerAngles.x, 1);
+
+        // The walk follows the view.
+        Vector3 from = PlayerT.position, view = camX.forward;
+        MetresPerSecond("<Keyboard>/w");
+        Vector3 walked = PlayerT.position - from;
+        Assert.True(Vector3.Angle(new Vector3(walked.x, 0, walked.z), new Vector3(view.x, 0, view.z)) < 1f, walked.ToString());
 
         UIManager.instance.ToggleDebug();
         Devices.Press("<Keyboard>/leftShift");
@@ -437,6 +455,17 @@ public class CoreJobsTests : CoreTestBase
         time.timeOfDay = 12f;
         Frames(10);
         Assert.Equal("12:00", time.GetDigitalClockTime());
+
+        // Shown in a level, running on with the time.
+        LoadLevel();
+        Frames(1);
+        Assert.Contains("Timer: Day 30  12:00", Screen);
+        time.PauseTime(false);
+        Frames(30);
+        string clock = time.GetDigitalClockTime(); // the clock's loop runs after Update: shown a frame later
+        Frames(1);
+        Assert.True(time.timeOfDay > 16f);
+        Assert.Contains("Timer: Day 30  " + clock, Screen);
     }
 
     // Job 25
@@ -454,6 +483,8 @@ public class CoreJobsTests : CoreTestBase
         Assert.InRange(fps.AvgFps, 20.5f, 59.5f);
         Assert.Equal(60f, fps.OnePercentLowFps, 1);
         Assert.Equal(20f, fps.PointOnePercentLowFps, 1);
+        Assert.Contains("OnGUI: FPS 20 (50.0 ms)  avg", Screen);
+        Assert.Contains("OnGUI: 1% low 60  0.1% low 20", Screen);
 
         fps.ResetStats();
         Player.Run(1, 1f / 30f);
@@ -497,7 +528,7 @@ public class CoreJobsTests : CoreTestBase
     [Fact]
     public void HelpersFindSetPickAndHoldData()
     {
-        Assert.Same(Core.transform.Find("Player/Camera_Y/Camera_X/MainCamera").gameObject, Core.FindInChildrenByName("MainCamera"));
+        Assert.Same(Core.transform.Find("Player/Camera_X/MainCamera").gameObject, Core.FindInChildrenByName("MainCamera"));
         Assert.False(Core.FindInChildrenByName("Audio").activeInHierarchy); // inactive options page found too
         Assert.Same(Core, Core.FindInChildrenByName("Core"));
         Assert.Null(Core.FindInChildrenByName("Nope"));

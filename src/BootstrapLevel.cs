@@ -70,7 +70,7 @@ public static partial class Bootstrap
         EnemyEntry Entry(string name, int weight, int threatMin, Vector2Int group, int cost) =>
             Set(Child(catalogGo, name).AddComponent<EnemyEntry>(),
                 ("weight", weight), ("threatMin", threatMin), ("groupSize", group), ("cost", cost));
-        var walker = Entry("Walker", 10, 0, new Vector2Int(2, 4), 1);
+        var walker = Entry("Walker", 10, 0, new Vector2Int(3, 6), 1);
         var hover = Entry("Hover", 6, 0, new Vector2Int(1, 2), 2);
         var flyer = Entry("Flyer", 4, 0, new Vector2Int(1, 2), 3);
 

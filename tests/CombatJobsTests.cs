@@ -105,16 +105,27 @@ public class CombatJobsTests : CombatTestBase
 
         TimeManager.instance.timeOfDay = hour;
         DirectorUpdate();
-        var requests = Data<SpawnRequest>();
-        Assert.NotEmpty(requests);
         Assert.Equal(hour + 3, Director.NextWaveHour);
-        int total = requests.Sum(r => r.Count) + Data<SpawnStreamRequest>().Sum(s => s.Remaining);
+        // Walker groups of five and more come as streams: waves are fired until one brings both kinds.
+        for (int i = 0; i < 100 && (All<SpawnRequest>().Length == 0 || All<SpawnStreamRequest>().Length == 0); i++)
+        {
+            foreach (var e in All<SpawnRequest>().Concat(All<SpawnStreamRequest>())) Em.DestroyEntity(e);
+            if (!Director.HasMoreWavesToday(out _, out _)) TimeManager.instance.SkipToNextDay();
+            TimeManager.instance.timeOfDay = Director.NextWaveHour;
+            DirectorUpdate();
+        }
+        var requests = Data<SpawnRequest>();
+        var streams = Data<SpawnStreamRequest>();
+        Assert.NotEmpty(requests);
+        Assert.NotEmpty(streams);
+        int total = requests.Sum(r => r.Count) + streams.Sum(s => s.Remaining);
         Assert.Equal(total, Director.GetPendingSpawnCount());
 
+        // Bursts come whole, streams one at a time.
         Player.Step();
         Assert.Empty(All<SpawnRequest>());
         var enemies = All<Enemy>();
-        Assert.Equal(total, enemies.Length);
+        Assert.Equal(requests.Sum(r => r.Count) + streams.Length, enemies.Length);
         foreach (var e in enemies)
         {
             float3 p = Pos(e);

@@ -48,13 +48,18 @@ public class CombatRulesTests : CombatTestBase
         throw new Exception("request for a prefab outside the catalog");
     }
 
-    /// <summary>Fires the next wave now and returns its burst requests.</summary>
+    /// <summary>Fires the next wave now and returns its requests (streams as bursts of their count).</summary>
     static SpawnRequest[] Wave()
     {
         TimeManager.instance.timeOfDay = Director.NextWaveHour;
         DirectorUpdate();
-        var requests = Data<SpawnRequest>();
-        foreach (var e in All<SpawnRequest>()) Em.DestroyEntity(e);
+        // Groups of five and more come as streams; both kinds spend the budget alike.
+        Assert.All(Data<SpawnStreamRequest>(), s => Assert.True(s.Remaining >= 5));
+        var requests = Data<SpawnRequest>().Concat(Data<SpawnStreamRequest>().Select(s => new SpawnRequest
+        {
+            Prefab = s.Prefab, Count = s.Remaining, Center = s.Center, Radius = s.Radius, HoverOffsetY = s.HoverOffsetY, FlyingOffsetY = s.FlyingOffsetY
+        })).ToArray();
+        foreach (var e in All<SpawnRequest>().Concat(All<SpawnStreamRequest>())) Em.DestroyEntity(e);
         return requests;
     }
 
@@ -121,8 +126,9 @@ public class CombatRulesTests : CombatTestBase
         Assert.True(Director.HasMoreWavesToday(out left, out next));
         Assert.Equal((5, 10f), (left, next));
         Player.Step();
-        Assert.Equal(0, Director.GetPendingSpawnCount());
-        Assert.Equal(pending, Director.GetActiveEnemyCount());
+        // Bursts are out at once; a stream still holds its rest.
+        Assert.Equal(Data<SpawnStreamRequest>().Sum(s => s.Remaining), Director.GetPendingSpawnCount());
+        Assert.Equal(pending, Director.GetActiveEnemyCount() + Director.GetPendingSpawnCount());
 
         TimeManager.instance.timeOfDay = 23f;
         Assert.False(Director.HasMoreWavesToday(out left, out next));

@@ -21,6 +21,7 @@ public partial struct ExplosionSystem : ISystem
         transformLookup = state.GetComponentLookup<LocalTransform>(true);
         state.RequireForUpdate<Explosion>();
         state.RequireForUpdate<Alive>();
+        state.RequireForUpdate<Base>();
     }
 
     public void OnUpdate(ref SystemState state)

@@ -51,9 +51,11 @@ public partial struct ExplosionSystem : ISystem
             ECB = ECB.AsParallelWriter()
         }.Schedule(state.Dependency).Complete();
 
-        // The merge job queued Alive removals into the same command buffer, but playback happens
-        // only after the damage job, so every explosion still carries Alive here; refreshing the
-        // lookup only picks up structural changes made since the first update.
+        // The merge job's Alive removals are played back before the damage job, so only the
+        // surviving explosions carry Alive here; the lookup is refreshed after that change.
+        ECB.Playback(state.EntityManager);
+        ECB.Dispose();
+        ECB = new EntityCommandBuffer(Allocator.TempJob);
         aliveLookup.Update(ref state);
         explosionQuery = SystemAPI.QueryBuilder().WithAll<Explosion, Alive>().Build();
 
@@ -72,9 +74,9 @@ public partial struct ExplosionSystem : ISystem
             targets = targets,
             VFXList = VFXList.AsParallelWriter(),
             ECB = ECB.AsParallelWriter()
-        }.ScheduleParallel(state.Dependency).Complete();
+        }.Schedule(state.Dependency).Complete();
 
-        // Plays back the removals from both jobs together with the sound entities.
+        // Plays back the damage job's removals together with the sound entities.
         ECB.Playback(state.EntityManager);
         ECB.Dispose();
 
@@ -116,10 +118,9 @@ public partial struct ExplosionSystem : ISystem
             for (int i = 0; i < Entities.Length; i++)
             {
                 Entity other = Entities[i];
-                // Merging is checked from both sides: two nearby explosions each absorb the other
-                // and each queue the other's Alive removal, so both end up merged rather than one
-                // surviving.
-                if (other == entity) continue;
+                // Only later explosions are absorbed, so of two nearby explosions the first survives
+                // with the merged strength and the other is removed.
+                if (i <= sortKey) continue;
                 if (!AliveLookup.HasComponent(other)) continue;
                 Explosion otherExplosion = Explosions[i];
                 if (otherExplosion.type != explosion.type) continue;
@@ -207,8 +208,7 @@ public partial struct ExplosionSystem : ISystem
                     combat.resistance
                 );
 
-                // The add works on the local copy, so it does not keep parallel explosions from
-                // overwriting each other's writes to the same target.
+                // The job runs single-threaded, so explosions hitting the same target add up.
                 System.Threading.Interlocked.Add(ref combat.stats.health, -finalDamage);
                 DamageMath.ReduceArmor(ref combat.resistance.armor, finalDamage);
 

@@ -219,17 +219,17 @@ public class CombatRulesTests : CombatTestBase
         Assert.Contains("ExplosionSmall Far", Playing);
         Assert.True(StepUntil(() => All<Explosion>().Length == 0, 3), "spent explosions stay");
 
-        // Base at (0,0,-20). Two of 40 within 0.3 absorb each other: each becomes 72 (radius 144) and reaches
-        // the base 100 away; 49.9 of another type beside them stays apart and falls short (radius 99.8);
-        // 49.9 at 99 deals 49; 40 at 81 falls short.
+        // Base at (0,0,-20). Of two of 40 within 0.3 one absorbs the other: it becomes 72 (radius 144) and
+        // reaches the base 100 away, the absorbed one goes off no more; 49.9 of another type beside them
+        // stays apart and falls short (radius 99.8); 49.9 at 99 deals 49; 40 at 81 falls short.
         Blast(new float3(100, 0, -20), 40);
         Blast(new float3(100.2f, 0, -20), 40);
         Blast(new float3(100.1f, 0, -20), 49.9f, type: 1);
         Blast(new float3(0, 0, 79), 49.9f);
         Blast(new float3(0, 0, -101), 40);
         Player.Step();
-        Assert.Equal(1000 - 72 - 72 - 49, BaseHealth);
-        Assert.Equal(6, ExplosionVfx.SentEvents.Count);
+        Assert.Equal(1000 - 72 - 49, BaseHealth);
+        Assert.Equal(5, ExplosionVfx.SentEvents.Count);
         Assert.Contains("ExplosionLarge Far", Playing);
     }
 

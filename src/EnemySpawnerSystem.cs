@@ -74,9 +74,11 @@ public partial struct EnemySpawnerSystem : ISystem
                     if (spawned >= maxPerFrame) break;
                 }
 
-                // The request is destroyed even when the budget cut its count short, so the rest
-                // of that group is never spawned.
-                ecb.DestroyEntity(reqEntities[i]);
+                // A request the budget cut short keeps the rest of its group for the next frames;
+                // it is destroyed once all of it is spawned.
+                req.Count -= count;
+                if (req.Count <= 0) ecb.DestroyEntity(reqEntities[i]);
+                else                ecb.SetComponent(reqEntities[i], req);
             }
 
             reqEntities.Dispose();

@@ -164,13 +164,16 @@ public class CombatRulesTests : CombatTestBase
         var first = All<Enemy>();
         Assert.Equal(3, first.Length);
         Assert.All(first, e => Assert.Equal(a, Pos(e)));
-        // The cut request is gone with its rest; the other waits for the next frame.
-        Assert.Equal(2, Director.GetPendingSpawnCount());
+        // The cut request keeps its rest and goes first next frame; the other waits its turn.
+        Assert.Equal(4, Director.GetPendingSpawnCount());
         Player.Step(1f / 64);
-        var hovers = All<Hover>().Where(e => Em.HasComponent<Enemy>(e)).ToArray();
-        Assert.Equal(2, hovers.Length);
-        Assert.All(hovers, e => Assert.Equal(b + new float3(0, 2, 0), Pos(e)));
-        Assert.Equal(5, All<Enemy>().Length);
+        Assert.Equal(5, All<Enemy>().Count(e => !Em.HasComponent<Hover>(e)));
+        var hover = All<Hover>().Single(e => Em.HasComponent<Enemy>(e));
+        Assert.Equal(b + new float3(0, 2, 0), Pos(hover));
+        Player.Step(1f / 64);
+        Assert.Equal(2, All<Hover>().Count(e => Em.HasComponent<Enemy>(e)));
+        Assert.Equal(7, All<Enemy>().Length);
+        Assert.Empty(All<SpawnRequest>());
 
         // A stream of 3 at 4 a second: one at once (its first frame already counts), then one every 16 frames of 1/64 s.
         Em.AddComponentData(Em.CreateEntity(), new SpawnStreamRequest

@@ -156,10 +156,10 @@ public partial struct UnitTargetingSystem : ISystem
             for (int y = -searchY; y <= searchY; y++)
             {
                 int2 cell = centerCell + new int2(x, y);
-                var cellWorldCenter = new float2(cell.x + 0.5f, cell.y + 0.5f) * CellSize;
-                float2 cellMin = cellWorldCenter - unit2D;
+                var cellWorldMin = new float2(cell.x, cell.y) * CellSize;
+                float2 cellMin = math.clamp(unit2D, cellWorldMin, cellWorldMin + CellSize) - unit2D;
 
-                // Cells are skipped by the distance to their center, not their nearest edge.
+                // Cells are skipped by the distance to their nearest point.
                 if (math.lengthsq(cellMin) > maxRangeSq) continue;
 
                 if (!Grid.TryGetFirstValue(cell, out Entity enemy, out var it)) continue;

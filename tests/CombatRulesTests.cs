@@ -278,7 +278,10 @@ public class CombatRulesTests : CombatTestBase
     {
         // The unit stands in the middle of a grid cell (20 wide), so all its foes share that cell.
         var unit = Defender(new float3(-150, 0.6f, -150), 5, 10);
+        // A tower's range of 45 reaches a foe 44 away in a cell whose centre lies 49 away.
+        var tower = Defender(new float3(-141, 0.6f, 110), 0, 45);
         Frames(15);
+        var distant = Foe(Pos(tower) + new float3(-44, 0, 0));
         float3 at = Pos(unit);
         var tooNear = Foe(at + new float3(-3, 0, 0));
         var atMin = Foe(at + new float3(-5, 0, 0));
@@ -290,6 +293,7 @@ public class CombatRulesTests : CombatTestBase
         var first = Get<EntityTracking>(unit).target;
         Assert.Contains(first, new[] { atMin, atMax });
         Assert.Equal(first == atMin ? 5f : 10f, Get<EntityTracking>(unit).distance);
+        Assert.Equal((distant, 44f), (Get<EntityTracking>(tower).target, Get<EntityTracking>(tower).distance));
 
         // Closer newcomers wait: losing the target falls back on the other cached candidate.
         var closer = new[] { 6f, 7f, 8f, 9f, 9.5f, 9.8f }.Select(d => Foe(at + new float3(0, 0, -d))).ToArray();

@@ -20,6 +20,7 @@ namespace Unity.Mathematics
         public static float max(float a, float b) => a > b ? a : b;
         public static int max(int a, int b) => a > b ? a : b;
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
+        public static float2 clamp(float2 x, float2 a, float2 b) => new float2(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y));
         public static float saturate(float x) => clamp(x, 0f, 1f);
         public static float radians(float degrees) => degrees * (PI / 180f);
         public static float sin(float x) => MathF.Sin(x);

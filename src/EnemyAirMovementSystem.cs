@@ -252,9 +252,9 @@ public partial struct EnemyAirMovementSystem : ISystem
                 // The roll is at most 35° times bankAmount (capped at 1); for example lateral 0.5
                 // with bankAmount 1 rolls -17.5°.
                 float bank = -lateral * math.radians(35f) * math.saturate(air.bankAmount);
-                // The roll is applied about the look direction, so the heading is unchanged and
+                // The roll is applied about the local forward (Z), so the heading is unchanged and
                 // only the body tilts.
-                lookRot = math.mul(lookRot, quaternion.AxisAngle(math.forward(lookRot), bank));
+                lookRot = math.mul(lookRot, quaternion.AxisAngle(new float3(0, 0, 1), bank));
             }
 
             // steer toward lookRot

@@ -211,6 +211,16 @@ public class CombatJobsTests : CombatTestBase
         Assert.Equal(10f / 60, math.distance(before[2], now[2]), 2);
         Assert.True(now[2].y > 8f && now[2].y < start[2].y, $"flyer at {now[2]}");
 
+        // Turned at once from side-on, the flyer banks about its heading: it points along its aim, wings tilted.
+        var combat = Get<CombatEntity>(flyer); combat.rotationSpeed = 1e4f; Em.SetComponentData(flyer, combat);
+        var air = Get<AirMotion>(flyer); air.altitudeBias = 0; Em.SetComponentData(flyer, air);
+        float3 aim = Get<EntityTracking>(flyer).targetPosition - now[2];
+        Em.SetComponentData(flyer, LocalTransform.FromPositionRotation(now[2], quaternion.LookRotationSafe(new float3(-aim.z, 0, aim.x), math.up())));
+        Player.Step();
+        var rot = Get<LocalTransform>(flyer).Rotation;
+        Assert.True(math.distance(math.forward(rot), math.normalizesafe(aim)) < 1e-3f, $"flyer heads {math.forward(rot)}");
+        Assert.True(math.rotate(rot, new float3(1, 0, 0)).y < -0.1f, "the flyer did not bank");
+
         Assert.True(StepUntil(() => All<Tower>().Any(t => Health(t) < 1500), 900), "no enemy hit a tower");
     }
 

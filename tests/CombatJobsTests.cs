@@ -105,16 +105,27 @@ public class CombatJobsTests : CombatTestBase
 
         TimeManager.instance.timeOfDay = hour;
         DirectorUpdate();
-        var requests = Data<SpawnRequest>();
-        Assert.NotEmpty(requests);
         Assert.Equal(hour + 3, Director.NextWaveHour);
-        int total = requests.Sum(r => r.Count) + Data<SpawnStreamRequest>().Sum(s => s.Remaining);
+        // Walker groups of five and more come as streams: waves are fired until one brings both kinds.
+        for (int i = 0; i < 100 && (All<SpawnRequest>().Length == 0 || All<SpawnStreamRequest>().Length == 0); i++)
+        {
+            foreach (var e in All<SpawnRequest>().Concat(All<SpawnStreamRequest>())) Em.DestroyEntity(e);
+            if (!Director.HasMoreWavesToday(out _, out _)) TimeManager.instance.SkipToNextDay();
+            TimeManager.instance.timeOfDay = Director.NextWaveHour;
+            DirectorUpdate();
+        }
+        var requests = Data<SpawnRequest>();
+        var streams = Data<SpawnStreamRequest>();
+        Assert.NotEmpty(requests);
+        Assert.NotEmpty(streams);
+        int total = requests.Sum(r => r.Count) + streams.Sum(s => s.Remaining);
         Assert.Equal(total, Director.GetPendingSpawnCount());
 
+        // Bursts come whole, streams one at a time.
         Player.Step();
         Assert.Empty(All<SpawnRequest>());
         var enemies = All<Enemy>();
-        Assert.Equal(total, enemies.Length);
+        Assert.Equal(requests.Sum(r => r.Count) + streams.Length, enemies.Length);
         foreach (var e in enemies)
         {
             float3 p = Pos(e);
@@ -199,6 +210,16 @@ public class CombatJobsTests : CombatTestBase
         Assert.InRange(now[1].y, 2.5f, 3.1f);
         Assert.Equal(10f / 60, math.distance(before[2], now[2]), 2);
         Assert.True(now[2].y > 8f && now[2].y < start[2].y, $"flyer at {now[2]}");
+
+        // Turned at once from side-on, the flyer banks about its heading: it points along its aim, wings tilted.
+        var combat = Get<CombatEntity>(flyer); combat.rotationSpeed = 1e4f; Em.SetComponentData(flyer, combat);
+        var air = Get<AirMotion>(flyer); air.altitudeBias = 0; Em.SetComponentData(flyer, air);
+        float3 aim = Get<EntityTracking>(flyer).targetPosition - now[2];
+        Em.SetComponentData(flyer, LocalTransform.FromPositionRotation(now[2], quaternion.LookRotationSafe(new float3(-aim.z, 0, aim.x), math.up())));
+        Player.Step();
+        var rot = Get<LocalTransform>(flyer).Rotation;
+        Assert.True(math.distance(math.forward(rot), math.normalizesafe(aim)) < 1e-3f, $"flyer heads {math.forward(rot)}");
+        Assert.True(math.rotate(rot, new float3(1, 0, 0)).y < -0.1f, "the flyer did not bank");
 
         Assert.True(StepUntil(() => All<Tower>().Any(t => Health(t) < 1500), 900), "no enemy hit a tower");
     }

@@ -48,13 +48,18 @@ public class CombatRulesTests : CombatTestBase
         throw new Exception("request for a prefab outside the catalog");
     }
 
-    /// <summary>Fires the next wave now and returns its burst requests.</summary>
+    /// <summary>Fires the next wave now and returns its requests (streams as bursts of their count).</summary>
     static SpawnRequest[] Wave()
     {
         TimeManager.instance.timeOfDay = Director.NextWaveHour;
         DirectorUpdate();
-        var requests = Data<SpawnRequest>();
-        foreach (var e in All<SpawnRequest>()) Em.DestroyEntity(e);
+        // Groups of five and more come as streams; both kinds spend the budget alike.
+        Assert.All(Data<SpawnStreamRequest>(), s => Assert.True(s.Remaining >= 5));
+        var requests = Data<SpawnRequest>().Concat(Data<SpawnStreamRequest>().Select(s => new SpawnRequest
+        {
+            Prefab = s.Prefab, Count = s.Remaining, Center = s.Center, Radius = s.Radius, HoverOffsetY = s.HoverOffsetY, FlyingOffsetY = s.FlyingOffsetY
+        })).ToArray();
+        foreach (var e in All<SpawnRequest>().Concat(All<SpawnStreamRequest>())) Em.DestroyEntity(e);
         return requests;
     }
 
@@ -121,8 +126,9 @@ public class CombatRulesTests : CombatTestBase
         Assert.True(Director.HasMoreWavesToday(out left, out next));
         Assert.Equal((5, 10f), (left, next));
         Player.Step();
-        Assert.Equal(0, Director.GetPendingSpawnCount());
-        Assert.Equal(pending, Director.GetActiveEnemyCount());
+        // Bursts are out at once; a stream still holds its rest.
+        Assert.Equal(Data<SpawnStreamRequest>().Sum(s => s.Remaining), Director.GetPendingSpawnCount());
+        Assert.Equal(pending, Director.GetActiveEnemyCount() + Director.GetPendingSpawnCount());
 
         TimeManager.instance.timeOfDay = 23f;
         Assert.False(Director.HasMoreWavesToday(out left, out next));
@@ -158,13 +164,16 @@ public class CombatRulesTests : CombatTestBase
         var first = All<Enemy>();
         Assert.Equal(3, first.Length);
         Assert.All(first, e => Assert.Equal(a, Pos(e)));
-        // The cut request is gone with its rest; the other waits for the next frame.
-        Assert.Equal(2, Director.GetPendingSpawnCount());
+        // The cut request keeps its rest and goes first next frame; the other waits its turn.
+        Assert.Equal(4, Director.GetPendingSpawnCount());
         Player.Step(1f / 64);
-        var hovers = All<Hover>().Where(e => Em.HasComponent<Enemy>(e)).ToArray();
-        Assert.Equal(2, hovers.Length);
-        Assert.All(hovers, e => Assert.Equal(b + new float3(0, 2, 0), Pos(e)));
-        Assert.Equal(5, All<Enemy>().Length);
+        Assert.Equal(5, All<Enemy>().Count(e => !Em.HasComponent<Hover>(e)));
+        var hover = All<Hover>().Single(e => Em.HasComponent<Enemy>(e));
+        Assert.Equal(b + new float3(0, 2, 0), Pos(hover));
+        Player.Step(1f / 64);
+        Assert.Equal(2, All<Hover>().Count(e => Em.HasComponent<Enemy>(e)));
+        Assert.Equal(7, All<Enemy>().Length);
+        Assert.Empty(All<SpawnRequest>());
 
         // A stream of 3 at 4 a second: one at once (its first frame already counts), then one every 16 frames of 1/64 s.
         Em.AddComponentData(Em.CreateEntity(), new SpawnStreamRequest
@@ -213,17 +222,17 @@ public class CombatRulesTests : CombatTestBase
         Assert.Contains("ExplosionSmall Far", Playing);
         Assert.True(StepUntil(() => All<Explosion>().Length == 0, 3), "spent explosions stay");
 
-        // Base at (0,0,-20). Two of 40 within 0.3 absorb each other: each becomes 72 (radius 144) and reaches
-        // the base 100 away; 49.9 of another type beside them stays apart and falls short (radius 99.8);
-        // 49.9 at 99 deals 49; 40 at 81 falls short.
+        // Base at (0,0,-20). Of two of 40 within 0.3 one absorbs the other: it becomes 72 (radius 144) and
+        // reaches the base 100 away, the absorbed one goes off no more; 49.9 of another type beside them
+        // stays apart and falls short (radius 99.8); 49.9 at 99 deals 49; 40 at 81 falls short.
         Blast(new float3(100, 0, -20), 40);
         Blast(new float3(100.2f, 0, -20), 40);
         Blast(new float3(100.1f, 0, -20), 49.9f, type: 1);
         Blast(new float3(0, 0, 79), 49.9f);
         Blast(new float3(0, 0, -101), 40);
         Player.Step();
-        Assert.Equal(1000 - 72 - 72 - 49, BaseHealth);
-        Assert.Equal(6, ExplosionVfx.SentEvents.Count);
+        Assert.Equal(1000 - 72 - 49, BaseHealth);
+        Assert.Equal(5, ExplosionVfx.SentEvents.Count);
         Assert.Contains("ExplosionLarge Far", Playing);
     }
 
@@ -269,7 +278,10 @@ public class CombatRulesTests : CombatTestBase
     {
         // The unit stands in the middle of a grid cell (20 wide), so all its foes share that cell.
         var unit = Defender(new float3(-150, 0.6f, -150), 5, 10);
+        // A tower's range of 45 reaches a foe 44 away in a cell whose centre lies 49 away.
+        var tower = Defender(new float3(-141, 0.6f, 110), 0, 45);
         Frames(15);
+        var distant = Foe(Pos(tower) + new float3(-44, 0, 0));
         float3 at = Pos(unit);
         var tooNear = Foe(at + new float3(-3, 0, 0));
         var atMin = Foe(at + new float3(-5, 0, 0));
@@ -281,6 +293,7 @@ public class CombatRulesTests : CombatTestBase
         var first = Get<EntityTracking>(unit).target;
         Assert.Contains(first, new[] { atMin, atMax });
         Assert.Equal(first == atMin ? 5f : 10f, Get<EntityTracking>(unit).distance);
+        Assert.Equal((distant, 44f), (Get<EntityTracking>(tower).target, Get<EntityTracking>(tower).distance));
 
         // Closer newcomers wait: losing the target falls back on the other cached candidate.
         var closer = new[] { 6f, 7f, 8f, 9f, 9.5f, 9.8f }.Select(d => Foe(at + new float3(0, 0, -d))).ToArray();

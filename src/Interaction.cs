@@ -72,18 +72,16 @@ public class Interaction
     }
 
     // Function to execute interaction based on the state and properties
-    public void Execute(int input, float timer, string text)
+    public async void Execute(int input, float timer, string text)
     {
-        // The busy flag stops re-entry, but the locked and disabled branches never clear it, so
-        // after one such call every later call only logs a warning.
+        // The busy flag stops re-entry while the event runs, a timed one until its progression ends;
+        // the locked and disabled branches never set it.
         if (busy)
         {
             Debug.LogWarning("Interaction is already executed.");
         }
         else
         {
-            busy = true;
-
             // Check if interaction is locked
             if (state.HasFlag(Inter_State.locked))
             {
@@ -97,10 +95,11 @@ public class Interaction
             }
             else
             {
-                // The progression runs only when a duration is set, and the event is still invoked
-                // right away, not after the progress ends.
+                busy = true;
+                // The progression runs only when a duration is set, and the event is invoked once it
+                // has ended.
                 if (time > 0f)
-                    InteractionSystem.instance.Progression(this);
+                    await InteractionSystem.instance.Progression(this);
 
                 Debug.Log($"[Interaction] Invoking: {Title}, HasListeners: {Interact.GetPersistentEventCount()}");
 
@@ -130,7 +129,7 @@ public class Interaction
     public void SetInfo(string text, string category)
     {
         // Matching ignores case, so "ProgressBar" and "progressbar" both work; a null category
-        // throws, and general, canceling and error have no case here.
+        // throws.
         switch (category.ToLower())
         {
             case "general":
@@ -145,8 +144,14 @@ public class Interaction
             case "completion":
                 info_text.completion = text;
                 break;
+            case "canceling":
+                info_text.canceling = text;
+                break;
             case "cancel":
                 info_text.cancel = text;
+                break;
+            case "error":
+                info_text.error = text;
                 break;
             default:
                 Debug.LogWarning("Invalid category specified in SetInfo.");

@@ -205,7 +205,8 @@ public class InventoryJobsTests : InventoryTestBase
         interactable.quickInteract.Execute(0, 0, "");
         Assert.Same(Inv.GetPlayerPouch(), ammo.Container);
 
-        // Timed: the event runs at once, the progress pop-up counts to 100 and ends with the completion text.
+        // Timed: the progress pop-up counts to 100 and ends with the completion text; when it is gone the
+        // event runs, and until then it cannot run again.
         int ran = 0;
         Interaction Make(Inter_State state, float time = 0f)
         {
@@ -219,23 +220,29 @@ public class InventoryJobsTests : InventoryTestBase
         }
         var timed = Make(Inter_State.none, 0.5f);
         timed.Execute(1, 0f, "");
-        Assert.Equal(1, ran);
         Frames(2);
+        timed.Execute(1, 0f, "");
         Assert.Contains("Repairing", Screen);
         Assert.InRange(timed.GetProgress(), 1f, 99f);
+        Assert.Equal(0, ran);
         Assert.True(Until(() => Screen.Contains("Repaired")));
         Assert.Equal(100f, timed.GetProgress());
         Assert.Contains("100%", Screen);
         Assert.True(Until(() => !Screen.Contains("Repaired")));
+        Assert.True(Until(() => ran == 1, 2));
 
-        // Locked and disabled show their tooltip as error / warning and skip the event.
-        Make(Inter_State.locked).Execute(0, 0, "");
+        // Locked and disabled show their tooltip as error / warning and skip the event; unlocked, it runs.
+        var locked = Make(Inter_State.locked);
+        locked.Execute(0, 0, "");
         Assert.Contains("Tip locked", Screen);
         Assert.Equal("error", DialogClass);
         Make(Inter_State.disabled).Execute(0, 0, "");
         Assert.Contains("Tip disabled", Screen);
         Assert.Equal("warning", DialogClass);
         Assert.Equal(1, ran);
+        locked.RemoveState(Inter_State.locked);
+        locked.Execute(0, 0, "");
+        Assert.Equal(2, ran);
 
         // Preset data copied over the interaction.
         var preset = ScriptableObject.CreateInstance<Interaction_ScriptObj>();

@@ -130,7 +130,7 @@ public class Inspector : MonoBehaviour
 
         if (windowed)
         {
-            // The temporary texture is kept in temp_render so Clear can release it.
+            // The temporary texture is kept in temp_render so Clear can detach and release it.
             temp_render = RenderTexture.GetTemporary(Screen.width, Screen.height, 32);
             cam.targetTexture = temp_render;
             return temp_render;
@@ -481,6 +481,7 @@ public class Inspector : MonoBehaviour
 
         if (temp_render != null)
         {
+            if (cam != null) cam.targetTexture = null;
             RenderTexture.ReleaseTemporary(temp_render);
             temp_render = null;
         }
@@ -544,10 +545,15 @@ public class Inspector : MonoBehaviour
 
         if (transparency)
         {
-            // Here transparency uses the Camera's own clear flags, not the HDRP camera data as in
-            // CaptureIcon.
+            // The Camera's own clear flags, and the HDRP camera data as in CaptureIcon.
             cam_icon.clearFlags = CameraClearFlags.SolidColor;
             cam_icon.backgroundColor = new Color(0, 0, 0, 0);
+            var hdCam = cam_icon.GetComponent<HDAdditionalCameraData>();
+            if (hdCam != null)
+            {
+                hdCam.clearColorMode = HDAdditionalCameraData.ClearColorMode.Color;
+                hdCam.backgroundColorHDR = new Color(0, 0, 0, 0);
+            }
         }
         snapshot.SetActive(true);
 

@@ -35,9 +35,8 @@ public class Inspector_Handle : MonoBehaviour
         if (moveInput != Vector2.zero)
         {
             
-            // Speed and deltaTime are applied here and again inside Move, so movement scales with
-            // their squares.
-            Vector3 movement = new Vector3(moveInput.x, 0, moveInput.y) * moveSpeed * Time.deltaTime;
+            // Move applies speed and deltaTime, so only the input direction is passed.
+            Vector3 movement = new Vector3(moveInput.x, 0, moveInput.y);
             if (invertDelta)
                 movement *= -1;
             // The Z of the input vector is passed as Move's vertical component.

@@ -125,7 +125,7 @@ public class UIManager : MonoBehaviour
 
     public void CloseAll(GameObject go)
     {
-        if (currentMenu == inspectorFullscreen)
+        if (inspectorFullscreen && inspectorFullscreen.activeSelf)
             UI_Inspector.instance.Close();
 
         // GetComponentsInChildren includes the root itself and all descendants, so nested children

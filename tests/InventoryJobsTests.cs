@@ -288,7 +288,7 @@ public class InventoryJobsTests : InventoryTestBase
         Devices.Press("<Keyboard>/d");
         Frames(3);
         Devices.Release("<Keyboard>/d");
-        Assert.NotEqual(start.z, snapshot.position.z, 3);
+        Assert.Equal(start.z - 10f * 3 / 60, snapshot.position.z, 3); // moveSpeed 10 a second
         var turned = snapshot.rotation;
         Devices.Press("<Mouse>/leftButton");
         Devices.SetValue("<Mouse>/delta", 40, 0);
@@ -320,6 +320,13 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Null(Doc("InspectorFullscreen"));
         Assert.False(Inspector.Instance.busy);
         Assert.Equal(0, Inspector.Instance.transform.Find("Pos").childCount);
+
+        // Esc over it closes it too, and the inspector with it.
+        GameManager.instance.SetMainMenu(false);
+        rifle.GetComponent<Interactable>().Inspect();
+        Devices.Tap("<Keyboard>/escape");
+        Assert.Null(Doc("InspectorFullscreen"));
+        Assert.False(Inspector.Instance.busy);
     }
 
     [Fact]
@@ -343,7 +350,10 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(iconCam.gameObject.activeSelf);
         Assert.Null(iconCam.targetTexture);
 
+        var hdCam = iconCam.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
         var iso = inspector.CaptureIso(rifle.gameObject);
+        Assert.Equal((UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Color, 0f),
+            (hdCam.clearColorMode, hdCam.backgroundColorHDR.a));
         Assert.True(Until(() => iso.IsCompleted));
 #pragma warning disable xUnit1031 // completed above
         Assert.Equal((256, 256), (iso.Result.width, iso.Result.height));

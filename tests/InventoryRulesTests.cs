@@ -367,7 +367,11 @@ public class InventoryRulesTests : InventoryTestBase
         Inspector.Instance.Inspecting.AddListener((a, b, c, w) => windowed = w);
         rifle.gameObject.Inspect_Windowed();
         Assert.True(windowed);
-        Assert.NotNull(Inspector.Instance.transform.Find("InspectorCamera").GetComponent<Camera>().targetTexture);
+        var cam = Inspector.Instance.transform.Find("InspectorCamera").GetComponent<Camera>();
+        Assert.NotNull(cam.targetTexture);
+        UI_Inspector.instance.Close(); // the texture is released, and the next (fullscreen) inspect draws to the screen
+        rifle.OnInspect();
+        Assert.Null(cam.targetTexture);
     }
 }
 

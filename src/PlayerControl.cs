@@ -253,9 +253,9 @@ public class PlayerControl : MonoBehaviour
     // Assign functions from player input handler
     public void OnMove(InputAction.CallbackContext context)
     {
-        // On release, canceled reads a zero vector, which stops movement.
+        // On release, canceled reads a zero vector, which stops movement, locked or not.
         if (!context.performed && !context.canceled) return;
-        if (locked) return;
+        if (locked && context.performed) return;
 
         Vector2 dir = context.ReadValue<Vector2>();
         direction.x = dir.x;
@@ -265,9 +265,8 @@ public class PlayerControl : MonoBehaviour
     public void OnWalk(InputAction.CallbackContext ctx)
     {
         if (!ctx.performed && !ctx.canceled) return;
-        // Releases in the air or while locked are dropped as well, so Walk can stay set after the
-        // key is up.
-        if (!grounded || locked) return;
+        // Only the press is ignored in the air or while locked; the release always goes through.
+        if (ctx.performed && (!grounded || locked)) return;
 
         if (ctx.performed)
         {
@@ -282,7 +281,7 @@ public class PlayerControl : MonoBehaviour
     }
     public void OnCrouch(InputAction.CallbackContext ctx)
     {
-        if (!grounded || locked || PO == null) return;
+        if (PO == null || (ctx.performed && (!grounded || locked))) return;
 
         if (ctx.performed)
         {
@@ -399,7 +398,7 @@ public class PlayerControl : MonoBehaviour
 
     public void OnCrawl(InputAction.CallbackContext context)
     {
-        if (!grounded || locked) return;
+        if (context.performed && (!grounded || locked)) return;
 
         if (context.performed)
         {
@@ -555,8 +554,8 @@ public class PlayerControl : MonoBehaviour
         // Apply normal gravity when not grounded
         else if (!grounded) velocity.z += gravity * deltaTime;
 
-        // Exit jump if conditions met (landed while jumping)
-        if (jumping && grounded)
+        // Exit jump once it comes down onto the ground (on the take-off step it is still grounded)
+        if (jumping && grounded && velocity.z <= 0f)
         {
             jumping = false;
             jumpTime = 0f;

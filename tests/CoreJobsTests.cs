@@ -383,9 +383,14 @@ public class CoreJobsTests : CoreTestBase
         Physics(10);
         Assert.Equal(z, PlayerT.position.z, 3);
 
+        Devices.Press("<Keyboard>/leftCtrl");
+        Devices.Press("<Keyboard>/w");
         Devices.Tap("<Keyboard>/space");
         Physics(10);
         Assert.True(PlayerT.position.y > y + 0.3f, "no jump");
+        Assert.InRange(PlayerT.position.z - z, 1.15f, 1.25f); // walk 2 + jump 4 m/s, kept in the air
+        Devices.Release("<Keyboard>/leftCtrl"); // in the air: walking still ends (Pose: Run below)
+        Devices.Release("<Keyboard>/w");
         Physics(100);
         Assert.Equal(y, PlayerT.position.y, 2);
 

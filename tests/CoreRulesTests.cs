@@ -393,7 +393,9 @@ public class CoreRulesTests : CoreTestBase
         Devices.Release("<Keyboard>/leftAlt");
         Assert.False(Cursor.visible);
 
+        Devices.Press("<Keyboard>/w"); // released during the lock: it stops
         GameManager.instance.Locked = true;
+        Devices.Release("<Keyboard>/w");
         float y = PlayerT.position.y;
         Assert.Equal(0f, MetresPerSecond("<Keyboard>/w"));
         Devices.Tap("<Keyboard>/space");

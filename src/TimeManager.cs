@@ -79,8 +79,7 @@ public class TimeManager : MonoBehaviour
     }
 
     /// <summary>
-    /// This loop never advances currentDay itself and only raises OnNewDay every 50 ms until
-    /// something else increments the day.
+    /// Passes one day (SkipToNextDay) every 50 ms until the target day; while paused it waits.
     /// </summary>
     public async Task WaitDays(int days)
     {
@@ -93,7 +92,7 @@ public class TimeManager : MonoBehaviour
                 continue;
             }
 
-            OnNewDay?.Invoke();
+            SkipToNextDay();
             await Task.Delay(50);
         }
     }

@@ -90,19 +90,16 @@ public class CoreRulesTests : CoreTestBase
     }
 
     [Fact]
-    public void WaitDaysRaisesNewDayUntilTheDayAdvancesAndNotWhilePaused()
+    public void WaitDaysPassesThatManyDaysAndNotWhilePaused()
     {
         Frames(1);
         var time = TimeManager.instance;
         int raised = 0;
         time.OnNewDay += () => raised++;
         int day = time.currentDay;
-        var wait = time.WaitDays(1);
-        Assert.True(Until(() => raised >= 3));
-        Assert.False(wait.IsCompleted);
-        Assert.Equal(day, time.currentDay);
-        time.SkipToNextDay();
-        Assert.True(Wait(wait, 30));
+        var wait = time.WaitDays(2);
+        Assert.True(Wait(wait, 60));
+        Assert.Equal((day + 2, 2), (time.currentDay, raised));
 
         time.PauseTime(true);
         raised = 0;

@@ -38,6 +38,7 @@ public class WeaponSlotUseController : MonoBehaviour
     }
 
     private System.Collections.Generic.Dictionary<Item, ItemState> itemStates = new System.Collections.Generic.Dictionary<Item, ItemState>();
+    private Task useTask;
 
     /// <summary>
     /// P_A/B -> Primär-Waffen A/B (können beide in die Hand genommen werden)
@@ -47,9 +48,9 @@ public class WeaponSlotUseController : MonoBehaviour
     [Tooltip("Mappin: \n 1/2 P_A/B \n 3/4 S_A/B")]
     public void OnUse(int index)
     {
-        // Fire-and-forget: the task is discarded, so exceptions in the handler are not observed
-        // here and a second press can start while a move is still awaiting.
-        _ = HandleUseAsync(index);
+        // Fire-and-forget: exceptions in the handler are not observed here; a press while a move
+        // is still awaiting is ignored.
+        if (useTask == null || useTask.IsCompleted) useTask = HandleUseAsync(index);
     }
 
     private async Task HandleUseAsync(int index)
@@ -125,9 +126,9 @@ public class WeaponSlotUseController : MonoBehaviour
                     await MoveItemAsync(primaryItem.transform, RightHandAnchor, oldHolster, oldState, false);
                 }
                 // Fields are cleared even if an anchor was missing, so state never points at a
-                // weapon that could not be moved back.
-                primaryItem = null;
-                primarySlot = EquipmentSlot.Head;
+                // weapon that could not be moved back; both hands held the primary too.
+                primaryItem = rightHandItem = leftHandItem = null;
+                primarySlot = rightHandSlot = leftHandSlot = EquipmentSlot.Head;
             }
 
             // Sekundäre zurück ins jeweilige Holster
@@ -143,8 +144,8 @@ public class WeaponSlotUseController : MonoBehaviour
                 rightHandSlot = EquipmentSlot.Head;
             }
 
-            // After a primary draw leftHandItem equals the primary, but primaryItem was cleared
-            // above, so this only runs for a separate left-hand weapon.
+            // Only a separate left-hand weapon is left here; a primary's hand fields were cleared
+            // with it above.
             if (leftHandItem != null)
             {
                 var secHolster = anchors.GetAnchor(leftHandSlot);

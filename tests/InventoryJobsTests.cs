@@ -442,8 +442,10 @@ public class InventoryJobsTests : InventoryTestBase
         Begin();
         var rifle = Spawn(Bootstrap.RiflePrefab);
         var pistol = Spawn(Bootstrap.RiflePrefab);
+        var rifle2 = Spawn(Bootstrap.RiflePrefab);
         Serializer.Set(pistol.GetComponent<Weapon>(), "handType", WeaponHandType.OneHand);
         Frames(1);
+        Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryB, rifle2));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryA, rifle));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.SecondaryA, pistol));
         Anchor("handSlotR").localPosition = new Vector3(0.4f, 1.2f, 0.5f);
@@ -464,6 +466,15 @@ public class InventoryJobsTests : InventoryTestBase
         Devices.Tap("<Keyboard>/3");
         Frames(15);
         Assert.Same(Anchor("secondaryA"), pistol.transform.parent);
+
+        // Switching primaries holsters the first once and draws the second; a press during a move is ignored.
+        Devices.Tap("<Keyboard>/1");
+        Devices.Tap("<Keyboard>/2");
+        Frames(15);
+        Devices.Tap("<Keyboard>/2");
+        Frames(22);
+        Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+        Assert.Same(Anchor("handSlotR"), rifle2.transform.parent);
     }
 
     [Fact]

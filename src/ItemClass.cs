@@ -203,10 +203,11 @@ public class Item : MonoBehaviour
     {
         // Checks space first so the failure message is shown without side effects; the logged
         // count is the stack before Take moves it.
+        int count = stackSize;
         if (TryTake(GameManager.instance.defaultInventory))
         {
             Take();
-            UIDialogSystem.Instance.SendDialog($"Picking up {stackSize} {displayName}", Dialog_Type.text);
+            UIDialogSystem.Instance.SendDialog($"Picking up {count} {displayName}", Dialog_Type.text);
         }
         else UIDialogSystem.Instance.SendDialog($"Not enough space in Inventory", Dialog_Type.error);
     }
@@ -282,10 +283,10 @@ public class Item : MonoBehaviour
                         if (existing.ID != ID) continue;       // gleicher Item-Typ
                         if (existing.IsFull) continue;         // Stack voll
 
-                        // If the stack only partly fits, the remainder is still destroyed along
-                        // with this object; only the moved count reaches the existing stack.
-                        int moved = existing.AddToStack(StackSize);   // so viel wie passt
-                        if (moved > 0)
+                        // Only what fits moves; an emptied stack is destroyed, else the rest stays
+                        // here and the search for room goes on.
+                        int moved = RemoveFromStack(existing.AddToStack(StackSize));   // so viel wie passt
+                        if (moved > 0 && IsEmpty)
                         {
                             UnityEngine.Object.Destroy(gameObject);
                             return true;

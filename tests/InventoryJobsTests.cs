@@ -67,7 +67,7 @@ public class InventoryJobsTests : InventoryTestBase
         var rifle = Spawn(Bootstrap.RiflePrefab);
         var rifle2 = Spawn(Bootstrap.RiflePrefab);
         var ammo = Spawn(Bootstrap.AmmoPrefab);
-        var ammo2 = Spawn(Bootstrap.AmmoPrefab);
+        var ammo2 = Spawn(Bootstrap.AmmoPrefab, 40);
         Frames(1);
 
         backpack.OnTake();
@@ -86,10 +86,10 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(rifle.gameObject.activeSelf);
         ammo.OnTake();
         Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(0, 2)), (ammo.Container, ammo.GridPos));
-        ammo2.OnTake(); // 30 + 30 of 60 join one stack
+        ammo2.OnTake(); // 30 + 40 of 60: 30 join the stack, the other 10 take the next free spot
         Frames(1);
         Assert.Equal(60, ammo.StackSize);
-        Assert.True(ammo2 == null);
+        Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(1, 2), 10), (ammo2.Container, ammo2.GridPos, ammo2.StackSize));
         // Neither pouch nor belt holds a second 4x2 rifle: the backpack does.
         rifle2.OnTake();
         Assert.Equal((pack, new Vector2Int(0, 0)), (rifle2.Container, rifle2.GridPos));

@@ -36,6 +36,7 @@ public class SirenGenerator : MonoBehaviour
         // 2 s at 44100 Hz gives 88200 mono samples.
         int totalSamples = Mathf.FloorToInt(duration * sampleRate);
         float[] samples = new float[totalSamples];
+        float phase = 0f;
 
         for (int i = 0; i < totalSamples; i++)
         {
@@ -50,8 +51,9 @@ public class SirenGenerator : MonoBehaviour
             // starts and ends in silence.
             envelope *= Mathf.SmoothStep(1f, 0f, i / (float)totalSamples);
 
-            // Generate waveform
-            samples[i] = Mathf.Sin(2f * Mathf.PI * freq * time) * envelope;
+            // Generate waveform: the phase is accumulated sample by sample, so the pitch follows freq
+            samples[i] = Mathf.Sin(phase) * envelope;
+            phase = (phase + 2f * Mathf.PI * freq / sampleRate) % (2f * Mathf.PI);
         }
 
         var clip = AudioClip.Create("SirenLoop", totalSamples, 1, sampleRate, false);

@@ -579,6 +579,8 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Equal(0f, samples[0]);
         Assert.InRange(Math.Abs(samples[^1]), 0f, 0.001f);
         Assert.InRange(samples.Max(Math.Abs), 0.2f, 0.26f);
+        // The pitch rises to 800 Hz at 1 s: about 156 zero crossings over 0.9–1 s.
+        Assert.InRange(Enumerable.Range(39691, 4409).Count(i => Math.Sign(samples[i]) != Math.Sign(samples[i - 1])), 148, 164);
     }
 
     [Fact]

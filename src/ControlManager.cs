@@ -70,7 +70,7 @@ public class ControlManager : MonoBehaviour
 
     /// <summary>
     /// Fire-and-forget; Start does not wait for the write, so the file may still be in progress
-    /// when LoadMapping begins.
+    /// when LoadMapping begins; what it writes is taken before the await.
     /// </summary>
     private async void SaveDefaultMapping()
     {
@@ -78,14 +78,15 @@ public class ControlManager : MonoBehaviour
             defaultMapping.Delete();
 
         var overrides = BuildOverrideSnapshot();
+        float camX = inputSettings.CameraSensX, camY = inputSettings.CameraSensY;
 
         await defaultMapping.SaveAsync(writer =>
         {
             // Count is truncated to ushort; more than 65535 entries would wrap and corrupt the
             // record stream on read.
             writer.Write((ushort)overrides.Count);
-            writer.Write(inputSettings.CameraSensX);
-            writer.Write(inputSettings.CameraSensY);
+            writer.Write(camX);
+            writer.Write(camY);
             foreach (var (actionName, part, overridePath) in overrides)
             {
                 writer.Write(actionName);

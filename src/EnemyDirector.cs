@@ -343,7 +343,8 @@ public class EnemyDirector : MonoBehaviour
 
     // --- Inspektor-/Debug-Helfer für Header ---
 
-    /// <summary> Stunde (0..24), in der die nächste Welle geplant ist. </summary>
+    /// <summary> Stunde, in der die nächste Welle geplant ist; nach dem letzten Slot des Tages 24 oder
+    /// mehr (z. B. 22 + 3 = 25), also heute keine mehr, bis OnNewDay sie auf firstWaveHour setzt. </summary>
     public float NextWaveHour => nextWaveTime;
 
     /// <summary> Anzahl der heute bereits gestarteten Wellen. </summary>

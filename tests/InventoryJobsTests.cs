@@ -66,7 +66,7 @@ public class InventoryJobsTests : InventoryTestBase
         var rifle = Spawn(Bootstrap.RiflePrefab);
         var rifle2 = Spawn(Bootstrap.RiflePrefab);
         var ammo = Spawn(Bootstrap.AmmoPrefab);
-        var ammo2 = Spawn(Bootstrap.AmmoPrefab);
+        var ammo2 = Spawn(Bootstrap.AmmoPrefab, 40);
         Frames(1);
 
         backpack.OnTake();
@@ -85,10 +85,10 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(rifle.gameObject.activeSelf);
         ammo.OnTake();
         Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(0, 2)), (ammo.Container, ammo.GridPos));
-        ammo2.OnTake(); // 30 + 30 of 60 join one stack
+        ammo2.OnTake(); // 30 + 40 of 60: 30 join the stack, the other 10 take the next free spot
         Frames(1);
         Assert.Equal(60, ammo.StackSize);
-        Assert.True(ammo2 == null);
+        Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(1, 2), 10), (ammo2.Container, ammo2.GridPos, ammo2.StackSize));
         // Neither pouch nor belt holds a second 4x2 rifle: the backpack does.
         rifle2.OnTake();
         Assert.Equal((pack, new Vector2Int(0, 0)), (rifle2.Container, rifle2.GridPos));
@@ -204,7 +204,8 @@ public class InventoryJobsTests : InventoryTestBase
         interactable.quickInteract.Execute(0, 0, "");
         Assert.Same(Inv.GetPlayerPouch(), ammo.Container);
 
-        // Timed: the event runs at once, the progress pop-up counts to 100 and ends with the completion text.
+        // Timed: the progress pop-up counts to 100 and ends with the completion text; when it is gone the
+        // event runs, and until then it cannot run again.
         int ran = 0;
         Interaction Make(Inter_State state, float time = 0f)
         {
@@ -218,23 +219,29 @@ public class InventoryJobsTests : InventoryTestBase
         }
         var timed = Make(Inter_State.none, 0.5f);
         timed.Execute(1, 0f, "");
-        Assert.Equal(1, ran);
         Frames(2);
+        timed.Execute(1, 0f, "");
         Assert.Contains("Repairing", Screen);
         Assert.InRange(timed.GetProgress(), 1f, 99f);
+        Assert.Equal(0, ran);
         Assert.True(Until(() => Screen.Contains("Repaired")));
         Assert.Equal(100f, timed.GetProgress());
         Assert.Contains("100%", Screen);
         Assert.True(Until(() => !Screen.Contains("Repaired")));
+        Assert.True(Until(() => ran == 1, 2));
 
-        // Locked and disabled show their tooltip as error / warning and skip the event.
-        Make(Inter_State.locked).Execute(0, 0, "");
+        // Locked and disabled show their tooltip as error / warning and skip the event; unlocked, it runs.
+        var locked = Make(Inter_State.locked);
+        locked.Execute(0, 0, "");
         Assert.Contains("Tip locked", Screen);
         Assert.Equal("error", DialogClass);
         Make(Inter_State.disabled).Execute(0, 0, "");
         Assert.Contains("Tip disabled", Screen);
         Assert.Equal("warning", DialogClass);
         Assert.Equal(1, ran);
+        locked.RemoveState(Inter_State.locked);
+        locked.Execute(0, 0, "");
+        Assert.Equal(2, ran);
 
         // Preset data copied over the interaction.
         var preset = ScriptableObject.CreateInstance<Interaction_ScriptObj>();
@@ -280,7 +287,7 @@ public class InventoryJobsTests : InventoryTestBase
         Devices.Press("<Keyboard>/d");
         Frames(3);
         Devices.Release("<Keyboard>/d");
-        Assert.NotEqual(start.z, snapshot.position.z, 3);
+        Assert.Equal(start.z - 10f * 3 / 60, snapshot.position.z, 3); // moveSpeed 10 a second
         var turned = snapshot.rotation;
         Devices.Press("<Mouse>/leftButton");
         Devices.SetValue("<Mouse>/delta", 40, 0);
@@ -312,6 +319,13 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Null(Doc("InspectorFullscreen"));
         Assert.False(Inspector.Instance.busy);
         Assert.Equal(0, Inspector.Instance.transform.Find("Pos").childCount);
+
+        // Esc over it closes it too, and the inspector with it.
+        GameManager.instance.SetMainMenu(false);
+        rifle.GetComponent<Interactable>().Inspect();
+        Devices.Tap("<Keyboard>/escape");
+        Assert.Null(Doc("InspectorFullscreen"));
+        Assert.False(Inspector.Instance.busy);
     }
 
     [Fact]
@@ -335,7 +349,10 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(iconCam.gameObject.activeSelf);
         Assert.Null(iconCam.targetTexture);
 
+        var hdCam = iconCam.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
         var iso = inspector.CaptureIso(rifle.gameObject);
+        Assert.Equal((UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Color, 0f),
+            (hdCam.clearColorMode, hdCam.backgroundColorHDR.a));
         Assert.True(Until(() => iso.IsCompleted));
 #pragma warning disable xUnit1031 // completed above
         Assert.Equal((256, 256), (iso.Result.width, iso.Result.height));
@@ -424,8 +441,10 @@ public class InventoryJobsTests : InventoryTestBase
         Begin();
         var rifle = Spawn(Bootstrap.RiflePrefab);
         var pistol = Spawn(Bootstrap.RiflePrefab);
+        var rifle2 = Spawn(Bootstrap.RiflePrefab);
         Serializer.Set(pistol.GetComponent<Weapon>(), "handType", WeaponHandType.OneHand);
         Frames(1);
+        Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryB, rifle2));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryA, rifle));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.SecondaryA, pistol));
         Assert.Same(Anchor("primaryA"), rifle.transform.parent);
@@ -448,6 +467,15 @@ public class InventoryJobsTests : InventoryTestBase
         Devices.Tap("<Keyboard>/3");
         Frames(15);
         Assert.Same(Anchor("secondaryA"), pistol.transform.parent);
+
+        // Switching primaries holsters the first once and draws the second; a press during a move is ignored.
+        Devices.Tap("<Keyboard>/1");
+        Devices.Tap("<Keyboard>/2");
+        Frames(15);
+        Devices.Tap("<Keyboard>/2");
+        Frames(22);
+        Assert.Same(Anchor("primaryA"), rifle.transform.parent);
+        Assert.Same(Anchor("handSlotR"), rifle2.transform.parent);
     }
 
     [Fact]
@@ -532,6 +560,8 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Equal(0f, samples[0]);
         Assert.InRange(Math.Abs(samples[^1]), 0f, 0.001f);
         Assert.InRange(samples.Max(Math.Abs), 0.2f, 0.26f);
+        // The pitch rises to 800 Hz at 1 s: about 156 zero crossings over 0.9–1 s.
+        Assert.InRange(Enumerable.Range(39691, 4409).Count(i => Math.Sign(samples[i]) != Math.Sign(samples[i - 1])), 148, 164);
     }
 
     [Fact]

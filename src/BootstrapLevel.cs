@@ -21,6 +21,7 @@ public static partial class Bootstrap
 
     /// <summary>Item and placeable prefabs (under the inactive "Prefabs" holder of the core scene).</summary>
     public static GameObject BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, CratePrefab, SandbagsPrefab;
+    public static GameObject PistolPrefab;
 
     // Level layout in the entity world: the player stands at the origin looking +z, the base lies
     // behind it, the enemy lanes far ahead.
@@ -266,13 +267,15 @@ public static partial class Bootstrap
         AmmoPrefab = ItemPrefab(holder, "Ammo Box", "ammo_556", ItemCategory.Ammo, 1, 1, 60, 30, 0.02f, new Vector3(0.2f, 0.12f, 0.1f));
         RiflePrefab = ItemPrefab(holder, "Rifle", "rifle", ItemCategory.Weapon, 4, 2, 1, 1, 3.5f, new Vector3(0.08f, 0.25f, 0.9f));
         Set(RiflePrefab.AddComponent<Weapon>(), ("handType", WeaponHandType.TwoHand));
+        PistolPrefab = ItemPrefab(holder, "Pistol", "pistol", ItemCategory.Weapon, 2, 1, 1, 1, 0.9f, new Vector3(0.04f, 0.14f, 0.22f));
+        Set(PistolPrefab.AddComponent<Weapon>(), ("handType", WeaponHandType.OneHand));
         CratePrefab = ItemPrefab(holder, "Supply Crate", "crate", ItemCategory.Placeable, 2, 2, 1, 1, 8f, new Vector3(0.8f, 0.6f, 0.8f), placeable: true);
 
         // A placeable that is no item: only collider and renderer.
         SandbagsPrefab = Child(holder, "Sandbags");
         Shape(SandbagsPrefab, new Vector3(1.2f, 0.6f, 0.5f));
 
-        foreach (var item in new[] { BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, CratePrefab })
+        foreach (var item in new[] { BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, PistolPrefab, CratePrefab })
             AssetRegistry.Register(ItemsLabel, item);
         AssetRegistry.Register(PlaceablesLabel, SandbagsPrefab);
         AssetRegistry.Register(PlaceablesLabel, CratePrefab);

@@ -424,8 +424,7 @@ public class InventoryJobsTests : InventoryTestBase
     {
         Begin();
         var rifle = Spawn(Bootstrap.RiflePrefab);
-        var pistol = Spawn(Bootstrap.RiflePrefab);
-        Serializer.Set(pistol.GetComponent<Weapon>(), "handType", WeaponHandType.OneHand);
+        var pistol = Spawn(Bootstrap.PistolPrefab);
         Frames(1);
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.PrimaryA, rifle));
         Assert.True(Inv.EquipAtSlot(EquipmentSlot.SecondaryA, pistol));

@@ -141,8 +141,7 @@ public class InventoryRulesTests : InventoryTestBase
         var pack = Spawn(Bootstrap.BackpackPrefab);
         var pack2 = Spawn(Bootstrap.BackpackPrefab);
         var rifle = Spawn(Bootstrap.RiflePrefab);
-        var pistol = Spawn(Bootstrap.RiflePrefab);
-        Serializer.Set(pistol.GetComponent<Weapon>(), "handType", WeaponHandType.OneHand);
+        var pistol = Spawn(Bootstrap.PistolPrefab);
         var box = Spawn(Bootstrap.AmmoPrefab);
         Frames(1);
         int changed = 0;

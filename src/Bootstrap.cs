@@ -363,6 +363,8 @@ public static partial class Bootstrap
         Set(interact,
             ("uiDocument", doc), ("playerInventory", player.inventory),
             ("popupTemplate", VisualTreeAsset.FromFile(Path.Combine("UI", "InventoryPopup.uxml"))),
+            ("inventoryExclusions", new System.Collections.Generic.List<Interaction_ScriptObj> { TakePreset }),
+            ("equipmentExclusions", new System.Collections.Generic.List<Interaction_ScriptObj> { TakePreset }),
             ("unequipInteraction", MakeInteraction("Unequip", "Item unequipped", interact.OnUnequip, "No room to unequip the item")),
             ("dropInteraction", MakeInteraction("Drop", "Item dropped", interact.OnDrop, "The item could not be dropped")));
         return menu;

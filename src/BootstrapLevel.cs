@@ -23,6 +23,10 @@ public static partial class Bootstrap
     public static GameObject BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, CratePrefab, SandbagsPrefab;
     public static GameObject PistolPrefab;
 
+    /// <summary>The preset of every item's Take (copied over it on enable); the item menu excludes it,
+    /// so a carried item offers no Take.</summary>
+    private static Interaction_ScriptObj TakePreset;
+
     // Level layout in the entity world: the player stands at the origin looking +z, the base lies
     // behind it, the enemy lanes far ahead.
     public static readonly float3 BasePosition = new float3(0, 0, -20);
@@ -248,6 +252,10 @@ public static partial class Bootstrap
         var holder = new GameObject("Prefabs");
         holder.SetActive(false);
 
+        TakePreset = ScriptableObject.CreateInstance<Interaction_ScriptObj>();
+        TakePreset.name = TakePreset.Title = "Take";
+        TakePreset.info_text = new InteractionInfo { general = "Pick up the item", tooltip = "Pick up the item" };
+
         var backpackGrid = ScriptableObject.CreateInstance<ContainerDefinition>();
         backpackGrid.name = "Backpack Grid";
         Set(backpackGrid, ("width", 5), ("height", 6));
@@ -307,6 +315,7 @@ public static partial class Bootstrap
 
         // The first interaction is the quick one; listeners target the item, as the prefab wired them.
         var take = MakeInteraction("Take", "Pick up " + name, item.OnTake);
+        Set(take, ("scriptObj", TakePreset));
         var inspect = MakeInteraction("Inspect", "Look at " + name, item.OnInspect);
         var list = new List<Interaction> { take, inspect };
         Set(item, ("taking", take), ("inspect", inspect));

@@ -177,7 +177,7 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.NotNull(popup);
         Assert.Equal("Rifle", popup.Q<Label>("Title").text);
         Assert.Equal(tile.worldBound.center.x + 4, popup.worldBound.x, 1);
-        Assert.Equal(new[] { "Take", "Inspect", "Drop" }, popup.Q("Container").Query<Button>().ToList().Select(b => b.text));
+        Assert.Equal(new[] { "Inspect", "Drop" }, popup.Q("Container").Query<Button>().ToList().Select(b => b.text));
 
         ClickOn(popup.Q("Container").Query<Button>().ToList().Last());
         Assert.Null(root.Q("InventoryPopup"));

@@ -278,7 +278,7 @@ public class InventoryRulesTests : InventoryTestBase
         Frames(2);
         pack.Take();
         var list = pack.GetComponent<Interactable>().Interactions;
-        list[0].state = Inter_State.hidden;
+        list.Add(new Interaction { Title = "Hidden", state = Inter_State.hidden });
         list[1].state = Inter_State.disabled | Inter_State.locked;
         var used = new Interaction { Title = "Use", Interact = new UnityEvent<int, float, string>() };
         int uses = 0;
@@ -326,9 +326,9 @@ public class InventoryRulesTests : InventoryTestBase
         Assert.NotNull(popup);
         Assert.Equal("Backpack", popup.Q<Label>("Title").text);
         var buttons = popup.Q("Container").Query<Button>().ToList();
-        Assert.Equal(new[] { "Take", "Inspect", "Unequip", "Drop" }, buttons.Select(b => b.text));
+        Assert.Equal(new[] { "Inspect", "Unequip", "Drop" }, buttons.Select(b => b.text));
         Assert.True(Inv.GetPlayerPouch().TryPlace(Thing(4, 4), "Main", At(0, 0), false));
-        ClickOn(buttons[2]);
+        ClickOn(buttons[1]);
         Assert.Same(pack, Inv.Get(EquipmentSlot.Backpack));
         Assert.Equal("error", DialogClass);
         Assert.Equal(DisplayStyle.Flex, Doc("Dialog").Q("Dialog").style.display.value);

@@ -207,6 +207,7 @@ public static partial class Bootstrap
         rig.control.SetCamera(rig.camera, cameraX, cameraY);
         rig.control.SetPlacement(rig.placementOrigin);
         rig.control.SetAnimator(animator);
+        rig.camera.AddComponent<PlayerInteractor>();
         return rig;
     }
 
@@ -384,6 +385,7 @@ public static partial class Bootstrap
         On("Click", handle.OnClick);
         On("Pause", ui.OpenPause); On("Inventory", ui.OpenInventory);
         On("Interact", inventory.GetComponent<UIInventoryInteract>().OnInteract);
+        On("Interact", player.camera.GetComponent<PlayerInteractor>().OnInteract);
         On("InventoryRotate", ctx => { if (ctx.performed) inventory.GetComponent<UIPlayerInventoryDragDrop>().OnRotate(); });
         for (int i = 1; i <= 4; i++)
         {

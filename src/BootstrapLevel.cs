@@ -41,11 +41,13 @@ public static partial class Bootstrap
         var level = new GameObject("Level");
         level.SetActive(false);
 
-        // A few items lying beside the player.
-        foreach (var (prefab, at) in new[] { (AmmoPrefab, new Vector3(-3, 0, 1)), (RiflePrefab, new Vector3(3, 0, 1)) })
+        // One of each item lying around the player, 1.5 m away every 45 degrees (none straight ahead):
+        // within the interactor's reach when the player turns to it and looks down.
+        var lying = new[] { AmmoPrefab, AmmoPrefab, PistolPrefab, CratePrefab, RiflePrefab, BeltPrefab, BackpackPrefab };
+        for (int i = 0; i < lying.Length; i++)
         {
-            var item = UnityEngine.Object.Instantiate(prefab, level.transform);
-            item.transform.position = at;
+            var item = UnityEngine.Object.Instantiate(lying[i], level.transform);
+            item.transform.position = Quaternion.Euler(0, 45 * (i + 1), 0) * new Vector3(0, 0, 1.5f);
         }
 
         // Effect objects the entities use: the explosion effect is live, the others are templates

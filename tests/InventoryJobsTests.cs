@@ -48,6 +48,42 @@ public abstract class InventoryTestBase : GameTest
     protected static string LastUiSound => AudioManager.Instance.GetComponents<AudioSource>()[0].OneShots.LastOrDefault()?.name;
 
     protected static Transform Anchor(string name) => Inv.transform.Find("Anchors/" + name);
+
+    /// <summary>Clicks Play on the main menu and waits until the level is there and no menu is in use.</summary>
+    protected static void Play()
+    {
+        Assert.True(Devices.Click("Play"));
+        Assert.True(Until(() => !UIManager.instance.InUse() && UnityEngine.SceneManagement.SceneManager.GetSceneByName(Bootstrap.LevelName).isLoaded),
+            "level did not load");
+    }
+
+    /// <summary>A copy of that item still lying in the level.</summary>
+    protected static Item Lying(string name) => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+        .First(i => i.name == name && i.transform.parent?.name == "Level");
+
+    /// <summary>
+    /// Turns the view with the mouse until the camera looks at the point, then lets the interactor
+    /// cast. The move starts with a tiny value: the first value of a move fires started and performed.
+    /// </summary>
+    protected static void LookAt(Vector3 point)
+    {
+        static float Angle(float y, float x) => MathF.Atan2(y, x) * 180f / MathF.PI;
+        static float Wrap(float a) => ((a % 360f) + 540f) % 360f - 180f;
+        Vector3 f = Camera.main.transform.forward, to = point - Camera.main.transform.position;
+        float yaw = Wrap(Angle(to.x, to.z) - Angle(f.x, f.z));
+        float up = Angle(to.y, MathF.Sqrt(to.x * to.x + to.z * to.z)) - Angle(f.y, MathF.Sqrt(f.x * f.x + f.z * f.z));
+        Devices.SetValue("<Mouse>/delta", 0.001f, 0);
+        Devices.SetValue("<Mouse>/delta", yaw, up);
+        Devices.SetValue("<Mouse>/delta", 0, 0);
+        Frames(1);
+    }
+
+    /// <summary>Turns to the item and presses F, as the player picks it up.</summary>
+    protected static void PickUp(Item item)
+    {
+        LookAt(item.GetComponent<Collider>().bounds.center);
+        Devices.Tap("<Keyboard>/f");
+    }
 }
 
 /// <summary>
@@ -61,51 +97,50 @@ public class InventoryJobsTests : InventoryTestBase
     public void Job09_PickingUpItems_WearablesEquipStackablesStackOthersTakeAFreeSpot()
     {
         Begin();
-        var backpack = Spawn(Bootstrap.BackpackPrefab);
-        var backpack2 = Spawn(Bootstrap.BackpackPrefab);
-        var belt = Spawn(Bootstrap.BeltPrefab);
-        var rifle = Spawn(Bootstrap.RiflePrefab);
-        var rifle2 = Spawn(Bootstrap.RiflePrefab);
-        var ammo = Spawn(Bootstrap.AmmoPrefab);
-        var ammo2 = Spawn(Bootstrap.AmmoPrefab);
-        Frames(1);
+        Play();
+        Item ammo = Lying("Ammo Box"), pistol = Lying("Pistol"), crate = Lying("Supply Crate"), rifle = Lying("Rifle");
 
-        backpack.OnTake();
+        // Not wearable: first free spot, pouch first; stored items are hidden; stackables join.
+        PickUp(ammo);
+        Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(0, 0)), (ammo.Container, ammo.GridPos));
+        Assert.False(ammo.gameObject.activeSelf);
+        Assert.Contains("Picking up 30 Ammo Box", Screen);
+        var ammo2 = Lying("Ammo Box");
+        PickUp(ammo2); // 30 + 30 of 60 join one stack
+        Frames(1);
+        Assert.Equal(60, ammo.StackSize);
+        Assert.True(ammo2 == null);
+        PickUp(pistol);
+        PickUp(crate);
+        Assert.Equal((new Vector2Int(1, 0), new Vector2Int(0, 1)), (pistol.GridPos, crate.GridPos));
+
+        // Full inventory: the 4x2 rifle fits nowhere, stays lying, the player is told.
+        PickUp(rifle);
+        Assert.Null(rifle.Container);
+        Assert.True(rifle.gameObject.activeSelf);
+        Assert.Contains("Not enough space in Inventory", Screen);
+        Assert.Equal("error", DialogClass);
+
+        // Wearables go to their free slot with their containers.
+        var belt = Lying("Belt");
+        PickUp(belt);
+        Assert.Same(belt, Inv.Get(EquipmentSlot.Belt));
+        Assert.Equal(new[] { "Main", "Quick" }, Inv.GetContainer(EquipmentSlot.Belt).Sections.Select(s => s.Id));
+        var backpack = Lying("Backpack");
+        Vector3 spot = backpack.transform.position;
+        PickUp(backpack);
         Assert.Same(backpack, Inv.Get(EquipmentSlot.Backpack));
         var pack = Inv.GetContainer(EquipmentSlot.Backpack);
         Assert.Equal(new Vector2Int(5, 6), pack.Sections.Single().Size);
         Assert.Contains("Picking up 1 Backpack", Screen);
-        belt.OnTake();
-        Assert.Same(belt, Inv.Get(EquipmentSlot.Belt));
-        Assert.Equal(new[] { "Main", "Quick" }, Inv.GetContainer(EquipmentSlot.Belt).Sections.Select(s => s.Id));
-
-        // Not wearable: first free spot, pouch first; stored items are hidden.
-        rifle.OnTake();
-        Assert.Same(Inv.GetPlayerPouch(), rifle.Container);
-        Assert.Equal(new Vector2Int(0, 0), rifle.GridPos);
-        Assert.False(rifle.gameObject.activeSelf);
-        ammo.OnTake();
-        Assert.Equal((Inv.GetPlayerPouch(), new Vector2Int(0, 2)), (ammo.Container, ammo.GridPos));
-        ammo2.OnTake(); // 30 + 30 of 60 join one stack
-        Frames(1);
-        Assert.Equal(60, ammo.StackSize);
-        Assert.True(ammo2 == null);
-        // Neither pouch nor belt holds a second 4x2 rifle: the backpack does.
-        rifle2.OnTake();
-        Assert.Equal((pack, new Vector2Int(0, 0)), (rifle2.Container, rifle2.GridPos));
+        // Neither pouch nor belt holds the rifle: the backpack does.
+        PickUp(rifle);
+        Assert.Equal((pack, new Vector2Int(0, 0)), (rifle.Container, rifle.GridPos));
         // A wearable whose slot is taken is stored like any item.
-        backpack2.OnTake();
+        var backpack2 = Spawn(Bootstrap.BackpackPrefab);
+        backpack2.transform.position = spot;
+        PickUp(backpack2);
         Assert.Equal((pack, new Vector2Int(0, 2)), (backpack2.Container, backpack2.GridPos));
-
-        // Full inventory: nothing moves, the player is told.
-        var crate = Spawn(Bootstrap.CratePrefab);
-        Serializer.Set(crate, "width", 6);
-        Serializer.Set(crate, "height", 7);
-        crate.OnTake();
-        Assert.Null(crate.Container);
-        Assert.True(crate.gameObject.activeSelf);
-        Assert.Contains("Not enough space in Inventory", Screen);
-        Assert.Equal("error", DialogClass);
     }
 
     [Fact]
@@ -190,19 +225,32 @@ public class InventoryJobsTests : InventoryTestBase
     public void Job12_Interactions_QuickTimedLockedDisabledAndPreset()
     {
         Begin();
-        var ammo = Spawn(Bootstrap.AmmoPrefab);
-        Frames(2);
+        Play();
+        var ammo = Lying("Ammo Box");
         var interactable = ammo.GetComponent<Interactable>();
         int selected = 0;
         interactable.OnSelected.AddListener(() => selected++);
         interactable.OnDeselected.AddListener(() => selected += 10);
-        interactable.Select(true);
-        interactable.Select(false);
+        Vector3 aim = ammo.GetComponent<Collider>().bounds.center;
+        LookAt(aim);
+        Assert.Equal(1, selected);
+        LookAt(aim + Vector3.up * 2); // looking away deselects
         Assert.Equal(11, selected);
 
-        // The quick interaction (first entry) of a picked-up copy takes that copy.
-        Assert.Same(interactable.Interactions[0], interactable.quickInteract);
-        interactable.quickInteract.Execute(0, 0, "");
+        // A collider with a bridge selects its target; F runs nothing while a menu is in use.
+        var bridge = new GameObject("Bridge");
+        bridge.AddComponent<BoxCollider>();
+        bridge.transform.position = new Vector3(0, 1, 1.5f);
+        Serializer.Set(bridge.AddComponent<InteractableBridge>(), "target", interactable);
+        LookAt(bridge.transform.position);
+        Assert.Equal(12, selected);
+        Devices.Tap("<Keyboard>/tab");
+        Devices.Tap("<Keyboard>/f");
+        Assert.Null(ammo.Container);
+        Devices.Tap("<Keyboard>/tab");
+
+        // F runs the quick interaction (the first entry): the item is taken.
+        Devices.Tap("<Keyboard>/f");
         Assert.Same(Inv.GetPlayerPouch(), ammo.Container);
 
         // Timed: the event runs at once, the progress pop-up counts to 100 and ends with the completion text.
@@ -395,7 +443,7 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Empty(Placed("Sandbags(Clone)"));
 
         // An item from the inventory is moved out and set down itself.
-        var crate = Spawn(Bootstrap.CratePrefab);
+        var crate = Lying("Supply Crate");
         Frames(1);
         crate.Take();
         crate.OnPlace();

@@ -215,6 +215,7 @@ public static partial class Bootstrap
         rig.control.SetCamera(rig.camera, cameraX, rig.root);
         rig.control.SetPlacement(rig.placementOrigin);
         rig.control.SetAnimator(animator);
+        rig.camera.AddComponent<PlayerInteractor>();
         return rig;
     }
 
@@ -374,6 +375,8 @@ public static partial class Bootstrap
         Set(interact,
             ("uiDocument", doc), ("playerInventory", player.inventory),
             ("popupTemplate", VisualTreeAsset.FromFile(Path.Combine("UI", "InventoryPopup.uxml"))),
+            ("inventoryExclusions", new System.Collections.Generic.List<Interaction_ScriptObj> { TakePreset }),
+            ("equipmentExclusions", new System.Collections.Generic.List<Interaction_ScriptObj> { TakePreset }),
             ("unequipInteraction", MakeInteraction("Unequip", "Item unequipped", interact.OnUnequip, "No room to unequip the item")),
             ("dropInteraction", MakeInteraction("Drop", "Item dropped", interact.OnDrop, "The item could not be dropped")));
         return menu;
@@ -393,6 +396,7 @@ public static partial class Bootstrap
         On("Click", handle.OnClick);
         On("Pause", ui.OpenPause); On("Inventory", ui.OpenInventory);
         On("Interact", inventory.GetComponent<UIInventoryInteract>().OnInteract);
+        On("Interact", player.camera.GetComponent<PlayerInteractor>().OnInteract);
         On("InventoryRotate", ctx => { if (ctx.performed) inventory.GetComponent<UIPlayerInventoryDragDrop>().OnRotate(); });
         for (int i = 1; i <= 4; i++)
         {

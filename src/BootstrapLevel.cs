@@ -21,6 +21,11 @@ public static partial class Bootstrap
 
     /// <summary>Item and placeable prefabs (under the inactive "Prefabs" holder of the core scene).</summary>
     public static GameObject BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, CratePrefab, SandbagsPrefab;
+    public static GameObject PistolPrefab;
+
+    /// <summary>The preset of every item's Take (copied over it on enable); the item menu excludes it,
+    /// so a carried item offers no Take.</summary>
+    private static Interaction_ScriptObj TakePreset;
 
     // Level layout in the entity world: the player stands at the origin looking +z, the base lies
     // behind it, the enemy lanes far ahead.
@@ -36,11 +41,13 @@ public static partial class Bootstrap
         var level = new GameObject("Level");
         level.SetActive(false);
 
-        // A few items lying beside the player.
-        foreach (var (prefab, at) in new[] { (AmmoPrefab, new Vector3(-3, 0, 1)), (RiflePrefab, new Vector3(3, 0, 1)) })
+        // One of each item lying around the player, 1.5 m away every 45 degrees (none straight ahead):
+        // within the interactor's reach when the player turns to it and looks down.
+        var lying = new[] { AmmoPrefab, AmmoPrefab, PistolPrefab, CratePrefab, RiflePrefab, BeltPrefab, BackpackPrefab };
+        for (int i = 0; i < lying.Length; i++)
         {
-            var item = UnityEngine.Object.Instantiate(prefab, level.transform);
-            item.transform.position = at;
+            var item = UnityEngine.Object.Instantiate(lying[i], level.transform);
+            item.transform.position = Quaternion.Euler(0, 45 * (i + 1), 0) * new Vector3(0, 0, 1.5f);
         }
 
         // Effect objects the entities use: the explosion effect is live, the others are templates
@@ -270,6 +277,10 @@ public static partial class Bootstrap
         var holder = new GameObject("Prefabs");
         holder.SetActive(false);
 
+        TakePreset = ScriptableObject.CreateInstance<Interaction_ScriptObj>();
+        TakePreset.name = TakePreset.Title = "Take";
+        TakePreset.info_text = new InteractionInfo { general = "Pick up the item", tooltip = "Pick up the item" };
+
         var backpackGrid = ScriptableObject.CreateInstance<ContainerDefinition>();
         backpackGrid.name = "Backpack Grid";
         Set(backpackGrid, ("width", 5), ("height", 6));
@@ -289,13 +300,15 @@ public static partial class Bootstrap
         AmmoPrefab = ItemPrefab(holder, "Ammo Box", "ammo_556", ItemCategory.Ammo, 1, 1, 60, 30, 0.02f, new Vector3(0.2f, 0.12f, 0.1f));
         RiflePrefab = ItemPrefab(holder, "Rifle", "rifle", ItemCategory.Weapon, 4, 2, 1, 1, 3.5f, new Vector3(0.08f, 0.25f, 0.9f));
         Set(RiflePrefab.AddComponent<Weapon>(), ("handType", WeaponHandType.TwoHand));
+        PistolPrefab = ItemPrefab(holder, "Pistol", "pistol", ItemCategory.Weapon, 2, 1, 1, 1, 0.9f, new Vector3(0.04f, 0.14f, 0.22f));
+        Set(PistolPrefab.AddComponent<Weapon>(), ("handType", WeaponHandType.OneHand));
         CratePrefab = ItemPrefab(holder, "Supply Crate", "crate", ItemCategory.Placeable, 2, 2, 1, 1, 8f, new Vector3(0.8f, 0.6f, 0.8f), placeable: true);
 
         // A placeable that is no item: only collider and renderer.
         SandbagsPrefab = Child(holder, "Sandbags");
         Shape(SandbagsPrefab, new Vector3(1.2f, 0.6f, 0.5f));
 
-        foreach (var item in new[] { BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, CratePrefab })
+        foreach (var item in new[] { BackpackPrefab, BeltPrefab, AmmoPrefab, RiflePrefab, PistolPrefab, CratePrefab })
             AssetRegistry.Register(ItemsLabel, item);
         AssetRegistry.Register(PlaceablesLabel, SandbagsPrefab);
         AssetRegistry.Register(PlaceablesLabel, CratePrefab);
@@ -327,6 +340,7 @@ public static partial class Bootstrap
 
         // The first interaction is the quick one; listeners target the item, as the prefab wired them.
         var take = MakeInteraction("Take", "Pick up " + name, item.OnTake);
+        Set(take, ("scriptObj", TakePreset));
         var inspect = MakeInteraction("Inspect", "Look at " + name, item.OnInspect);
         var list = new List<Interaction> { take, inspect };
         Set(item, ("taking", take), ("inspect", inspect));

@@ -189,7 +189,7 @@ public class CoreJobsTests : CoreTestBase
         Assert.False(UIManager.instance.IsMenuOpen);
         Frames(1);
         Assert.False(Cursor.visible);
-        Devices.SetValue("<Mouse>/delta", 20, 0);
+        Devices.SetValue("<Mouse>/delta", 5, 0); // a small turn: the level's items lie around the player
         Assert.NotEqual(yaw, PlayerT.eulerAngles.y);
         Assert.InRange(MetresPerSecond("<Keyboard>/w"), 3.7f, 4.1f);
 

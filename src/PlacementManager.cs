@@ -77,8 +77,9 @@ public class PlacementManager : MonoBehaviour
     private void Init(GameObject go)
     {
         // Every preview is a new copy, even for an inventory item, so the real item stays
-        // untouched until Confirm.
+        // untouched until Confirm; the copy of a stored (hidden) item is shown.
         previewInstance = Instantiate(go);
+        previewInstance.SetActive(true);
         StripSnapshotData(previewInstance);
         // Only the root layer is set here; PreparePreviewColliders sets the layer of each collider
         // object, so the ghost's own raycasts do not hit itself.
@@ -415,9 +416,7 @@ public class PlacementManager : MonoBehaviour
     public async void LoadPlacement(FileManager file)
     {
 
-        // Clears the list without destroying the objects in it, so objects already placed stay in
-        // the scene but can no longer be undone or saved.
-        placedObjects.Clear();
+        ClearAllPlacements();
         var loaded = new List<(string id, Vector3 position, Quaternion rotation)>();
         await file.LoadAsync(reader =>
         {
@@ -440,8 +439,8 @@ public class PlacementManager : MonoBehaviour
         // on the main thread.
         foreach (var (id, position, rotation) in loaded)
         {
-            // Unknown IDs are skipped after their fields are read, so the rest of the file
-            // still lines up.
+            // Unknown IDs are skipped here; the callback read their fields, so the rest of the
+            // file still lined up.
             if (prefabLookup.TryGetValue(id, out var prefab))
             {
                 GameObject instance = Instantiate(prefab, position, rotation);

@@ -218,6 +218,7 @@ public static partial class Bootstrap
                  {
                      ("Pause", "Pause", BindingPart.None), ("Inventory", "Inventory", BindingPart.None),
                      ("Interact", "Interact", BindingPart.None), ("InventoryRotate", "Rotate Item", BindingPart.None),
+                     ("Placement", "Placement", BindingPart.None),
                      ("Jump", "Jump", BindingPart.None), ("Sprint", "Sprint", BindingPart.None),
                      ("Walk", "Walk", BindingPart.None), ("Crouch", "Crouch", BindingPart.None),
                      ("Crawl", "Crawl", BindingPart.None), ("Alt", "Free Cursor", BindingPart.None),
@@ -309,7 +310,7 @@ public static partial class Bootstrap
         Set(controlsPage.AddComponent<UIControlOptions>(),
             ("parentDocument", optionsDoc), ("controlDocument", controlsPage.GetComponent<UIDocument>()),
             ("rebindPromptDocument", prompt), ("rebindSuccessDocument", success),
-            ("brackets", new[] { 4, 12, 16 }));
+            ("brackets", new[] { 5, 13, 17 }));
         var loadingMenu = Menu("Loading", "Loading");
         var savingMenu = Menu("Saving", "Saving");
         var pause = Menu("Pause", "Pause", root =>
@@ -318,7 +319,15 @@ public static partial class Bootstrap
             Wire(root, "Options", () => ui.OpenOptions());
         });
         var research = Menu("Research", "Research", root => Wire(root, "Back", () => ui.CloseMenuOpenLast(), cancel: true));
-        var placement = Menu("Placement", "Placement");
+        // One button per placeable of the label: it starts placing that prefab and closes the menu.
+        var placement = Menu("Placement", "Placement", root =>
+        {
+            foreach (var (name, prefab) in PlacementManager.Instance.prefabLookup)
+            {
+                root.Q("Placeables").Add(new Button { name = name, text = name });
+                Wire(root, name, () => { ui.CloseMenu(); PlacementManager.Instance.StartPlacing(prefab); });
+            }
+        });
         var inventory = BuildInventoryMenu(menus, player);
         var fullscreen = Child(menus, "InspectorFullscreen", false);
         var windowed = Child(core, "InspectorWindowed", false);
@@ -388,6 +397,12 @@ public static partial class Bootstrap
             int index = i;
             On("Weapon" + i, ctx => { if (ctx.performed) player.weapons.OnUse(index); });
         }
+        // Placement: B opens the menu (not on the main menu); the ghost's keys act only while no
+        // menu is in use, so clicks and R in a menu stay with the menu.
+        On("Placement", ctx => { if (ctx.performed && !GameManager.instance.IsMainMenu()) ui.OpenPlacementMenu(); });
+        On("PlacementConfirm", ctx => { if (ctx.performed && !ui.InUse()) PlacementManager.Instance.Confirm(); });
+        On("PlacementCancel", ctx => { if (ctx.performed && !ui.InUse()) PlacementManager.Instance.Cancel(); });
+        On("PlacementRotate", ctx => { if (ctx.performed && !ui.InUse()) PlacementManager.Instance.RotatePreview(45f); });
     }
 
     /// <summary>A blank placeholder clip (missing art): a short silent clip with that name.</summary>

@@ -329,7 +329,7 @@ public class CoreJobsTests : CoreTestBase
         Frames(1);
         Devices.Click("Options");
         Assert.True(Devices.Click("Controls"));
-        Assert.Equal(4, El<VisualElement>("menus").childCount);
+        Assert.Equal(5, El<VisualElement>("menus").childCount);
         Assert.Equal(8, El<VisualElement>("movement").childCount);
         Assert.Equal(4, El<VisualElement>("weapon").childCount);
         Assert.Equal("Space", El<Label>("KeyDisplayJump").text);

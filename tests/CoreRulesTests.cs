@@ -207,8 +207,8 @@ public class CoreRulesTests : CoreTestBase
         // The file: count, both sensitivities, then one record per listed binding (empty path: none).
         using (var r = new BinaryReader(File.OpenRead(SaveFile("controls_custom"))))
         {
-            Assert.Equal((16, 1f, 1f), ((int)r.ReadUInt16(), r.ReadSingle(), r.ReadSingle()));
-            var records = Enumerable.Range(0, 16).Select(_ => (r.ReadString(), (BindingPart)r.ReadInt32(), r.ReadString())).ToList();
+            Assert.Equal((17, 1f, 1f), ((int)r.ReadUInt16(), r.ReadSingle(), r.ReadSingle()));
+            var records = Enumerable.Range(0, 17).Select(_ => (r.ReadString(), (BindingPart)r.ReadInt32(), r.ReadString())).ToList();
             Assert.Contains(("Lean", BindingPart.Negative, "<Keyboard>/g"), records);
             Assert.Contains(("Lean", BindingPart.Positive, ""), records);
             Assert.Contains(("Jump", BindingPart.None, ""), records);

@@ -348,75 +348,85 @@ public class InventoryJobsTests : InventoryTestBase
     }
 
     [Fact]
-    public void Job15_Placement_GhostOnGroundConfirmCancelUndoClearSaveLoad()
+    public void Job15_Placement_MenuAndKeys_GhostConfirmCancelUndoClearSaveLoad()
     {
         Begin();
         LoadLevel();
         var pm = PlacementManager.Instance;
         GameObject[] Placed(string name) => Player.Components<BoxCollider>()
             .Where(c => c.name == name && c.GetComponent<PlacementTriggerReporter>() == null).Select(c => c.gameObject).ToArray();
+        GameObject Ghost() => Player.Components<PlacementTriggerReporter>().SingleOrDefault()?.gameObject;
+        void Key(string path) { Devices.Tap(path); Frames(3); }
 
-        pm.StartPlacing(Bootstrap.SandbagsPrefab);
+        // B opens the menu, one button per placeable; a button starts its ghost and closes the menu.
+        Key("<Keyboard>/b");
+        Assert.Equal(new[] { "Sandbags", "Supply Crate" }, Doc("Placement").Query<Button>().ToList().Select(b => b.text).OrderBy(t => t));
+        Assert.True(Devices.Click("Sandbags"));
         Frames(2);
-        var ghost = Player.Components<PlacementTriggerReporter>().Single().gameObject;
+        Assert.Null(Doc("Placement"));
+        var ghost = Ghost();
+        var start = ghost.transform.position;
+        Devices.Press("<Keyboard>/w");
+        Frames(30);
+        Devices.Release("<Keyboard>/w");
+        Key("<Keyboard>/r");
         var origin = pm.placementOrigin.position;
+        Assert.NotEqual(start, ghost.transform.position);
         Assert.Equal((origin.x, 0f, origin.z), (ghost.transform.position.x, (float)Math.Round(ghost.transform.position.y, 3), ghost.transform.position.z));
+        Assert.Equal(45f, ghost.transform.eulerAngles.y, 2);
         Assert.True(pm.IsValidPlacement);
         Assert.Equal("Valid", ghost.GetComponent<MeshRenderer>().sharedMaterial.name);
-
-        // Obstructed: invalid, confirm only plays the error sound.
-        var rock = new GameObject("Rock");
-        rock.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
-        rock.transform.position = origin + new Vector3(0, 0.3f, 0);
-        Frames(3);
-        Assert.False(pm.IsValidPlacement);
-        Assert.Equal("Invalid", ghost.GetComponent<MeshRenderer>().sharedMaterial.name);
-        pm.Confirm();
-        Assert.Equal("Error", LastUiSound);
-        Assert.Empty(Placed("Sandbags(Clone)"));
-        UnityEngine.Object.Destroy(rock);
-        Frames(3);
-        Assert.True(pm.IsValidPlacement);
         var spot = ghost.transform.position;
-        pm.Confirm();
-        Frames(1);
+        Key("<Mouse>/leftButton");
         Assert.Equal("Placed", LastUiSound);
-        Assert.Empty(Player.Components<PlacementTriggerReporter>());
+        Assert.Null(Ghost());
         Assert.Equal(spot, Placed("Sandbags(Clone)").Single().transform.position);
 
-        // Cancel plays its sound and leaves nothing; undo takes the last placement away.
-        pm.StartPlacing(Bootstrap.SandbagsPrefab);
-        pm.Cancel();
-        Frames(1);
+        // A second ghost on the placed sandbags is invalid: a click only errs; a right click cancels.
+        Key("<Keyboard>/b");
+        Devices.Click("Sandbags");
+        Frames(3);
+        Assert.False(pm.IsValidPlacement);
+        Assert.Equal("Invalid", Ghost().GetComponent<MeshRenderer>().sharedMaterial.name);
+        Key("<Mouse>/leftButton");
+        Assert.Equal("Error", LastUiSound);
+        Assert.Single(Placed("Sandbags(Clone)"));
+        Key("<Mouse>/rightButton");
         Assert.Equal("Cancel", LastUiSound);
-        Assert.Empty(Player.Components<PlacementTriggerReporter>());
-        pm.RemoveLastPlaced();
-        Frames(1);
-        Assert.Empty(Placed("Sandbags(Clone)"));
+        Assert.Null(Ghost());
 
-        // An item from the inventory is moved out and set down itself.
+        // An item placed from its item menu: its ghost is blocked there too until the sandbags are
+        // undone, then the item itself is moved out and set down.
         var crate = Spawn(Bootstrap.CratePrefab);
         Frames(1);
         crate.Take();
-        crate.OnPlace();
-        Frames(2);
+        Key("<Keyboard>/tab");
+        PointAt(Doc("Inventory").Q("Supply Crate"));
+        Key("<Keyboard>/f");
+        ClickOn(Doc("Inventory").Q("InventoryPopup").Query<Button>().ToList().Single(b => b.text == "Place"));
+        Key("<Keyboard>/tab");
+        Assert.False(pm.IsValidPlacement);
+        pm.RemoveLastPlaced();
+        Frames(3);
+        Assert.Empty(Placed("Sandbags(Clone)"));
         Assert.True(pm.IsValidPlacement);
-        pm.Confirm();
-        Frames(1);
+        Key("<Mouse>/leftButton");
         Assert.Null(crate.Container);
         Assert.True(crate.gameObject.activeSelf);
         Assert.Equal(spot.ToString(), crate.transform.position.ToString());
 
-        // Save, clear, load: the placement comes back from the label's prefabs.
+        // Save, then load twice: the placement comes back from the label's prefabs, once.
         string file = Path.Combine(dataDir, "Saves", "placements.ledzip");
         pm.TestSave();
         Assert.True(Until(() => File.Exists(file) && new FileInfo(file).Length > 2));
+        pm.TestLoad();
+        Assert.True(Until(() => crate == null && Placed("Supply Crate").Length == 1));
+        pm.TestLoad();
+        Frames(5);
+        Assert.Equal(spot.ToString(), Placed("Supply Crate").Single().transform.position.ToString());
         pm.ClearAllPlacements();
         Frames(1);
-        Assert.True(crate == null);
-        pm.TestLoad();
-        Assert.True(Until(() => Placed("Supply Crate").Length == 1));
-        Assert.Equal(spot.ToString(), Placed("Supply Crate")[0].transform.position.ToString());
+        Assert.Empty(Placed("Supply Crate"));
     }
 
     [Fact]

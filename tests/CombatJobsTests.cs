@@ -82,7 +82,7 @@ public abstract class CombatTestBase : GameTest
     protected static float FlatDistance(float3 a, float3 b) => math.distance(new float3(a.x, 0, a.z), new float3(b.x, 0, b.z));
 }
 
-/// <summary>One test per combat job (JOBS.md 18-21).</summary>
+/// <summary>One test per combat job: enemy waves, unit spawning, combat, effects and 3D sound.</summary>
 public class CombatJobsTests : CombatTestBase
 {
     // Job 18

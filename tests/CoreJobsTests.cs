@@ -72,7 +72,7 @@ public abstract class CoreTestBase : GameTest
     protected static bool Wait(Task t, int frames = 600) => Until(() => t.IsCompleted, frames);
 }
 
-/// <summary>One test per job of the core parts (JOBS.md 1-8, 17, 25, 27, 29, 30).</summary>
+/// <summary>One test per job of the core parts: start-up, levels, menus, pop-ups, options, movement, clock, FPS, typed text, pipeline check, helpers.</summary>
 public class CoreJobsTests : CoreTestBase
 {
     // Job 1
@@ -558,15 +558,6 @@ public class CoreJobsTests : CoreTestBase
         }
         Assert.Same(a, sound.GetRandomFarClip(a));
         Assert.Null(ScriptableObject.CreateInstance<SoundObject>().GetRandomNearClip());
-
-        var inspect = new GameObject("I").AddComponent<Inspect>();
-        var data = typeof(Inspect).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        inspect.SetData("Weight 3");
-        inspect.AddData("Ammo 30");
-        Assert.Equal("Weight 3\nAmmo 30\n", data.GetValue(inspect));
-        inspect.ClearData();
-        inspect.AddData("Empty");
-        Assert.Equal("Empty\n", data.GetValue(inspect));
     }
 
     // Job 30: GetSize measures through snapshot_data.

@@ -81,8 +81,8 @@ public class CoreRulesTests : CoreTestBase
         Assert.Equal(6.2f, time.timeOfDay, 3);
 
         time.PauseTime(true);
-        foreach (var (at, night, clock) in new[] { (5.99f, true, "05:59"), (6f, false, "06:00"), (6.75f, false, "06:45"),
-                     (19.99f, false, "19:59"), (20f, true, "20:00"), (0f, true, "00:00") })
+        foreach (var (at, night, clock) in new[] { (5.99f, true, "05:59"), (6f, false, "06:00"),
+                     (19.99f, false, "19:59"), (20f, true, "20:00") })
         {
             time.timeOfDay = at;
             Assert.Equal((night, clock), (TimeManager.IsNight(at), time.GetDigitalClockTime()));

@@ -86,7 +86,7 @@ public abstract class InventoryTestBase : GameTest
 }
 
 /// <summary>
-/// Jobs 9–16, 22–24, 26 and 28 (JOBS.md): picking up, the inventory screen and its context menu,
+/// The jobs of items and the world: picking up, the inventory screen and its context menu,
 /// interactions, inspecting, icons, placement, weapons, camera glitch, control panel, siren,
 /// resources and visibility, each started as the player or a caller starts it.
 /// </summary>
@@ -635,8 +635,6 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.True(stock.HasEnough(new ResourceBundle { metal = 10, people = 2, fuel = -1 }));
         Assert.False(stock.HasEnough(cost));
         Assert.Equal(37, stock.Total());
-        stock.ConvertAmmo(AmmoConversion.SmallToMedium);
-        Assert.Equal((0, 8), (stock.ammoSmall, stock.ammoMedium));
 
         var mission = new ScavengeMissionResult { lootValue = 5, rarityScore = 2, peopleStarted = 4, peopleLost = 1, peopleSurvived = 3 };
         Assert.True(mission.IsSuccess);

@@ -20,7 +20,5 @@ namespace Host
 
         public static void Tap(string controlPath) { Press(controlPath); Release(controlPath); }
         public static void SetValue(string controlPath, float x, float y = 0) => InputRuntime.Set(controlPath, new Vector2(x, y), false);
-        public static bool IsPressed(string controlPath) { var v = InputRuntime.Read(controlPath); return v.x != 0 || v.y != 0; }
-        public static Vector2 GetValue(string controlPath) => InputRuntime.Read(controlPath);
     }
 }

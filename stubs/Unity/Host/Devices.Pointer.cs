@@ -11,8 +11,6 @@ namespace Host
         static Vector2 pointerAt;
         static VisualElement pointerHovered, pointerPressed;
 
-        public static Vector2 PointerPosition => pointerAt;
-
         internal static void ResetPointer() { pointerAt = new Vector2(0, 0); pointerHovered = pointerPressed = null; }
 
         static Vector3 PointerAt3 => new Vector3(pointerAt.x, pointerAt.y, 0);

@@ -24,7 +24,7 @@ namespace Host
                     if (!a.isTrigger && !b.isTrigger || a.gameObject == b.gameObject) continue;
                     Rigidbody ra = a.attachedRigidbody;
                     if (ra != null && ra == b.attachedRigidbody) continue;
-                    if (!Geo.Overlap(a.Box(), a.SphereRadius(), b.Box(), b.SphereRadius())) continue;
+                    if (!Geo.Overlap(a.Box(), b.Box())) continue;
                     var p = pairs.Contains((b, a)) ? (b, a) : (a, b);
                     now.Add(p);
                     if (!pairs.Contains(p)) Send(p, "OnTriggerEnter");

@@ -24,7 +24,6 @@ namespace Host
             Frame = 0;
             fixedAccumulator = 0f;
             UnityEngine.Time.Reset();
-            Application.Reset();
             Screen.Reset();
             QualitySettings.Reset();
             Cursor.Reset();

@@ -1,8 +1,5 @@
-// Stand-in for Unity's TextMeshPro (engine host): the text base type, so the TMPro namespace exists for the game's usings.
+// Stand-in for Unity's TextMeshPro (engine host): the text base type, empty, so the TMPro namespace exists for the game's usings.
 namespace TMPro
 {
-    public abstract partial class TMP_Text : UnityEngine.MonoBehaviour
-    {
-        public virtual string text { get; set; }
-    }
+    public abstract partial class TMP_Text { }
 }

@@ -9,6 +9,6 @@ namespace Unity.Burst
 
 namespace Unity.Burst.Intrinsics
 {
-    /// <summary>A 128-bit SIMD value, as job chunk masks use.</summary>
-    public partial struct v128 { public ulong ULong0, ULong1; }
+    /// <summary>Empty: the scripts only import this namespace.</summary>
+    public partial struct v128 { }
 }

@@ -71,7 +71,6 @@ namespace Unity.Collections
             length++;
             this[length - 1] = item;
         }
-        public void Clear() => length = 0;
     }
 
 }

@@ -30,16 +30,8 @@ namespace Unity.Collections
             m_Length = length;
         }
 
-        /// <summary>A new array holding a copy of the items.</summary>
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            m_Array = (T[])array.Clone();
-            m_Length = array.Length;
-        }
-
         internal NativeArray(T[] shared, int length) { m_Array = shared; m_Length = length; }
 
-        public readonly bool IsCreated => m_Array != null;
         public readonly int Length => m_Length;
 
         public T this[int index]

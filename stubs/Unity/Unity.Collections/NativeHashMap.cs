@@ -10,7 +10,6 @@ namespace Unity.Collections
 
         public NativeHashMap(int initialCapacity, Allocator allocator) { m_Map = new Dictionary<TKey, TValue>(initialCapacity); }
 
-        public readonly bool IsCreated => m_Map != null;
         readonly Dictionary<TKey, TValue> M => m_Map ?? throw new ObjectDisposedException("NativeHashMap");
 
         public readonly bool TryAdd(TKey key, TValue item) => M.TryAdd(key, item);

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Unity.Jobs;
 
 namespace Unity.Collections
 {
@@ -60,8 +59,6 @@ namespace Unity.Collections
         /// <summary>A view of the current items sharing the list's storage (until the list grows).</summary>
         public readonly NativeArray<T> AsArray() => new NativeArray<T>(S.items, S.length);
 
-        public readonly T[] ToArray() => AsArray().ToArray();
-
         public void Sort<U>(U comparer) where U : IComparer<T> => Array.Sort(S.items, 0, S.length, comparer);
 
         public void Dispose()
@@ -69,7 +66,6 @@ namespace Unity.Collections
             if (m_Store == null) throw new ObjectDisposedException("NativeList", "The NativeList is already disposed.");
             m_Store = null;
         }
-        public JobHandle Dispose(JobHandle inputDeps) { Dispose(); return inputDeps; }
 
         public readonly IEnumerator<T> GetEnumerator() => AsArray().GetEnumerator();
         readonly IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -32,7 +32,6 @@ namespace Unity.Entities
         }
 
         public void AddComponent<T>(Entity entity) => em.AddComponent<T>(entity);
-        public void AddComponent<T>(Entity entity, in T component) => em.AddComponentData(entity, component);
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) => em.AddBuffer<T>(entity);
 
         /// <summary>Runs every baker whose authoring type is a MonoBehaviour under root (root included, inactive too).</summary>

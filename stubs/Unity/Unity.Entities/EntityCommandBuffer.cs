@@ -21,7 +21,6 @@ namespace Unity.Entities
         public Entity Instantiate(Entity e) => data.Instantiate(0, e);
         public void DestroyEntity(Entity e) => data.Destroy(0, e);
         public void AddComponent<T>(Entity e, T component) => data.Add(0, e, component);
-        public void AddComponent<T>(Entity e) => data.AddDefault<T>(0, e);
         public void SetComponent<T>(Entity e, T component) => data.Set(0, e, component);
         public void RemoveComponent<T>(Entity e) => data.Remove<T>(0, e);
 
@@ -38,11 +37,8 @@ namespace Unity.Entities
             internal ParallelWriter(Data data) { this.data = data; }
 
             public Entity CreateEntity(int sortKey) => data.Create(sortKey);
-            public Entity Instantiate(int sortKey, Entity e) => data.Instantiate(sortKey, e);
             public void DestroyEntity(int sortKey, Entity e) => data.Destroy(sortKey, e);
             public void AddComponent<T>(int sortKey, Entity e, T component) => data.Add(sortKey, e, component);
-            public void AddComponent<T>(int sortKey, Entity e) => data.AddDefault<T>(sortKey, e);
-            public void SetComponent<T>(int sortKey, Entity e, T component) => data.Set(sortKey, e, component);
             public void RemoveComponent<T>(int sortKey, Entity e) => data.Remove<T>(sortKey, e);
         }
 
@@ -76,7 +72,6 @@ namespace Unity.Entities
 
             public void Destroy(int key, Entity e) => On(key, e, (em, t, map) => em.DestroyEntity(t));
             public void Add<T>(int key, Entity e, T v) => On(key, e, (em, t, map) => em.AddComponentData(t, EntityRemap.Apply(v, x => R(map, x))));
-            public void AddDefault<T>(int key, Entity e) => On(key, e, (em, t, map) => em.AddComponent<T>(t));
             public void Set<T>(int key, Entity e, T v) => On(key, e, (em, t, map) => em.SetComponentData(t, EntityRemap.Apply(v, x => R(map, x))));
             public void Remove<T>(int key, Entity e) => On(key, e, (em, t, map) => em.RemoveComponent<T>(t));
 

@@ -9,7 +9,6 @@ namespace Unity.Entities
 {
     public partial class EntityManager
     {
-        internal readonly World world;
         readonly Dictionary<Type, ComponentStore> stores = new Dictionary<Type, ComponentStore>();
         bool[] alive = new bool[256];
         int[] section = new int[256];
@@ -20,7 +19,7 @@ namespace Unity.Entities
         readonly HashSet<object> owned = new HashSet<object>();
         static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        internal EntityManager(World world) { this.world = world; }
+        internal EntityManager() { }
 
         // ---------- stores ----------
 
@@ -96,11 +95,6 @@ namespace Unity.Entities
                     if (s.Has(src.Index)) s.Copy(src.Index, map[src].Index, remap, this);
             }
             return map[prefab];
-        }
-
-        public void Instantiate(Entity prefab, NativeArray<Entity> outputEntities)
-        {
-            for (int i = 0; i < outputEntities.Length; i++) outputEntities[i] = Instantiate(prefab);
         }
 
         /// <summary>Destroys the entity and the entities of its LinkedEntityGroup; unknown entities are ignored.</summary>
@@ -373,7 +367,6 @@ namespace Unity.Entities
 
         internal DynamicBuffer(List<T> list) { this.list = list; }
 
-        public bool IsCreated => list != null;
         public int Length => list.Count;
 
         public T this[int index]
@@ -387,9 +380,6 @@ namespace Unity.Entities
             list.Add(elem);
             return list.Count - 1;
         }
-
-        public void Clear() => list.Clear();
-        public void RemoveAt(int index) => list.RemoveAt(index);
 
         public List<T>.Enumerator GetEnumerator() => list.GetEnumerator();
     }
@@ -431,18 +421,9 @@ namespace Unity.Entities
 
         public bool HasComponent(Entity entity) => em.HasComponent<T>(entity);
 
-        public bool TryGetComponent(Entity entity, out T componentData)
-        {
-            bool has = HasComponent(entity);
-            componentData = has ? this[entity] : default;
-            return has;
-        }
-
         public RefRW<T> GetRefRW(Entity entity) => em.RefRWOf<T>(entity);
-        public RefRO<T> GetRefRO(Entity entity) => em.RefROOf<T>(entity);
 
         public void Update(ref SystemState state) => em = state.EntityManager;
-        public void Update(SystemBase system) => em = system.EntityManager;
     }
 
     internal sealed partial class QueryDesc

@@ -41,7 +41,6 @@ namespace Unity.Entities
         internal QueryEnumerable(EntityManager em, QueryDesc desc) { this.em = em; this.desc = desc; }
 
         public QueryEnumerable<T1> WithAll<T>() => new QueryEnumerable<T1>(em, desc.With(all: new[] { typeof(T) }));
-        public QueryEnumerable<T1> WithNone<T>() => new QueryEnumerable<T1>(em, desc.With(none: new[] { typeof(T) }));
         public QueryEnumerableWithEntity<T1> WithEntityAccess() => new QueryEnumerableWithEntity<T1>(em, desc);
 
         public IEnumerator<T1> GetEnumerator()
@@ -95,12 +94,10 @@ namespace Unity.Entities
     /// <summary>Scheduling an IJobEntity runs its Execute at once, on the main thread, over the matching entities; the handle is complete.</summary>
     public static partial class IJobEntityExtensions
     {
-        public static JobHandle Schedule<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle Schedule<T>(this T job, JobHandle dependsOn) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job, JobHandle dependsOn) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job, EntityQuery query, JobHandle dependsOn) where T : struct, IJobEntity => JobEntityRunner.Run(job, query);
-        public static void Run<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
     }
 
     internal static partial class JobEntityRunner

@@ -39,7 +39,7 @@ namespace Unity.Entities
         public World(string name)
         {
             Name = name;
-            EntityManager = new EntityManager(this);
+            EntityManager = new EntityManager();
         }
 
         public T GetExistingSystemManaged<T>() where T : SystemBase
@@ -177,8 +177,6 @@ namespace Unity.Entities
 
         public ref SystemState CheckedStateRef => ref state;
         public EntityManager EntityManager => state.EntityManager;
-        public World World => state.World;
-        public bool Enabled { get => state.Enabled; set => state.Enabled = value; }
 
         public JobHandle Dependency
         {

@@ -13,7 +13,6 @@ namespace Unity.Mathematics
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
         public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
-        public static float2 operator *(float a, float2 b) => b * a;
         public override string ToString() => $"float2({x}f, {y}f)";
     }
 
@@ -30,7 +29,6 @@ namespace Unity.Mathematics
 
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
         public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
         public static float3 operator *(float a, float3 b) => b * a;

@@ -12,8 +12,6 @@ namespace Unity.Transforms
         public float Scale;
         public quaternion Rotation;
 
-        public static readonly LocalTransform Identity = FromPositionRotationScale(default, quaternion.identity, 1f);
-
         public static LocalTransform FromPosition(float3 position) => FromPositionRotationScale(position, quaternion.identity, 1f);
         public static LocalTransform FromPositionRotation(float3 position, quaternion rotation) => FromPositionRotationScale(position, rotation, 1f);
 
@@ -26,7 +24,6 @@ namespace Unity.Transforms
     {
         public float4x4 Value;
 
-        public float3 Right => math.normalizesafe(new float3(Value.c0.x, Value.c0.y, Value.c0.z));
         public float3 Up => math.normalizesafe(new float3(Value.c1.x, Value.c1.y, Value.c1.z));
         public float3 Forward => math.normalizesafe(new float3(Value.c2.x, Value.c2.y, Value.c2.z));
         public float3 Position => new float3(Value.c3.x, Value.c3.y, Value.c3.z);

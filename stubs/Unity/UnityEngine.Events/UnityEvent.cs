@@ -5,8 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
@@ -21,7 +19,6 @@ namespace UnityEngine.Events
         public void AddPersistentListener(Action call) => AddPersistent(call);
         protected void AddPersistent(Delegate call) { if (call != null) (persistent ??= new List<Delegate>()).Add(call); }
         protected void AddCall(Delegate call) { if (call != null) (runtime ??= new List<Delegate>()).Add(call); }
-        protected void RemoveCall(Delegate call) => runtime?.Remove(call);
 
         protected Delegate[] Calls()
         {
@@ -46,7 +43,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => AddCall(call);
-        public void RemoveListener(UnityAction call) => RemoveCall(call);
         public void Invoke()
         {
             foreach (var d in Calls())
@@ -58,38 +54,21 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddPersistentListener(Action<T0> call) => AddPersistent(call);
-        public void AddListener(UnityAction<T0> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
         public void Invoke(T0 arg0)
         {
             foreach (var d in Calls())
-                if (d is UnityAction<T0> u) u(arg0); else if (d is Action<T0> a) a(arg0); else ((Action)d)();
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddPersistentListener(Action<T0, T1> call) => AddPersistent(call);
-        public void AddListener(UnityAction<T0, T1> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveCall(call);
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (var d in Calls())
-                if (d is UnityAction<T0, T1> u) u(arg0, arg1); else if (d is Action<T0, T1> a) a(arg0, arg1); else ((Action)d)();
+                if (d is Action<T0> a) a(arg0); else ((Action)d)();
         }
     }
 
     [Serializable]
     public partial class UnityEvent<T0, T1, T2> : UnityEventBase
     {
-        public void AddPersistentListener(Action<T0, T1, T2> call) => AddPersistent(call);
         public void AddListener(UnityAction<T0, T1, T2> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveCall(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
             foreach (var d in Calls())
-                if (d is UnityAction<T0, T1, T2> u) u(arg0, arg1, arg2); else if (d is Action<T0, T1, T2> a) a(arg0, arg1, arg2); else ((Action)d)();
+                if (d is UnityAction<T0, T1, T2> u) u(arg0, arg1, arg2); else ((Action)d)();
         }
     }
 
@@ -98,7 +77,6 @@ namespace UnityEngine.Events
     {
         public void AddPersistentListener(Action<T0, T1, T2, T3> call) => AddPersistent(call);
         public void AddListener(UnityAction<T0, T1, T2, T3> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => RemoveCall(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3)
         {
             foreach (var d in Calls())

@@ -11,7 +11,7 @@ namespace UnityEngine.InputSystem
 
     public partial struct InputBinding
     {
-        public string name, id, path, overridePath, interactions, processors, groups, action;
+        public string name, path, overridePath, action;
         public bool isComposite, isPartOfComposite;
         public string effectivePath => overridePath ?? path;
 
@@ -40,23 +40,20 @@ namespace UnityEngine.InputSystem
 
     public partial class InputAction
     {
-        public string name, id, expectedControlType;
+        public string name, id;
         public InputActionType type;
         public InputActionMap actionMap { get; internal set; }
         internal InputBinding[] m_Bindings = new InputBinding[0];
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings);
         public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public event Action<CallbackContext> started, performed, canceled;
         Vector2 m_Value;
         bool m_Active;
 
-        public TValue ReadValue<TValue>() => Convert<TValue>(m_Value);
-
         public void Enable()
         {
             if (enabled) return;
-            enabled = true; phase = InputActionPhase.Waiting; m_Value = new Vector2(0, 0); m_Active = false;
+            enabled = true; m_Value = new Vector2(0, 0); m_Active = false;
             Host.InputRuntime.live.Add(this);
         }
 
@@ -65,7 +62,7 @@ namespace UnityEngine.InputSystem
             if (!enabled) return;
             Host.InputRuntime.live.Remove(this);
             if (m_Active) { m_Active = false; m_Value = new Vector2(0, 0); Fire(InputActionPhase.Canceled); }
-            enabled = false; phase = InputActionPhase.Disabled;
+            enabled = false;
         }
 
         internal static TValue Convert<TValue>(Vector2 v)
@@ -132,12 +129,10 @@ namespace UnityEngine.InputSystem
 
         void Fire(InputActionPhase p)
         {
-            phase = p;
             var ctx = new CallbackContext(this, p, m_Value);
             var handler = p == InputActionPhase.Started ? started : p == InputActionPhase.Performed ? performed : canceled;
             try { handler?.Invoke(ctx); }
             catch (Exception e) { Debug.LogError(e); }
-            if (p == InputActionPhase.Canceled || (p == InputActionPhase.Performed && !m_Active)) phase = InputActionPhase.Waiting;
         }
 
         public partial struct CallbackContext
@@ -145,7 +140,6 @@ namespace UnityEngine.InputSystem
             readonly Vector2 m_Value;
             public InputAction action { get; }
             public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
             public bool canceled => phase == InputActionPhase.Canceled;
             internal CallbackContext(InputAction a, InputActionPhase p, Vector2 v) { action = a; phase = p; m_Value = v; }

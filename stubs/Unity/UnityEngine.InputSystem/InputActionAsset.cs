@@ -2,16 +2,13 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
     public partial class InputActionMap
     {
-        public string name, id;
+        public string name;
         internal readonly List<InputAction> m_Actions = new List<InputAction>();
-        public InputActionAsset asset { get; internal set; }
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(m_Actions.ToArray());
         public void Enable() { foreach (var a in m_Actions) a.Enable(); }
         public void Disable() { foreach (var a in m_Actions) a.Disable(); }
     }
@@ -19,7 +16,6 @@ namespace UnityEngine.InputSystem
     public partial class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
 
         internal IEnumerable<InputAction> AllActions()
         {
@@ -56,13 +52,13 @@ namespace UnityEngine.InputSystem
             if (!root.TryGetProperty("maps", out var maps)) return asset;
             foreach (var jm in maps.EnumerateArray())
             {
-                var map = new InputActionMap { name = Str(jm, "name"), id = Str(jm, "id"), asset = asset };
+                var map = new InputActionMap { name = Str(jm, "name") };
                 asset.m_Maps.Add(map);
                 if (jm.TryGetProperty("actions", out var acts))
                     foreach (var ja in acts.EnumerateArray())
                     {
                         Enum.TryParse(Str(ja, "type") ?? "Value", true, out InputActionType t);
-                        map.m_Actions.Add(new InputAction { name = Str(ja, "name"), id = Str(ja, "id"), type = t, expectedControlType = Str(ja, "expectedControlType"), actionMap = map });
+                        map.m_Actions.Add(new InputAction { name = Str(ja, "name"), id = Str(ja, "id"), type = t, actionMap = map });
                     }
                 if (!jm.TryGetProperty("bindings", out var binds)) continue;
                 var lists = new Dictionary<InputAction, List<InputBinding>>();
@@ -70,8 +66,7 @@ namespace UnityEngine.InputSystem
                 {
                     var b = new InputBinding
                     {
-                        name = Str(jb, "name"), id = Str(jb, "id"), path = Str(jb, "path"), interactions = Str(jb, "interactions"),
-                        processors = Str(jb, "processors"), groups = Str(jb, "groups"), action = Str(jb, "action"),
+                        name = Str(jb, "name"), path = Str(jb, "path"), action = Str(jb, "action"),
                         isComposite = Bool(jb, "isComposite"), isPartOfComposite = Bool(jb, "isPartOfComposite"),
                     };
                     string an = b.action ?? "";

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
@@ -17,8 +16,6 @@ namespace UnityEngine.InputSystem
             get => m_Actions;
             set { var on = m_Wired != null; Unwire(); m_Actions = value; if (on) Wire(); }
         }
-
-        public ReadOnlyArray<ActionEvent> actionEvents => new ReadOnlyArray<ActionEvent>(m_Events.ToArray());
 
         /// <summary>Host-only: the event of an action ("Action" or "Map/Action"), created on first use; wire it with AddListener.</summary>
         public ActionEvent GetEvent(string actionName)

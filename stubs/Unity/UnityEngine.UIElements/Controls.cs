@@ -56,8 +56,8 @@ namespace UnityEngine.UIElements
             {
                 var v = Coerce(value);
                 if (EqualityComparer<TValueType>.Default.Equals(current, v)) return;
-                var old = current; current = v;
-                Dispatch(this, new ChangeEvent<TValueType> { previousValue = old, newValue = v });
+                current = v;
+                Dispatch(this, new ChangeEvent<TValueType> { newValue = v });
             }
         }
         public virtual void SetValueWithoutNotify(TValueType newValue) => current = Coerce(newValue);
@@ -80,11 +80,6 @@ namespace UnityEngine.UIElements
     public partial class DropdownField : BaseField<string>
     {
         public List<string> choices { get; set; } = new List<string>();
-        public int index
-        {
-            get => choices.IndexOf(value);
-            set => this.value = value >= 0 && value < choices.Count ? choices[value] : null;
-        }
     }
 
     // Expanded while value is true; a click on its header (the foldout itself) flips it.
@@ -103,8 +98,6 @@ namespace UnityEngine.UIElements
     public partial class ProgressBar : BaseField<float>
     {
         public string title { get; set; } = "";
-        public float lowValue { get; set; } = 0f;
-        public float highValue { get; set; } = 100f;
         internal override string ScreenLine => string.IsNullOrEmpty(title) ? ValueText : title + ": " + ValueText;
     }
 

@@ -9,26 +9,18 @@ namespace UnityEngine.UIElements
 
     public abstract partial class EventBase
     {
-        internal bool stopped, bubbles = true, pointer;
+        internal bool bubbles = true, pointer;
         public IEventHandler target { get; internal set; }
         public IEventHandler currentTarget { get; internal set; }
-        public void StopPropagation() => stopped = true;
     }
 
-    public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
-    internal partial interface IPointerEventData { void SetLocal(Rect currentTargetBound); }
-
-    public abstract partial class PointerEventBase<T> : EventBase<T>, IPointerEventData where T : PointerEventBase<T>, new()
+    public abstract partial class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         protected PointerEventBase() { pointer = true; }
         public Vector3 position { get; internal set; }
-        public Vector3 localPosition { get; internal set; }
         public int button { get; internal set; }
-        void IPointerEventData.SetLocal(Rect b) => localPosition = new Vector3(position.x - b.x, position.y - b.y, 0);
     }
 
     public partial class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
@@ -40,7 +32,6 @@ namespace UnityEngine.UIElements
 
     public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 }

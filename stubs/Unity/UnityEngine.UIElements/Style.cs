@@ -17,7 +17,6 @@ namespace UnityEngine.UIElements
         public float value; public LengthUnit unit;
         public Length(float value, LengthUnit unit = LengthUnit.Pixel) { this.value = value; this.unit = unit; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
     }
 
     public partial struct StyleLength
@@ -31,10 +30,9 @@ namespace UnityEngine.UIElements
 
     public partial struct StyleEnum<T> where T : struct, IConvertible
     {
-        public T value; public StyleKeyword keyword;
-        public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
+        public T value;
+        public StyleEnum(T v) { value = v; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T> { keyword = k };
     }
 
     public partial struct Background
@@ -47,7 +45,6 @@ namespace UnityEngine.UIElements
     {
         public Background value; public StyleKeyword keyword;
         public StyleBackground(Texture2D v) { value = Background.FromTexture2D(v); keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground { keyword = k };
     }
 

@@ -67,7 +67,7 @@ namespace UnityEngine.UIElements
                     var s = new Slider { label = A("label"), lowValue = F("low-value", 0), highValue = F("high-value", 10) };
                     s.SetValueWithoutNotify(F("value", 0)); e = s; break;
                 case "ProgressBar":
-                    var pb = new ProgressBar { title = A("title") ?? "", lowValue = F("low-value", 0), highValue = F("high-value", 100) };
+                    var pb = new ProgressBar { title = A("title") ?? "" };
                     pb.SetValueWithoutNotify(F("value", 0)); e = pb; break;
                 case "Toggle":
                     var t = new Toggle { label = A("label") };

@@ -24,7 +24,6 @@ namespace UnityEngine.UIElements
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
         public void SetEnabled(bool value) => enabledSelf = value;
-        public bool visible { get => style.visibility.value != Visibility.Hidden; set => style.visibility = value ? Visibility.Visible : Visibility.Hidden; }
 
         // ---- hierarchy ----
         public int childCount => kids.Count;
@@ -54,7 +53,6 @@ namespace UnityEngine.UIElements
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string className) => classes.Contains(className);
-        public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
 
         // ---- queries (the element itself included, depth first) ----
         public T Q<T>(string name = null, string className = null) where T : VisualElement => Query<T>(name, className).First();
@@ -86,14 +84,13 @@ namespace UnityEngine.UIElements
             e.target = target;
             var path = new List<VisualElement>();
             for (var p = target; p != null && (e.bubbles || path.Count == 0); p = p.parent) path.Add(p);
-            for (int i = path.Count - 1; i >= 0 && !e.stopped; i--) path[i].Run(e, true);
-            for (int i = 0; i < path.Count && !e.stopped; i++) path[i].Run(e, false);
+            for (int i = path.Count - 1; i >= 0; i--) path[i].Run(e, true);
+            for (int i = 0; i < path.Count; i++) path[i].Run(e, false);
         }
         void Run(EventBase e, bool trickle)
         {
             if (e.pointer && !enabledInHierarchy) return; // disabled elements get no pointer events
             e.currentTarget = this;
-            if (e is IPointerEventData pe) pe.SetLocal(worldBound);
             foreach (var h in handlers.ToArray())
                 if (h.trickle == trickle && h.type == e.GetType())
                 {
@@ -166,8 +163,6 @@ namespace UnityEngine.UIElements
                 return parent.ChildRects(parent.worldBound).Find(t => t.e == this).r;
             }
         }
-        public Rect layout { get { var w = worldBound; var p = parent?.worldBound ?? new Rect(0, 0, 0, 0); return new Rect(w.x - p.x, w.y - p.y, w.width, w.height); } }
-        public Rect contentRect { get { var w = worldBound; return new Rect(0, 0, w.width, w.height); } }
 
         internal VisualElement PickIn(Vector2 point, Rect me)
         {
@@ -200,7 +195,6 @@ namespace UnityEngine.UIElements
         public UQueryBuilder(VisualElement root, string name, string className) { this.root = root; this.name = name; this.className = className; }
         public List<T> ToList() { var l = new List<T>(); root?.Collect(name, className, l); return l; }
         public T First() { var l = ToList(); return l.Count > 0 ? l[0] : null; }
-        public void ForEach(Action<T> action) => ToList().ForEach(action);
     }
 
     public partial interface IPanel

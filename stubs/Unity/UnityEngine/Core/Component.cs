@@ -15,11 +15,8 @@ namespace UnityEngine
         internal override void SetName(string value) { if (m_Go != null) m_Go.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
     }
 
@@ -37,8 +34,6 @@ namespace UnityEngine
                 if (m_Go != null) Runtime.Refresh(this);
             }
         }
-
-        public bool isActiveAndEnabled => !m_Destroyed && m_Go != null && m_Enabled && m_Go.activeInHierarchy;
     }
 
     /// <summary>Player messages (Awake, OnEnable, Start, Update, ...) are found by name on subclasses, private too.</summary>

@@ -9,19 +9,18 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        static float dt, udt, t, scale = 1f, fixedDt = 0.02f;
+        static float dt, udt, t, fixedDt = 0.02f;
         internal static bool inFixed;
 
-        /// <summary>The frame's scaled step; the fixed step inside FixedUpdate.</summary>
+        /// <summary>The frame's step; the fixed step inside FixedUpdate.</summary>
         public static float deltaTime => inFixed ? fixedDt : dt;
         public static float unscaledDeltaTime => udt;
         public static float time => t;
-        public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
         public static float fixedDeltaTime { get => fixedDt; set => fixedDt = value; }
         public static int frameCount { get; private set; }
 
-        internal static void Reset() { frameCount = 0; dt = udt = t = 0f; scale = 1f; fixedDt = 0.02f; inFixed = false; }
-        internal static void BeginFrame(float step) { frameCount++; udt = step; dt = step * scale; t += dt; }
+        internal static void Reset() { frameCount = 0; dt = udt = t = 0f; fixedDt = 0.02f; inFixed = false; }
+        internal static void BeginFrame(float step) { frameCount++; udt = step; dt = step; t += dt; }
     }
 
     public static partial class Debug
@@ -45,9 +44,6 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
-        internal static void Reset() => targetFrameRate = -1;
     }
 
     public partial struct RefreshRate

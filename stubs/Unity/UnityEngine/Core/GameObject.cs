@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -22,10 +21,6 @@ namespace UnityEngine
             Runtime.objects.Add(this);
             tr = new Transform();
             Runtime.Attach(this, tr);
-        }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         internal GameObject Alive() => m_Destroyed ? throw new MissingReferenceException("The GameObject has been m_Destroyed but you are still trying to access it.") : this;
@@ -80,11 +75,6 @@ namespace UnityEngine
             if (!includeInactive && !g.activeInHierarchy) return;
             foreach (var c in g.comps) if (!c.m_Destroyed && c is T t) list.Add(t);
             foreach (var ch in g.tr.m_Children) Collect(ch.m_Go, includeInactive, list);
-        }
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
         }
         public T GetComponentInParent<T>(bool includeInactive = false)
         {

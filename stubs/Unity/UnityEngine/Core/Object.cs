@@ -29,12 +29,9 @@ namespace UnityEngine
             if (!Dead(obj)) Runtime.destroys.Add((obj, Time.time + Math.Max(0f, t)));
         }
 
-        public static void DestroyImmediate(Object obj) => Runtime.DestroyNow(obj);
-
         public static T Instantiate<T>(T original) where T : Object => Runtime.Clone(original, null, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Runtime.Clone(original, parent, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Runtime.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Runtime.Clone(original, parent, true, position, rotation);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
@@ -47,7 +44,6 @@ namespace UnityEngine
 
     public partial class MissingReferenceException : Exception
     {
-        public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
     }
 }

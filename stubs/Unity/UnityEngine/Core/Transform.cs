@@ -47,7 +47,6 @@ namespace UnityEngine
             var l = Quaternion.Inverse(lr) * ((m_Parent is null ? p : m_Parent.InverseTransformPoint(p)) - lp);
             return Vector3.Scale(l, Inv(ls));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         static Vector3 Inv(Vector3 s) => new Vector3(s.x == 0 ? 0 : 1 / s.x, s.y == 0 ? 0 : 1 / s.y, s.z == 0 ? 0 : 1 / s.z);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), relativeTo);
@@ -59,7 +58,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public Transform root => m_Parent is null ? this : m_Parent.root;
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
         public bool IsChildOf(Transform parent)

@@ -10,7 +10,6 @@ namespace UnityEngine
         public const float Rad2Deg = 180f / MathF.PI;
 
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
@@ -52,8 +51,6 @@ namespace UnityEngine
     {
         /// <summary>Uniform in [0, 1], both ends included.</summary>
         public static float value => (float)(System.Random.Shared.Next(0, 16777217) / 16777216.0);
-        /// <summary>Uniform in [min, max] (floats include max).</summary>
-        public static float Range(float min, float max) => min + (max - min) * value;
         /// <summary>Uniform in [min, max): the int overload excludes max; max &lt;= min gives min.</summary>
         public static int Range(int min, int max) => max <= min ? min : System.Random.Shared.Next(min, max);
     }

@@ -71,7 +71,7 @@ namespace UnityEngine
     [Serializable]
     public partial struct Matrix4x4
     {
-        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+        public float m00, m10, m20, m01, m11, m21, m02, m12, m22, m03, m13, m23, m33;
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {

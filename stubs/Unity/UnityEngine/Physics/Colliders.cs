@@ -38,7 +38,6 @@ namespace UnityEngine
 
         /// <summary>The shape in local space: centre and half extents (before the transform's scale).</summary>
         internal virtual void Shape(out Vector3 center, out Vector3 half) { center = Vector3.zero; half = new Vector3(0.5f, 0.5f, 0.5f); }
-        internal virtual float SphereRadius() => -1f;
 
         internal virtual Obb Box()
         {
@@ -54,23 +53,6 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public Vector3 size = new Vector3(1, 1, 1);
         internal override void Shape(out Vector3 c, out Vector3 h) { c = center; h = size * 0.5f; }
-    }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center = Vector3.zero;
-        public float radius = 0.5f;
-        internal override float SphereRadius()
-        {
-            Vector3 s = transform.lossyScale;
-            return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-        }
-        /// <summary>For box tests: the cube holding the sphere.</summary>
-        internal override Obb Box()
-        {
-            float r = SphereRadius();
-            return new Obb(transform.position + Geo.Rot(transform.rotation, Geo.Mul(center, transform.lossyScale)), new Vector3(r, r, r), transform.rotation);
-        }
     }
 
     /// <summary>No meshes here: the shape is the unit box under the transform (its scale gives the size).</summary>
@@ -108,13 +90,8 @@ namespace UnityEngine
 
     public partial class ControllerColliderHit
     {
-        public CharacterController controller { get; internal set; }
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public Vector3 moveDirection { get; internal set; }
-        public GameObject gameObject => collider.gameObject;
-        public Rigidbody rigidbody => collider.attachedRigidbody;
     }
 
     /// <summary>A capsule kept as the box radius x height x radius at center; Move slides it along what it meets.</summary>
@@ -123,7 +100,6 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public float height = 2f;
         public float radius = 0.5f;
-        public bool isGrounded { get; private set; }
 
         const float Contact = 0.001f;
 
@@ -148,12 +124,11 @@ namespace UnityEngine
                 float go = Math.Max(0f, hit.distance - Contact);
                 pos = pos + dir * go;
                 flags |= hit.normal.y > 0.5f ? CollisionFlags.Below : hit.normal.y < -0.5f ? CollisionFlags.Above : CollisionFlags.Sides;
-                hits.Add(new ControllerColliderHit { controller = this, collider = hit.collider, point = hit.point, normal = hit.normal, moveDirection = Geo.Norm(motion) });
+                hits.Add(new ControllerColliderHit { collider = hit.collider, moveDirection = Geo.Norm(motion) });
                 rem = dir * (len - go);
                 rem = rem - hit.normal * Geo.Dot(rem, hit.normal);
             }
             transform.position = pos;
-            isGrounded = (flags & CollisionFlags.Below) != 0;
             foreach (var h in hits)
                 foreach (var mb in GetComponents<MonoBehaviour>())
                     Host.Player.SendMessageTo(mb, "OnControllerColliderHit", h);

@@ -13,7 +13,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static partial class Physics
@@ -33,7 +32,7 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var box = new Obb(center, halfExtents, orientation);
-            return Live(layerMask, queryTriggerInteraction).Where(c => Geo.Overlap(box, -1f, c.Box(), c.SphereRadius())).ToArray();
+            return Live(layerMask, queryTriggerInteraction).Where(c => Geo.Overlap(box, c.Box())).ToArray();
         }
 
         /// <summary>Enabled colliders of active objects on the mask's layers (triggers unless ignored).</summary>
@@ -52,9 +51,7 @@ namespace UnityEngine
             foreach (var c in colliders)
             {
                 Obb b = c.Box();
-                float r = c.SphereRadius();
-                bool ok = ray && r >= 0 ? Geo.RaySphere(a.c, d, b.c, r, out float t, out Vector3 n) : Geo.Sweep(a, d, b, out t, out n);
-                if (!ok || t > best) continue;
+                if (!Geo.Sweep(a, d, b, out float t, out Vector3 n) || t > best) continue;
                 best = t; found = true;
                 Vector3 at = a.c + d * t;
                 hit = new RaycastHit { distance = t, normal = n, collider = c, point = ray ? at : Geo.Closest(b, at) };
@@ -91,7 +88,6 @@ namespace UnityEngine
             Vector3 t = Cross(u, v) * 2f;
             return v + t * q.w + Cross(u, t);
         }
-        public static Quaternion Inv(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         static List<Vector3> Axes(Obb a, Obb b)
         {
@@ -113,12 +109,9 @@ namespace UnityEngine
             return q;
         }
 
-        /// <summary>Overlap test; a radius >= 0 makes that side a sphere at its centre.</summary>
-        public static bool Overlap(Obb a, float ra, Obb b, float rb)
+        /// <summary>Overlap test of two boxes on the separating axes.</summary>
+        public static bool Overlap(Obb a, Obb b)
         {
-            if (ra >= 0 && rb >= 0) { Vector3 d = a.c - b.c; return Dot(d, d) <= (ra + rb) * (ra + rb); }
-            if (rb >= 0) { Vector3 d = Closest(a, b.c) - b.c; return Dot(d, d) <= rb * rb; }
-            if (ra >= 0) { Vector3 d = Closest(b, a.c) - a.c; return Dot(d, d) <= ra * ra; }
             Vector3 diff = b.c - a.c;
             foreach (var n in Axes(a, b))
                 if (Math.Abs(Dot(diff, n)) > a.Radius(n) + b.Radius(n)) return false;
@@ -144,17 +137,6 @@ namespace UnityEngine
             }
             if (enter < 0) return false;
             t = enter;
-            return true;
-        }
-
-        public static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 normal)
-        {
-            t = 0; normal = Vector3.zero;
-            Vector3 m = o - c;
-            float b = Dot(m, d), cc = Dot(m, m) - r * r, disc = b * b - cc;
-            if (cc <= 0 || b > 0 || disc < 0) return false;
-            t = -b - MathF.Sqrt(disc);
-            normal = Norm(o + d * t - c);
             return true;
         }
     }

@@ -9,11 +9,10 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
+        public float fieldOfView = 60f, farClipPlane = 1000f, depth;
         public RenderTexture targetTexture;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int cullingMask = -1;
 
         /// <summary>Host-readable: how often Render ran, and the commands its last run recorded.</summary>
         public int RenderCount { get; private set; }
@@ -44,9 +43,9 @@ namespace UnityEngine
         public void Render()
         {
             RenderCount++;
-            var cmd = new CommandBuffer { name = "Render " + name };
-            var target = new RTHandle(targetTexture, "CameraTarget");
-            var hd = new HDCamera { camera = this };
+            var cmd = new CommandBuffer();
+            var target = new RTHandle();
+            var hd = new HDCamera();
             foreach (var volume in Host.Player.Components<Volume>().Where(v => v.isGlobal && v.profile != null).OrderBy(v => v.priority).ToList())
                 foreach (var pp in volume.profile.components.OfType<CustomPostProcessVolumeComponent>().Where(c => c.active).ToList())
                 {

@@ -5,10 +5,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public enum CustomPostProcessInjectionPoint { AfterOpaqueAndSky = 0, BeforeTAA = 3, BeforePostProcess = 1, AfterPostProcessBlurs = 4, AfterPostProcess = 2 }
 
-    public partial class HDCamera
-    {
-        public Camera camera;
-    }
+    public partial class HDCamera { }
 
     /// <summary>Camera.Render calls Setup once, then Render while the component is active.</summary>
     public abstract partial class CustomPostProcessVolumeComponent : VolumeComponent
@@ -30,20 +27,13 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public partial class LiftGammaGain : VolumeComponent
     {
-        public Vector4Parameter lift = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
         public Vector4Parameter gamma = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
         public Vector4Parameter gain = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
     }
 
-    public partial class Bloom : VolumeComponent
-    {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-    }
+    public partial class Bloom : VolumeComponent { }
 
-    public partial class MotionBlur : VolumeComponent
-    {
-        public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
-    }
+    public partial class MotionBlur : VolumeComponent { }
 
     public partial class HDAdditionalCameraData : MonoBehaviour
     {

@@ -58,7 +58,6 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        public bool enabled = true;
         [SerializeField] Material[] mats = new Material[0];
         Material instance;
 

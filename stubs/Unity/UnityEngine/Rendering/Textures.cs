@@ -1,4 +1,4 @@
-// Stand-in for Unity's textures (engine host): no pixels; textures keep their size and what was read into them.
+// Stand-in for Unity's textures (engine host): no pixels; textures keep their size.
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20 }
@@ -11,15 +11,12 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        /// <summary>Host-readable: the render texture the last ReadPixels read from (null = the screen).</summary>
-        public RenderTexture ReadFrom { get; private set; }
-
         public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true, bool linear = false)
         {
             this.width = width; this.height = height;
         }
 
-        public void ReadPixels(Rect source, int destX, int destY) => ReadFrom = RenderTexture.active;
+        public void ReadPixels(Rect source, int destX, int destY) { }
         public void Apply() { }
 
         static Texture2D white;
@@ -31,22 +28,14 @@ namespace UnityEngine
     {
         public int depth { get; set; }
         public static RenderTexture active { get; set; }
-        /// <summary>Host-readable: temporaries taken by GetTemporary and not yet released.</summary>
-        public static int TemporariesInUse { get; private set; }
 
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0)
-        {
-            TemporariesInUse++;
-            return new RenderTexture(width, height, depthBuffer) { name = "TempBuffer" };
-        }
+            => new RenderTexture(width, height, depthBuffer) { name = "TempBuffer" };
 
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp != null) TemporariesInUse--;
-        }
+        public static void ReleaseTemporary(RenderTexture temp) { }
 
-        internal static void ResetStatics() { active = null; TemporariesInUse = 0; }
+        internal static void ResetStatics() => active = null;
     }
 }

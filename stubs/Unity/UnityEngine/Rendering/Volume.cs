@@ -83,13 +83,6 @@ namespace UnityEngine.Rendering
         public override float value { get => m_Value; set => m_Value = Math.Clamp(value, min, max); }
     }
 
-    public partial class MinFloatParameter : FloatParameter
-    {
-        public float min;
-        public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
-        public override float value { get => m_Value; set => m_Value = Math.Max(value, min); }
-    }
-
     public partial class TextureParameter : VolumeParameter<Texture>
     {
         public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { }
@@ -100,18 +93,15 @@ namespace UnityEngine.Rendering
         public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    /// <summary>A render-texture handle; here it names the camera target it stands for.</summary>
+    /// <summary>A render-texture handle; here only a token for the camera target.</summary>
     public partial class RTHandle
     {
-        public RenderTexture rt { get; }
-        public string name { get; }
-        internal RTHandle(RenderTexture rt, string name) { this.rt = rt; this.name = name; }
+        internal RTHandle() { }
     }
 
     /// <summary>Records the blits issued into it (host-readable Blits).</summary>
     public partial class CommandBuffer
     {
-        public string name { get; set; }
         public List<(RTHandle source, RTHandle destination, Material material, int pass)> Blits { get; } = new List<(RTHandle, RTHandle, Material, int)>();
     }
 

@@ -32,7 +32,7 @@ namespace Host
             if (now != null) VisualElement.Dispatch(now, new PointerMoveEvent { position = PointerAt3 });
         }
 
-        // Finds the named element on the shown documents (last enabled first), points at its centre and clicks it.
+        // Finds the named element (or a button by its text) on the shown documents (last enabled first), points at its centre and clicks it.
         public static bool Click(string elementName)
         {
             var el = Shown(elementName);
@@ -59,7 +59,8 @@ namespace Host
             var docs = Panel.Shared.visualTree.kids.ToArray();
             for (int i = docs.Length - 1; i >= 0; i--)
             {
-                var el = docs[i].Query<VisualElement>(elementName).ToList().Find(e => e.ShownInHierarchy());
+                var el = docs[i].Query<VisualElement>(elementName).ToList().Find(e => e.ShownInHierarchy())
+                    ?? docs[i].Query<Button>().ToList().Find(b => b.text == elementName && b.ShownInHierarchy()); // an unnamed button by its text
                 if (el != null) return el;
             }
             return null;

@@ -486,7 +486,9 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.True(Until(() => File.Exists(file) && new FileInfo(file).Length > 2));
         pm.TestLoad();
         Assert.True(Until(() => crate == null && Placed("Supply Crate").Length == 1));
+        var first = Placed("Supply Crate").Single();
         pm.TestLoad();
+        Assert.True(Until(() => first == null && Placed("Supply Crate").Length > 0));
         Frames(5);
         Assert.Equal(spot.ToString(), Placed("Supply Crate").Single().transform.position.ToString());
         pm.ClearAllPlacements();

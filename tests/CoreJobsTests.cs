@@ -25,24 +25,6 @@ public abstract class CoreTestBase : GameTest
     protected static T El<T>(string name) where T : VisualElement =>
         Player.Components<UIDocument>().Select(d => d.rootVisualElement?.Q<T>(name)).FirstOrDefault(e => e != null);
 
-    protected string SaveFile(string name) => Path.Combine(dataDir, "Saves", name + ".ledzip");
-
-    /// <summary>Runs the change, then waits until it has rewritten the save file and the writer let go of it.</summary>
-    protected bool Saves(string name, System.Action change)
-    {
-        string path = SaveFile(name);
-        var before = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : System.DateTime.MinValue;
-        change();
-        bool done = Until(() =>
-        {
-            if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) == before) return false;
-            try { using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None); return f.Length > 0; }
-            catch (IOException) { return false; }
-        });
-        Frames(2);
-        return done;
-    }
-
     protected static PlayerControl Control => Core.FindInChildrenByName("Player").GetComponent<PlayerControl>();
     protected static Transform PlayerT => Core.FindInChildrenByName("Player").transform;
 

@@ -55,6 +55,24 @@ public abstract class GameTest : IDisposable
         }
     }
 
+    protected string SaveFile(string name) => Path.Combine(dataDir, "Saves", name + ".ledzip");
+
+    /// <summary>Runs the change, then waits until it has rewritten the save file and the writer let go of it.</summary>
+    protected bool Saves(string name, Action change)
+    {
+        string path = SaveFile(name);
+        var before = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+        change();
+        bool done = Until(() =>
+        {
+            if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) == before) return false;
+            try { using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None); return f.Length > 0; }
+            catch (IOException) { return false; }
+        });
+        Frames(2);
+        return done;
+    }
+
     protected static void Frames(int n) => Player.Run(n);
 
     /// <summary>Steps frames (paced in real time, so Task.Delay can pass) until the condition holds.</summary>

@@ -481,9 +481,7 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Equal(spot.ToString(), crate.transform.position.ToString());
 
         // Save, then load twice: the placement comes back from the label's prefabs, once.
-        string file = Path.Combine(dataDir, "Saves", "placements.ledzip");
-        pm.TestSave();
-        Assert.True(Until(() => File.Exists(file) && new FileInfo(file).Length > 2));
+        Assert.True(Saves("placements", pm.TestSave));
         pm.TestLoad();
         Assert.True(Until(() => crate == null && Placed("Supply Crate").Length == 1));
         var first = Placed("Supply Crate").Single();

@@ -178,10 +178,12 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Same(Inv.GetContainer(EquipmentSlot.Backpack), rifle.Container);
         Assert.Equal((new Vector2Int(1, 0), true, 2, 4), (rifle.GridPos, rifle.Rotated, rifle.W, rifle.H));
         Assert.Null(Grid("pouch").Q("Rifle"));
-        Assert.NotNull(Grid("backpack").Q("Rifle"));
+        // The turned tile lies over exactly its 2x4 cells.
+        var turned = Grid("backpack").Q("Rifle").worldBound;
+        Assert.Equal((bag.worldBound.x + 41, bag.worldBound.y + 1, 78f, 158f), (turned.x, turned.y, turned.width, turned.height));
 
-        // Drag it onto an equipment slot.
-        PointAt(Grid("backpack").Q("Rifle"));
+        // Drag it by its lowest cell onto an equipment slot.
+        Devices.Point(bag.worldBound.x + 45, bag.worldBound.y + 155);
         Devices.Press("<Mouse>/leftButton");
         PointAt(Doc("Inventory").Q("Equipment").Q("PrimaryA"));
         Devices.Release("<Mouse>/leftButton");
@@ -198,19 +200,24 @@ public class InventoryJobsTests : InventoryTestBase
         Begin();
         var rifle = Spawn(Bootstrap.RiflePrefab);
         Frames(1);
-        rifle.Take();
+        var pouch = Inv.GetPlayerPouch();
+        Inv.PlaceInGrid(rifle, pouch, pouch.Sections[0].Id, new Vector2Int(2, 0), true); // turned: cells x2-3, y0-3
         LoadLevel();
         Devices.Tap("<Keyboard>/tab");
         Frames(1);
         var root = Doc("Inventory");
+        var grid = root.Q(className: "inventory-grid").worldBound;
 
-        var tile = root.Q("Rifle");
-        PointAt(tile);
+        // F over a cell beside the turned tile opens nothing; over its lowest cell, the rifle's menu.
+        Devices.Point(grid.x + 60, grid.y + 60);
+        Devices.Tap("<Keyboard>/f");
+        Assert.Null(root.Q("InventoryPopup"));
+        Devices.Point(grid.x + 100, grid.y + 150);
         Devices.Tap("<Keyboard>/f");
         var popup = root.Q("InventoryPopup");
         Assert.NotNull(popup);
         Assert.Equal("Rifle", popup.Q<Label>("Title").text);
-        Assert.Equal((tile.worldBound.center.x + 4, tile.worldBound.center.y + 4), (popup.worldBound.x, popup.worldBound.y));
+        Assert.Equal((grid.x + 104, grid.y + 154), (popup.worldBound.x, popup.worldBound.y));
         Assert.Equal(new[] { "Inspect", "Drop" }, popup.Q("Container").Query<Button>().ToList().Select(b => b.text));
 
         ClickOn(popup.Q("Container").Query<Button>().ToList().Last());

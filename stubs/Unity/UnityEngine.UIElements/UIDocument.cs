@@ -1,8 +1,10 @@
 // Stand-in for Unity's UI Toolkit (engine host): UIDocument builds its tree from a UXML file on enable and drops it on disable.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using UnityEngine;
 
@@ -40,26 +42,47 @@ namespace UnityEngine.UIElements
     public partial class VisualTreeAsset : UnityEngine.Object
     {
         XElement xml;
+        string folder; // the UXML file's folder, where a <Style src="…"/> is looked up
 
         // Host-only: reads a UXML file (path relative to the program's folder, e.g. "UI/Options.uxml").
-        public static VisualTreeAsset FromFile(string path) =>
-            new VisualTreeAsset { xml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, path)).Root };
+        public static VisualTreeAsset FromFile(string path)
+        {
+            var full = Path.Combine(AppContext.BaseDirectory, path);
+            return new VisualTreeAsset { xml = XDocument.Load(full).Root, folder = Path.GetDirectoryName(full) };
+        }
 
         public TemplateContainer Instantiate() { var t = new TemplateContainer(); CloneTree(t); return t; }
 
         public void CloneTree(VisualElement target)
         {
-            if (xml != null) foreach (var x in xml.Elements()) { var e = Create(x); if (e != null) target.Add(e); }
+            if (xml != null) AddChildren(target, xml);
         }
 
-        static VisualElement Create(XElement x)
+        // A <Style src="…"/> gives its stylesheet's class rules to the element it stands in (the target at the top).
+        void AddChildren(VisualElement into, XElement parent)
+        {
+            foreach (var x in parent.Elements())
+                if (x.Name.LocalName == "Style") ReadStyleSheet(into, (string)x.Attribute("src"));
+                else { var e = Create(x); if (e != null) into.Add(e); }
+        }
+
+        // Only `rotate` in degrees under a single class selector is read, as whole quarter turns.
+        void ReadStyleSheet(VisualElement into, string src)
+        {
+            var uss = File.ReadAllText(Path.Combine(folder, src));
+            into.sheetTurns ??= new Dictionary<string, int>();
+            foreach (Match m in Regex.Matches(uss, @"\.([\w-]+)\s*\{[^}]*?\brotate\s*:\s*(-?[\d.]+)deg"))
+                into.sheetTurns[m.Groups[1].Value] = (int)MathF.Round(float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) / 90f);
+        }
+
+        VisualElement Create(XElement x)
         {
             string A(string n) => (string)x.Attribute(n);
             float F(string n, float d) => A(n) != null ? float.Parse(A(n), CultureInfo.InvariantCulture) : d;
             VisualElement e;
             switch (x.Name.LocalName)
             {
-                case "Template": case "Style": return null;
+                case "Template": return null;
                 case "Label": e = new Label(A("text") ?? ""); break;
                 case "Button": e = new Button { text = A("text") ?? "" }; break;
                 case "TextElement": e = new TextElement { text = A("text") ?? "" }; break;
@@ -87,7 +110,7 @@ namespace UnityEngine.UIElements
             if (A("class") != null) foreach (var c in A("class").Split(' ', StringSplitOptions.RemoveEmptyEntries)) e.AddToClassList(c);
             if (A("picking-mode") == "Ignore") e.pickingMode = PickingMode.Ignore;
             if (A("style") != null) ApplyStyle(e.style, A("style"));
-            foreach (var c in x.Elements()) { var k = Create(c); if (k != null) e.Add(k); }
+            AddChildren(e, x);
             return e;
         }
 

@@ -151,7 +151,8 @@ namespace UnityEngine.UIElements
             }
             return list;
         }
-        public Rect worldBound
+        // Laid out with every turn left out; worldBound then turns it by its own and its ancestors' turns.
+        internal Rect LayoutBound
         {
             get
             {
@@ -160,13 +161,48 @@ namespace UnityEngine.UIElements
                     var s = fillsParent ? new Vector2(ScreenW, ScreenH) : Measure(ScreenW, ScreenH, false);
                     return new Rect(0, 0, s.x, s.y);
                 }
-                return parent.ChildRects(parent.worldBound).Find(t => t.e == this).r;
+                return parent.ChildRects(parent.LayoutBound).Find(t => t.e == this).r;
+            }
+        }
+        public Rect worldBound
+        {
+            get
+            {
+                var r = LayoutBound;
+                for (var a = this; a != null; a = a.parent)
+                    if (a.Quarters != 0) r = Turn(r, a.LayoutBound.center, a.Quarters);
+                return r;
             }
         }
 
+        // ---- stylesheet turns: `rotate` of a class rule, in quarter turns clockwise about the element's centre ----
+        internal Dictionary<string, int> sheetTurns; // class → quarter turns, from a stylesheet referenced here
+        int Quarters
+        {
+            get
+            {
+                for (var a = this; a != null; a = a.parent)
+                    if (a.sheetTurns != null)
+                        foreach (var c in classes) if (a.sheetTurns.TryGetValue(c, out int q)) return q;
+                return 0;
+            }
+        }
+        static Vector2 Turn(Vector2 p, Vector2 c, int quarters)
+        {
+            for (int i = 0; i < (quarters % 4 + 4) % 4; i++) p = new Vector2(c.x - (p.y - c.y), c.y + (p.x - c.x));
+            return p;
+        }
+        static Rect Turn(Rect r, Vector2 c, int quarters)
+        {
+            Vector2 a = Turn(new Vector2(r.xMin, r.yMin), c, quarters), b = Turn(new Vector2(r.xMax, r.yMax), c, quarters);
+            return new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(a.x - b.x), Math.Abs(a.y - b.y));
+        }
+
+        // me is the unturned layout rect; the point is turned back into it before testing.
         internal VisualElement PickIn(Vector2 point, Rect me)
         {
             if (!Shown) return null;
+            point = Turn(point, me.center, -Quarters);
             if (ShowsChildren)
             {
                 var rects = ChildRects(me);
@@ -210,6 +246,6 @@ namespace UnityEngine.UIElements
         public VisualElement visualTree { get; } = new VisualElement { name = "PanelRoot", fillsParent = true, pickingMode = PickingMode.Ignore };
         Panel() { visualTree.ownPanel = this; }
         internal static void Reset() => Shared = new Panel();
-        public VisualElement Pick(Vector2 point) => visualTree.PickIn(point, visualTree.worldBound);
+        public VisualElement Pick(Vector2 point) => visualTree.PickIn(point, visualTree.LayoutBound);
     }
 }

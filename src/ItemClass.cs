@@ -199,17 +199,19 @@ public class Item : MonoBehaviour
         InspectorExtension.Inspect(gameObject);
     }
 
-    public void OnTake()
+    public async void OnTake()
     {
         // Checks space first so the failure message is shown without side effects; the logged
-        // count is the stack before Take moves it.
+        // count is what Take moved. A rest left lying is told after that message's time.
         int count = stackSize;
         if (TryTake(GameManager.instance.defaultInventory))
         {
-            Take();
-            UIDialogSystem.Instance.SendDialog($"Picking up {count} {displayName}", Dialog_Type.text);
+            bool whole = Take();
+            var shown = UIDialogSystem.Instance.ShowDialogAsync($"Picking up {(whole ? count : count - stackSize)} {displayName}", Dialog_Type.text);
+            if (whole) return;
+            await shown;
         }
-        else UIDialogSystem.Instance.SendDialog($"Not enough space in Inventory", Dialog_Type.error);
+        UIDialogSystem.Instance.SendDialog($"Not enough space in Inventory", Dialog_Type.error);
     }
 
     public bool Take()

@@ -105,6 +105,7 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.Contains("Picking up 30 Ammo Box", Screen);
         var ammo2 = Lying("Ammo Box");
         Serializer.Set(ammo2, "stackSize", 40);
+        Vector3 ammoSpot = ammo2.transform.position;
         PickUp(ammo2); // 30 + 40 of 60: 30 join the stack, the other 10 take the next free spot
         Frames(1);
         Assert.Equal(60, ammo.StackSize);
@@ -119,6 +120,16 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.True(rifle.gameObject.activeSelf);
         Assert.Contains("Not enough space in Inventory", Screen);
         Assert.Equal("error", DialogClass);
+
+        // With no free cell left, a stack that only partly fits moves what fits, the rest lies on and
+        // the player is told both.
+        for (int i = 0; i < 4; i++) Spawn(Bootstrap.PistolPrefab).Take();
+        var rest = Spawn(Bootstrap.AmmoPrefab, 60);
+        rest.transform.position = ammoSpot;
+        PickUp(rest);
+        Assert.Equal((60, 10, null, true), (ammo2.StackSize, rest.StackSize, rest.Container, rest.gameObject.activeSelf));
+        Assert.Contains("Picking up 50 Ammo Box", Screen);
+        Assert.True(Until(() => Screen.Contains("Not enough space in Inventory")), "the rest was not reported");
 
         // Wearables go to their free slot with their containers.
         var belt = Lying("Belt");

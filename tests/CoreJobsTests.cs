@@ -390,7 +390,6 @@ public class CoreJobsTests : CoreTestBase
         Assert.Equal(y, PlayerT.position.y, 2);
 
         var camX = Core.FindInChildrenByName("Camera_X").transform;
-        Devices.SetValue("<Mouse>/delta", 1, 0);
         float yaw = PlayerT.localEulerAngles.y;
         ControlManager.instance.SetMouseSensitivity(2f, 1f);
         Devices.SetValue("<Mouse>/delta", 31, 10);

@@ -418,10 +418,10 @@ public class CoreRulesTests : CoreTestBase
         Frames(20);
         Assert.InRange(animator.GetLayerWeight(1), 0.01f, 1f);
         float crouched = animator.GetLayerWeight(1);
-        Devices.SetValue("<Mouse>/scroll", 0, 1); // scroll up: one step less deep
+        Devices.SetValue("<Mouse>/scroll", 0, 1); // one notch up: one step less deep
         Devices.SetValue("<Mouse>/scroll", 0, 0);
         Frames(20);
-        Assert.True(animator.GetLayerWeight(1) < crouched);
+        Assert.Equal(crouched - 0.1f, animator.GetLayerWeight(1), 3);
         Devices.Release("<Keyboard>/c");
         Frames(20);
         Assert.Equal(0f, animator.GetLayerWeight(1));

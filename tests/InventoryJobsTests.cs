@@ -61,7 +61,7 @@ public abstract class InventoryTestBase : GameTest
 
     /// <summary>
     /// Turns the view with the mouse until the camera looks at the point, then lets the interactor
-    /// cast. The move starts with a tiny value: the first value of a move fires started and performed.
+    /// cast.
     /// </summary>
     protected static void LookAt(Vector3 point)
     {
@@ -70,7 +70,6 @@ public abstract class InventoryTestBase : GameTest
         Vector3 f = Camera.main.transform.forward, to = point - Camera.main.transform.position;
         float yaw = Wrap(Angle(to.x, to.z) - Angle(f.x, f.z));
         float up = Angle(to.y, MathF.Sqrt(to.x * to.x + to.z * to.z)) - Angle(f.y, MathF.Sqrt(f.x * f.x + f.z * f.z));
-        Devices.SetValue("<Mouse>/delta", 0.001f, 0);
         Devices.SetValue("<Mouse>/delta", yaw, up);
         Devices.SetValue("<Mouse>/delta", 0, 0);
         Frames(1);

@@ -67,8 +67,8 @@ public class Inspector_Handle : MonoBehaviour
 
     public void OnMove(UnityEngine.InputSystem.InputAction.CallbackContext context)
     {
-        if (!Inspector.Instance.busy) return;
-        // Stored and applied every Update until the action reports zero.
+        // Stored whatever the inspector's state, so a key released while idle clears it; Update
+        // applies it while busy until the action reports zero.
         moveInput = context.ReadValue<Vector2>();
     }
 }

@@ -15,13 +15,16 @@ public class GameManager : MonoBehaviour
     [Tooltip("Inventory that picked-up items go to.")]
     public PlayerInventory defaultInventory;
 
-    [Tooltip("While set, the player does not move, jump or look.")]
+    [Tooltip("While set, the player's controls ignore new move, jump and look input; a key held from before keeps him moving.")]
     [SerializeField] private bool locked;
 
     // Held apart from locked, so closing a menu does not end an interaction's hold and the reverse.
     private bool menuOpen;
 
-    /// <summary>Set by timed interactions; also true while a menu is open (UIManager.OnMenuStateChanged).</summary>
+    /// <summary>
+    /// While true, PlayerControl ignores new move, jump and look input; a key held from before keeps
+    /// the player moving. Set by timed interactions; also true while a menu is open (UIManager.OnMenuStateChanged).
+    /// </summary>
     public bool Locked { get => locked || menuOpen; set => locked = value; }
 
     [Tooltip("Vertical acceleration, negative = down.")]

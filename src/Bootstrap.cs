@@ -73,6 +73,9 @@ public static partial class Bootstrap
         var core = new GameObject("Core");
         core.SetActive(false);
 
+        // The project's graphics settings name an HDRP asset.
+        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<HDRenderPipelineAsset>();
+
         // --- Global volume with the overrides VideoManager and the glitch drive ---
         var volumeGo = Child(core, "Global Volume");
         var volume = volumeGo.AddComponent<Volume>();
@@ -187,8 +190,12 @@ public static partial class Bootstrap
         cameraX.transform.localPosition = new Vector3(0, 1.7f, 0);
         rig.camera = Child(cameraX, "MainCamera");
         rig.camera.AddComponent<Camera>();
-        rig.placementOrigin = Child(rig.camera, "PlacementOrigin");
-        rig.placementOrigin.transform.localPosition = new Vector3(0, -1.7f, 3f);
+        rig.camera.AddComponent<HDAdditionalCameraData>(); // HDRP gives every camera its data
+        // The placement origin turns with the root but not with the pitch: 3 m ahead at the feet, so
+        // the ray down from it finds the ground (not the top of what stands there) however far the
+        // player looks down.
+        rig.placementOrigin = Child(rig.root, "PlacementOrigin");
+        rig.placementOrigin.transform.localPosition = new Vector3(0, 0, 3f);
 
         // Equipment anchors: one per slot plus the hands, each at its place on the body (hands in
         // front, long guns on the back, pistols at the hips), registered with the inventory on Awake.
@@ -246,6 +253,7 @@ public static partial class Bootstrap
         Camera Cam(string name)
         {
             var camera = Child(go, name, false).AddComponent<Camera>();
+            camera.gameObject.AddComponent<HDAdditionalCameraData>();
             camera.transform.localPosition = new Vector3(-2, 0, 0);
             camera.transform.localRotation = Quaternion.Euler(0, 90, 0);
             return camera;

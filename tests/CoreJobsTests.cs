@@ -503,11 +503,11 @@ public class CoreJobsTests : CoreTestBase
 
     // Job 29
     [Fact]
-    public void RenderPipelineIsBuiltInWithoutAssetAndHdrpWithIt()
+    public void RenderPipelineIsHdrpFromTheStartAndBuiltInWithoutAsset()
     {
-        Assert.Equal(RenderPipelineType.BuiltIn, RenderPipelineChecker.Get());
-        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<HDRenderPipelineAsset>();
         Assert.Equal(RenderPipelineType.HDRP, RenderPipelineChecker.Get());
+        GraphicsSettings.defaultRenderPipeline = null;
+        Assert.Equal(RenderPipelineType.BuiltIn, RenderPipelineChecker.Get());
     }
 
     // Job 30

@@ -412,8 +412,10 @@ public class InventoryJobsTests : InventoryTestBase
         var iconCam = inspector.transform.Find("IconCamera").GetComponent<Camera>();
         var pos = inspector.transform.Find("Pos");
 
-        rifle.GenerateIcon();
+        var hdCam = iconCam.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
+        rifle.GenerateIcon(); // transparent: through the HDRP camera data, set back to sky after
         Assert.True(inspector.busy);
+        Assert.Equal(UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Color, hdCam.clearColorMode);
         Assert.Equal(1, pos.childCount);
         Assert.True(Until(() => rifle.IconIso != null));
         Assert.Equal((256, 256), (rifle.IconIso.width, rifle.IconIso.height));
@@ -422,8 +424,8 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(inspector.busy);
         Assert.False(iconCam.gameObject.activeSelf);
         Assert.Null(iconCam.targetTexture);
+        Assert.Equal(UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Sky, hdCam.clearColorMode);
 
-        var hdCam = iconCam.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
         var iso = inspector.CaptureIso(rifle.gameObject);
         Assert.Equal((UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Color, 0f),
             (hdCam.clearColorMode, hdCam.backgroundColorHDR.a));
@@ -447,6 +449,9 @@ public class InventoryJobsTests : InventoryTestBase
             .Where(c => c.name == name && c.GetComponent<PlacementTriggerReporter>() == null).Select(c => c.gameObject).ToArray();
         GameObject Ghost() => Player.Components<PlacementTriggerReporter>().SingleOrDefault()?.gameObject;
         void Key(string path) { Devices.Tap(path); Frames(3); }
+        UIManager.instance.CloseMenu();
+        Devices.SetValue("<Mouse>/delta", 0, -45); // looking down: the ghost still stands 3 m ahead
+        Devices.SetValue("<Mouse>/delta", 0, 0);
 
         // B opens the menu, one button per placeable; a button starts its ghost and closes the menu.
         Key("<Keyboard>/b");
@@ -463,6 +468,8 @@ public class InventoryJobsTests : InventoryTestBase
         var origin = pm.placementOrigin.position;
         Assert.NotEqual(start, ghost.transform.position);
         Assert.Equal((origin.x, 0f, origin.z), (ghost.transform.position.x, (float)Math.Round(ghost.transform.position.y, 3), ghost.transform.position.z));
+        var player = Inv.transform.position;
+        Assert.Equal(3f, Vector3.Distance(new Vector3(origin.x, 0, origin.z), new Vector3(player.x, 0, player.z)), 3);
         Assert.Equal(45f, ghost.transform.eulerAngles.y, 2);
         Assert.True(pm.IsValidPlacement);
         Assert.Equal("Valid", ghost.GetComponent<MeshRenderer>().sharedMaterial.name);

@@ -170,7 +170,10 @@ namespace UnityEngine.UIElements
             {
                 var r = LayoutBound;
                 for (var a = this; a != null; a = a.parent)
-                    if (a.Quarters != 0) r = Turn(r, a.LayoutBound.center, a.Quarters);
+                {
+                    int q = a.Quarters;
+                    if (q != 0) r = Turn(r, a.LayoutBound.center, q);
+                }
                 return r;
             }
         }

@@ -449,7 +449,7 @@ public class InventoryJobsTests : InventoryTestBase
             .Where(c => c.name == name && c.GetComponent<PlacementTriggerReporter>() == null).Select(c => c.gameObject).ToArray();
         GameObject Ghost() => Player.Components<PlacementTriggerReporter>().SingleOrDefault()?.gameObject;
         void Key(string path) { Devices.Tap(path); Frames(3); }
-        UIManager.instance.CloseMenu();
+        UIManager.instance.CloseMenu(); // the level's load leaves a menu open, which holds the view
         Devices.SetValue("<Mouse>/delta", 0, -45); // looking down: the ghost still stands 3 m ahead
         Devices.SetValue("<Mouse>/delta", 0, 0);
 

@@ -53,15 +53,16 @@ public partial class ExplosionVFXSystem : SystemBase
             }
         }
 
-        // One event per explosion: the attributes are set just before each SendEvent so that event
-        // picks them up.
+        // One event per explosion: its values go with the event as event attributes, since exposed
+        // properties apply once per update and all events of one frame would get the last ones.
+        var attributes = _vfx.CreateVFXEventAttribute();
         for (int i = 0; i < _explosions.Length; i++)
         {
             var explosion = _explosions[i];
-            _vfx.SetVector3("Position", explosion.position);
-            _vfx.SetFloat("Strength", explosion.strength);
-            _vfx.SetInt("Type", explosion.type);
-            _vfx.SendEvent("OnExplode");
+            attributes.SetVector3("Position", explosion.position);
+            attributes.SetFloat("Strength", explosion.strength);
+            attributes.SetInt("Type", explosion.type);
+            _vfx.SendEvent("OnExplode", attributes);
         }
         _explosions.Clear();
     }

@@ -247,7 +247,7 @@ public class CombatJobsTests : CombatTestBase
         SetHealth(flyer, 1);
         Assert.True(StepUntil(() => !Em.Exists(flyer), 120, heard), "the flyer did not die");
         Assert.True(StepUntil(() => ExplosionVfx.SentEvents.Contains("OnExplode"), 5, heard), "no explosion effect");
-        Assert.Equal(10f, ExplosionVfx.Values["Strength"]);
+        Assert.Equal(10f, ExplosionVfx.SentAttributes.Last()["Strength"]);
         Player.Step();
         heard.UnionWith(Playing);
         Assert.Contains("ExplosionSmall Near", heard);

@@ -217,8 +217,8 @@ public class CombatRulesTests : CombatTestBase
         Assert.Equal((1480, 30), (Health(target), Get<CombatEntity>(target).resistance.armor));
         Assert.Equal(1000, BaseHealth);
         Assert.Equal("OnExplode", ExplosionVfx.SentEvents.Single());
-        Assert.Equal(40f, ExplosionVfx.Values["Strength"]);
-        Assert.Equal(new Vector3(150, 0, 150), ExplosionVfx.Values["Position"]);
+        var blast = ExplosionVfx.SentAttributes.Single();
+        Assert.Equal((40f, new Vector3(150, 0, 150)), ((float)blast["Strength"], (Vector3)blast["Position"]));
         Assert.Contains("ExplosionSmall Far", Playing);
         Assert.True(StepUntil(() => All<Explosion>().Length == 0, 3), "spent explosions stay");
 
@@ -233,6 +233,8 @@ public class CombatRulesTests : CombatTestBase
         Player.Step();
         Assert.Equal(1000 - 72 - 49, BaseHealth);
         Assert.Equal(5, ExplosionVfx.SentEvents.Count);
+        // Each event of the frame carries its own explosion's values.
+        Assert.Equal(new[] { 40f, 49.9f, 49.9f, 72f }, ExplosionVfx.SentAttributes.Skip(1).Select(a => (float)a["Strength"]).OrderBy(s => s));
         Assert.Contains("ExplosionLarge Far", Playing);
     }
 

@@ -26,6 +26,12 @@ public partial class EnemySortingSystem : SystemBase
         RequireForUpdate<Enemy>();
     }
 
+    /// <summary>
+    /// With the last enemy gone the system stops updating; the list is emptied then, so readers
+    /// find no destroyed entities in it.
+    /// </summary>
+    protected override void OnStopRunning() => SortedEnemies.Clear();
+
     protected override void OnDestroy()
     {
         if (SortedEnemies.IsCreated) SortedEnemies.Dispose();

@@ -273,6 +273,11 @@ public class CombatRulesTests : CombatTestBase
             Assert.True(EnemyGrid.Cells.TryGetFirstValue(cell, out Entity found, out _));
             Assert.Equal(e, found);
         }
+
+        // With the last enemy gone the sorted list holds none of them.
+        foreach (var e in new[] { near, mid, far }) Em.DestroyEntity(e);
+        Player.Step();
+        Assert.Empty(World.DefaultGameObjectInjectionWorld.GetExistingSystemManaged<EnemySortingSystem>().SortedEnemies.AsArray().ToArray());
     }
 
     [Fact]

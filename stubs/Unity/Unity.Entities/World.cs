@@ -103,7 +103,7 @@ namespace Unity.Entities
     /// <summary>A system's bookkeeping: its world, required queries, dependency and enabled flag.</summary>
     public partial class SystemState
     {
-        internal enum Phase { Create, Update, Destroy }
+        internal enum Phase { Create, Update, StopRunning, Destroy }
 
         /// <summary>The system being created/updated/destroyed now (what SystemAPI and IJobEntity use).</summary>
         internal static SystemState Current;
@@ -131,11 +131,15 @@ namespace Unity.Entities
         public void RequireForUpdate(EntityQuery query) => required.Add(query);
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) => new ComponentLookup<T>(EntityManager);
 
+        bool running;
+
+        /// <summary>Updates while enabled and every required query matches; a system that ran and stops so is told once (OnStopRunning).</summary>
         internal void Update()
         {
-            if (!Enabled) return;
-            foreach (var q in required) if (q.IsEmptyIgnoreFilter) return;
-            Call(Phase.Update);
+            bool run = Enabled && required.All(q => !q.IsEmptyIgnoreFilter);
+            if (running && !run) Call(Phase.StopRunning);
+            running = run;
+            if (run) Call(Phase.Update);
         }
 
         internal void Call(Phase phase)
@@ -151,7 +155,7 @@ namespace Unity.Entities
                     var self = this;
                     if (phase == Phase.Create) sys.OnCreate(ref self);
                     else if (phase == Phase.Update) sys.OnUpdate(ref self);
-                    else sys.OnDestroy(ref self);
+                    else if (phase == Phase.Destroy) sys.OnDestroy(ref self);
                 }
             }
             catch (Exception ex)
@@ -187,11 +191,13 @@ namespace Unity.Entities
         protected virtual void OnCreate() { }
         protected abstract void OnUpdate();
         protected virtual void OnDestroy() { }
+        protected virtual void OnStopRunning() { }
 
         internal void Call(SystemState.Phase phase)
         {
             if (phase == SystemState.Phase.Create) OnCreate();
             else if (phase == SystemState.Phase.Update) OnUpdate();
+            else if (phase == SystemState.Phase.StopRunning) OnStopRunning();
             else OnDestroy();
         }
 

@@ -39,6 +39,14 @@ public class TimeManager : MonoBehaviour
         await RunDayCycleAsync();
     }
 
+    /// <summary>
+    /// Ends the day cycle loop with the object, so no time passes and no events fire after it.
+    /// </summary>
+    private void OnDestroy()
+    {
+        isRunning = false;
+    }
+
     public async Task RunDayCycleAsync()
     {
         while (isRunning)

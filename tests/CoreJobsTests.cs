@@ -452,6 +452,13 @@ public class CoreJobsTests : CoreTestBase
         Frames(1);
         Assert.True(time.timeOfDay > 16f);
         Assert.Contains("Timer: Day 30  " + clock, Screen);
+
+        // A destroyed clock stands still.
+        UnityEngine.Object.Destroy(time.gameObject);
+        Frames(2);
+        float stopped = time.timeOfDay;
+        Frames(10);
+        Assert.Equal(stopped, time.timeOfDay);
     }
 
     // Job 25

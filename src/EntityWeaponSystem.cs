@@ -31,8 +31,9 @@ public partial struct EntityWeaponSystem : ISystem
 
         var deltaTime = state.WorldUnmanaged.Time.DeltaTime;
         var ecbSingleton = SystemAPI.GetSingleton<EndSimulationEntityCommandBufferSystem.Singleton>();
-        // The parallel writer is needed because both jobs use ScheduleParallel. Removing Alive is
-        // deferred to end of simulation, so a target stays Alive for the rest of this frame.
+        // Both jobs run on one thread (Schedule), since shooters of one job can hit the same target
+        // and its armour is read and worn down per hit. Removing Alive is deferred to end of
+        // simulation, so a target stays Alive for the rest of this frame.
         var ecb = ecbSingleton.CreateCommandBuffer(state.WorldUnmanaged).AsParallelWriter();
 
         // Process units
@@ -44,7 +45,7 @@ public partial struct EntityWeaponSystem : ISystem
             CombatLookup = _combatLookup,
             ECB = ecb,
             GlobalSeed = (uint)UnityEngine.Random.Range(1, int.MaxValue)
-        }.ScheduleParallel();
+        }.Schedule();
 
         // Process enemies
         new EnemyWeaponJob
@@ -54,7 +55,7 @@ public partial struct EntityWeaponSystem : ISystem
             CombatLookup = _combatLookup,
             ECB = ecb,
             GlobalSeed = (uint)(UnityEngine.Random.Range(1, int.MaxValue) + 1)
-        }.ScheduleParallel();
+        }.Schedule();
     }
 
     [BurstCompile]
@@ -126,8 +127,8 @@ public partial struct EntityWeaponSystem : ISystem
             {
                 // Apply damage
                 var damage = DamageMath.Calculate(weapon.damage, targetComponent.resistance);
-                // Several attackers can hit the same target within one parallel job, so health is
-                // lowered atomically. A plain subtraction could lose hits.
+                // Several attackers can hit the same target within one job; run on one thread, each
+                // hit's health and armour loss is seen by the next.
                 System.Threading.Interlocked.Add(ref targetComponent.stats.health, -damage);
                 // Armour is reduced only after the damage has been calculated against the current
                 // resistance. The armour loss therefore affects later shots, not this one.

@@ -94,6 +94,7 @@ namespace Unity.Entities
     /// <summary>Scheduling an IJobEntity runs its Execute at once, on the main thread, over the matching entities; the handle is complete.</summary>
     public static partial class IJobEntityExtensions
     {
+        public static JobHandle Schedule<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle Schedule<T>(this T job, JobHandle dependsOn) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job, JobHandle dependsOn) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);

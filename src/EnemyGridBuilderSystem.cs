@@ -47,6 +47,10 @@ public partial struct EnemyGridBuilderSystem : ISystem
     }
     public void OnUpdate(ref SystemState state)
     {
+        // Jobs still filling or reading the grid (the units' targeting) finish before it is cleared.
+        var readerHandle = state.WorldUnmanaged.GetExistingUnmanagedSystem<UnitTargetingSystem>();
+        state.WorldUnmanaged.ResolveSystemStateRef(readerHandle).Dependency.Complete();
+        state.Dependency.Complete();
         // reset enemy grid
         EnemyGrid.Cells.Clear();
 

@@ -38,9 +38,10 @@ public partial struct EnemySpawnerSystem : ISystem
 
         // time/seed
         float dt = state.WorldUnmanaged.Time.DeltaTime;
-        // Seed derives from elapsed time in 1e-5s steps and is at least 1; two frames with the
-        // same elapsed time get the same positions.
-        uint seed = (uint)math.max(1, (int)(state.WorldUnmanaged.Time.ElapsedTime * 100000));
+        // Seed derives from elapsed time in 1e-5s steps, wrapping past 2^32 steps instead of
+        // overflowing, and is at least 1; two frames with the same elapsed time get the same
+        // positions.
+        uint seed = math.max(1u, (uint)(ulong)(state.WorldUnmanaged.Time.ElapsedTime * 100000));
         // Random rejects a zero state, so a zero XOR result falls back to a fixed nonzero seed.
         var rng = new Random((seed ^ 0x9E3779B9u) != 0u ? seed ^ 0x9E3779B9u : 1u); // avoid 0-state
         var rng2 = new Random((seed * 33u ^ 0x85EBCA6Bu) != 0u ? seed * 33u ^ 0x85EBCA6Bu : 2u);

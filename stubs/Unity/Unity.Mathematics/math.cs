@@ -19,6 +19,7 @@ namespace Unity.Mathematics
         public static int min(int a, int b) => a < b ? a : b;
         public static float max(float a, float b) => a > b ? a : b;
         public static int max(int a, int b) => a > b ? a : b;
+        public static uint max(uint a, uint b) => a > b ? a : b;
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
         public static float2 clamp(float2 x, float2 a, float2 b) => new float2(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y));
         public static float saturate(float x) => clamp(x, 0f, 1f);

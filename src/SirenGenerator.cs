@@ -22,6 +22,8 @@ public class SirenGenerator : MonoBehaviour
     [ContextMenu("▶️ Generate Siren Loop")]
     public void GenerateAndPlayLoop()
     {
+        // From the editor's context menu outside play mode Awake has not run yet.
+        if (audioSource == null) Awake();
         AudioClip sirenClip = GenerateSingleSirenClip();
         audioSource.clip = sirenClip;
         audioSource.Play();

@@ -130,7 +130,10 @@ public class CombatRulesTests : CombatTestBase
         Assert.Equal(Data<SpawnStreamRequest>().Sum(s => s.Remaining), Director.GetPendingSpawnCount());
         Assert.Equal(pending, Director.GetActiveEnemyCount() + Director.GetPendingSpawnCount());
 
+        // At 23:00 the day's slots left (10 ... 22) come once each, and after the last none is due.
         TimeManager.instance.timeOfDay = 23f;
+        for (int i = 0; i < 8; i++) DirectorUpdate();
+        Assert.Equal((8, 25f), (Director.WavesToday, Director.NextWaveHour));
         Assert.False(Director.HasMoreWavesToday(out left, out next));
         Assert.Equal((0, -1f), (left, next));
 

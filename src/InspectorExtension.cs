@@ -46,7 +46,7 @@ public static class InspectorExtension
     /// <summary>
     /// Extension method to Inspect an Interactable
     /// </summary>
-    public static void Inspect_Windowed(this Interactable inter) => inter.transform.parent.gameObject.Inspect_Windowed();
+    public static void Inspect_Windowed(this Interactable inter) => inter.transform.gameObject.Inspect_Windowed();
     
     /// <summary>
     /// Async void: the caller cannot await the sizing or observe its exceptions.

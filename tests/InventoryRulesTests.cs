@@ -373,6 +373,9 @@ public class InventoryRulesTests : InventoryTestBase
         UI_Inspector.instance.Close(); // the texture is released, and the next (fullscreen) inspect draws to the screen
         rifle.OnInspect();
         Assert.Null(cam.targetTexture);
+        UI_Inspector.instance.Close();
+        rifle.GetComponent<Interactable>().Inspect_Windowed(); // the Interactable's own object, here at the scene root
+        Assert.Same(rifle.gameObject, Inspector.Instance.GetItem());
     }
 }
 

@@ -15,8 +15,8 @@ public class Inspector_Handle : MonoBehaviour
 
     public void OnClick(UnityEngine.InputSystem.InputAction.CallbackContext context)
     {
-        // Input is ignored unless an inspection is running.
-        if (!Inspector.Instance.busy) return;
+        // A press is ignored unless an inspection is running; a release always clears the held state.
+        if (!Inspector.Instance.busy && !context.canceled) return;
 
         float read = context.ReadValue<float>();
         if (read > 0)

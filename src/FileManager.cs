@@ -31,11 +31,12 @@ public class FileManager
         // The callback runs on a thread-pool thread, so it must not call Unity APIs.
         await Task.Run(() =>
         {
-            // FileMode.Create truncates any existing file, so each save fully replaces the
-            // previous one.
-            using var fs = new FileStream(path, FileMode.Create);
-            using var writer = new BinaryWriter(fs);
-            writeAction(writer);
+            // Written beside the save first; only a complete write replaces the previous one.
+            string temp = path + ".tmp";
+            using (var fs = new FileStream(temp, FileMode.Create))
+            using (var writer = new BinaryWriter(fs))
+                writeAction(writer);
+            File.Move(temp, path, true);
         });
     }
 

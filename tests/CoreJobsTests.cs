@@ -612,6 +612,7 @@ public class CoreJobsTests : CoreTestBase
         Assert.False(file.Exists);
         Assert.True(Wait(file.SaveAsync(w => { w.Write(42); w.Write("long text"); })));
         Assert.True(Wait(file.SaveAsync(w => w.Write(7))));
+        Assert.True(Wait(file.SaveAsync(w => { w.Write(9); throw new IOException("disk full"); }))); // keeps the 7
         Assert.True(file.Exists);
         Assert.Equal(4, new FileInfo(file.GetPath()).Length);
         int read = 0;

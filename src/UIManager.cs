@@ -128,11 +128,10 @@ public class UIManager : MonoBehaviour
         if (inspectorFullscreen && inspectorFullscreen.activeSelf)
             UI_Inspector.instance.Close();
 
-        // GetComponentsInChildren includes the root itself and all descendants, so nested children
-        // are deactivated too, not only direct menus.
-        foreach (Transform child in go.transform.GetComponentsInChildren<Transform>())
+        // Only the direct menus are deactivated; what is nested in them keeps its state for the
+        // next time the menu opens.
+        foreach (Transform child in go.transform)
         {
-            if (child == go.transform) continue;
             if (child.gameObject.activeSelf)
                 child.gameObject.SetActive(false);
         }
@@ -256,8 +255,8 @@ public class UIManager : MonoBehaviour
 
     bool CheckChilder(GameObject go)
     {
-        // Any active descendant at any depth counts, including a single active child inside an
-        // otherwise closed menu.
+        // Any active descendant at any depth counts; what stays active inside a closed menu is
+        // skipped with it (GetComponentsInChildren leaves out inactive objects and their children).
         foreach (var t in go.transform.GetComponentsInChildren<Transform>())
         {
             if (t.gameObject.activeSelf && t.gameObject != go)

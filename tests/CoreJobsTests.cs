@@ -150,12 +150,17 @@ public class CoreJobsTests : CoreTestBase
         Assert.True(UIManager.instance.IsMenuOpen);
         Assert.True(Cursor.visible);
 
-        // Options from pause, Back reopens pause.
+        // Options from pause, Back reopens pause; the page shown in the options is there again
+        // when they reopen.
         Assert.True(Devices.Click("Options"));
         Assert.True(Menu("Options").activeSelf);
         Assert.False(Menu("Pause").activeSelf);
+        Assert.True(Devices.Click("Audio"));
         Assert.True(Devices.Click("Back"));
         Assert.True(Menu("Pause").activeSelf);
+        Assert.True(Devices.Click("Options"));
+        Assert.NotNull(El<Slider>("Master"));
+        Assert.True(Devices.Click("Back"));
 
         // Tab swaps pause for the inventory; Esc closes it.
         Devices.Tap("<Keyboard>/tab");

@@ -38,9 +38,9 @@ public class Wearable : MonoBehaviour
 
         runtimeContainer = go.AddComponent<GridContainer>();
 
-        // The id uses the object name, so same-named wearables get the same id unless the name
-        // differs.
-        string uniqueId = "World." + name;
+        // The id is the object name plus the serialized suffix, which keeps same-named wearables
+        // apart.
+        string uniqueId = "World." + name + containerIdSuffix;
         // Profile wins over definition; with neither, Initialize receives null and its own
         // handling applies.
         if (containerProfile != null)

@@ -135,6 +135,13 @@ public class InventoryJobsTests : InventoryTestBase
         PickUp(belt);
         Assert.Same(belt, Inv.Get(EquipmentSlot.Belt));
         Assert.Equal(new[] { "Main", "Quick" }, Inv.GetContainer(EquipmentSlot.Belt).Sections.Select(s => s.Id));
+        // A same-named belt with its own id suffix has its own container id.
+        var held = new GameObject("Held");
+        held.SetActive(false);
+        var spare = UnityEngine.Object.Instantiate(Bootstrap.BeltPrefab, held.transform).GetComponent<Wearable>();
+        Serializer.Set(spare, "containerIdSuffix", ".Spare");
+        held.SetActive(true);
+        Assert.Equal(Inv.GetContainer(EquipmentSlot.Belt).ID + ".Spare", spare.GetContainer().ID);
         var backpack = Lying("Backpack");
         Vector3 spot = backpack.transform.position;
         PickUp(backpack);

@@ -119,8 +119,8 @@ public class UIPlayerEquipment : MonoBehaviour
         // drop targets (leere Slots zählen auch)
         foreach (var kv in slotElements)
         {
-            // dragDrop is used here without a null check, unlike in RenderSlot.
-            if (kv.Value != null)
+            // Without a drag-drop component the slots are drawn but accept no drops, as in RenderSlot.
+            if (kv.Value != null && dragDrop != null)
                 dragDrop.RegisterEquipmentSlot(kv.Value, kv.Key);
         }
 

@@ -295,7 +295,9 @@ public class UIInventoryInteract : MonoBehaviour
                 popupRoot = q;
         }
 
-        // Popup direkt an Mausposition
+        // Popup direkt an Mausposition; the added container leaves the layout flow too, so the
+        // offsets count from the document's origin.
+        popupInstance.style.position = Position.Absolute;
         popupRoot.style.position = Position.Absolute;
         popupRoot.style.left = panelPos.x + 4;
         popupRoot.style.top = panelPos.y + 4;

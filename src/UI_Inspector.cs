@@ -69,9 +69,9 @@ public class UI_Inspector : MonoBehaviour
             await System.Threading.Tasks.Task.Yield();
 
         container.Q<Label>("Title").text = Inspector.Instance.GetItem().name;
-        // Adds a fresh click handler on every inspect, so a button reused across inspects collects
-        // extra Close calls.
-        closeButton.RegisterCallback<ClickEvent>(ev => Close());
+        // Taken off first, so a button reused across inspects still runs Close once a click.
+        closeButton.clicked -= Close;
+        closeButton.clicked += Close;
     }
 
     public Label GetInfoLabel()

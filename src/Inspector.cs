@@ -450,13 +450,13 @@ public class Inspector : MonoBehaviour
             cam_icon.targetTexture = null;
         }
 
-        this.icon = resultTex; // Speichert das Icon im Inspector für später
         busy = false;
 
         // Kort warten, um sicherzustellen, dass alle Updates im nächsten Frame verarbeitet wurden
         await Task.Yield();
 
         Clear();
+        this.icon = resultTex; // Speichert das Icon im Inspector für später (after Clear, which empties it)
 
         if (transparency)
         {
@@ -600,12 +600,12 @@ public class Inspector : MonoBehaviour
             cam_icon.targetTexture = null;
         }
 
-        this.icon = resultTex;
         busy = false;
 
         await Task.Yield();
 
         Clear();
+        this.icon = resultTex;
 
         return resultTex;
     }

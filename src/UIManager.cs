@@ -184,9 +184,10 @@ public class UIManager : MonoBehaviour
     public void Toggle(GameObject overlay)
     {
         // While another menu is open, toggling the pause menu does nothing, so it cannot stack
-        // over that menu.
+        // over that menu; while the pause menu is the open one, it closes.
         if (overlay == pauseMenu && IsMenuOpen)
         {
+            if (currentMenu == pauseMenu) CloseMenu();
             return;
         }
 

@@ -219,8 +219,10 @@ public class UIPlayerInventory : MonoBehaviour
         list.Clear();
         foldouts.Clear();
 
-        foreach (var key in order)
+        foreach (var entry in order)
         {
+            // Trimmed and lower-cased, as ResolveContainerByKey and the refresh lookups match it.
+            var key = (entry ?? "").Trim().ToLowerInvariant();
             var gc = ResolveContainerByKey(key, out var title);
             // The pouch always gets a foldout and shows "(Empty)" when there is none; other keys
             // are skipped when nothing is equipped.

@@ -113,7 +113,7 @@ public class Inspector : MonoBehaviour
     /// <param name="cam">The inspection camera.</param>
     public RenderTexture Inspect(GameObject obj, Camera cam, bool windowed)
     {
-        // Handlers in Inspector_Handle only react while busy is true.
+        // Inspector_Handle moves, turns and zooms the item only while busy is true.
         busy = true;
 
         gameObject.SetActive(true);

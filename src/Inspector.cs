@@ -113,7 +113,7 @@ public class Inspector : MonoBehaviour
     /// <param name="cam">The inspection camera.</param>
     public RenderTexture Inspect(GameObject obj, Camera cam, bool windowed)
     {
-        // Handlers in Inspector_Handle only react while busy is true.
+        // Inspector_Handle moves, turns and zooms the item only while busy is true.
         busy = true;
 
         gameObject.SetActive(true);
@@ -450,13 +450,13 @@ public class Inspector : MonoBehaviour
             cam_icon.targetTexture = null;
         }
 
-        this.icon = resultTex; // Speichert das Icon im Inspector für später
         busy = false;
 
         // Kort warten, um sicherzustellen, dass alle Updates im nächsten Frame verarbeitet wurden
         await Task.Yield();
 
         Clear();
+        this.icon = resultTex; // Speichert das Icon im Inspector für später (after Clear, which empties it)
 
         if (transparency)
         {
@@ -600,12 +600,12 @@ public class Inspector : MonoBehaviour
             cam_icon.targetTexture = null;
         }
 
-        this.icon = resultTex;
         busy = false;
 
         await Task.Yield();
 
         Clear();
+        this.icon = resultTex;
 
         return resultTex;
     }

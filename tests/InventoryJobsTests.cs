@@ -135,6 +135,13 @@ public class InventoryJobsTests : InventoryTestBase
         PickUp(belt);
         Assert.Same(belt, Inv.Get(EquipmentSlot.Belt));
         Assert.Equal(new[] { "Main", "Quick" }, Inv.GetContainer(EquipmentSlot.Belt).Sections.Select(s => s.Id));
+        // A same-named belt with its own id suffix has its own container id.
+        var held = new GameObject("Held");
+        held.SetActive(false);
+        var spare = UnityEngine.Object.Instantiate(Bootstrap.BeltPrefab, held.transform).GetComponent<Wearable>();
+        Serializer.Set(spare, "containerIdSuffix", ".Spare");
+        held.SetActive(true);
+        Assert.Equal(Inv.GetContainer(EquipmentSlot.Belt).ID + ".Spare", spare.GetContainer().ID);
         var backpack = Lying("Backpack");
         Vector3 spot = backpack.transform.position;
         PickUp(backpack);
@@ -385,21 +392,27 @@ public class InventoryJobsTests : InventoryTestBase
         Assert.False(Inspector.Instance.busy);
         Assert.Equal(0, Inspector.Instance.transform.Find("Pos").childCount);
 
-        // Esc over it closes it too, and the inspector with it; a D held through the closing leaves
-        // the next inspected item still.
+        // Esc over it closes it too, and the inspector with it; a D or click held through the
+        // closing leaves the next inspected item still.
         GameManager.instance.SetMainMenu(false);
         rifle.GetComponent<Interactable>().Inspect();
         Devices.Press("<Keyboard>/d");
+        Devices.Press("<Mouse>/leftButton");
         Devices.Tap("<Keyboard>/escape");
         Assert.Null(Doc("InspectorFullscreen"));
         Assert.False(Inspector.Instance.busy);
         Devices.Release("<Keyboard>/d");
+        Devices.Release("<Mouse>/leftButton");
         rifle.GetComponent<Interactable>().Inspect();
         Frames(2);
         var snapshot = Inspector.Instance.transform.Find("Pos").GetChild(0);
         var still = snapshot.position;
         Frames(6);
         Assert.Equal(still, snapshot.position);
+        var turned = snapshot.rotation;
+        Devices.SetValue("<Mouse>/delta", 40, 0);
+        Devices.SetValue("<Mouse>/delta", 0, 0);
+        Assert.Equal(turned, snapshot.rotation);
     }
 
     [Fact]

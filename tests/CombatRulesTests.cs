@@ -280,7 +280,7 @@ public class CombatRulesTests : CombatTestBase
         // With the last enemy gone the sorted list holds none of them.
         foreach (var e in new[] { near, mid, far }) Em.DestroyEntity(e);
         Player.Step();
-        Assert.Empty(World.DefaultGameObjectInjectionWorld.GetExistingSystemManaged<EnemySortingSystem>().SortedEnemies.AsArray().ToArray());
+        Assert.Empty(sorted.AsArray().ToArray());
     }
 
     [Fact]

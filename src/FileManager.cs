@@ -21,6 +21,8 @@ public class FileManager
 
     public bool Exists => File.Exists(FullPath);
 
+    private static readonly object saveLock = new object();
+
     public async Task SaveAsync(Action<BinaryWriter> writeAction)
     {
         string path = FullPath;
@@ -31,12 +33,16 @@ public class FileManager
         // The callback runs on a thread-pool thread, so it must not call Unity APIs.
         await Task.Run(() =>
         {
-            // Written beside the save first; only a complete write replaces the previous one.
-            string temp = path + ".tmp";
-            using (var fs = new FileStream(temp, FileMode.Create))
-            using (var writer = new BinaryWriter(fs))
-                writeAction(writer);
-            File.Move(temp, path, true);
+            // Written beside the save first; only a complete write replaces the previous one. One
+            // save at a time, so saves that overlap never write the same temp file.
+            lock (saveLock)
+            {
+                string temp = path + ".tmp";
+                using (var fs = new FileStream(temp, FileMode.Create))
+                using (var writer = new BinaryWriter(fs))
+                    writeAction(writer);
+                File.Move(temp, path, true);
+            }
         });
     }
 

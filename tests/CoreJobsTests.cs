@@ -623,7 +623,13 @@ public class CoreJobsTests : CoreTestBase
         Assert.Equal(SaveFile("probe"), file.GetPath());
         Assert.False(file.Exists);
         Assert.True(Wait(file.SaveAsync(w => { w.Write(42); w.Write("long text"); })));
-        Assert.True(Wait(file.SaveAsync(w => w.Write(7))));
+        // A save that starts while another is still writing waits for it: both complete, the last whole.
+        var started = new System.Threading.ManualResetEventSlim();
+        var second = new TaskCompletionSource<Task>();
+        var first = file.SaveAsync(w => { w.Write(1); started.Set(); second.Task.Result.Wait(1000); w.Write(2); });
+        started.Wait();
+        second.SetResult(file.SaveAsync(w => w.Write(7)));
+        Assert.True(Wait(Task.WhenAll(first, second.Task.Result)) && first.IsCompletedSuccessfully && second.Task.Result.IsCompletedSuccessfully);
         Assert.True(Wait(file.SaveAsync(w => { w.Write(9); throw new IOException("disk full"); }))); // keeps the 7
         Assert.True(file.Exists);
         Assert.Equal(4, new FileInfo(file.GetPath()).Length);

@@ -64,7 +64,7 @@ public class ControlManager : MonoBehaviour
         if(applyPending)
         {
             applyPending = false;
-            OverrideOnStart();
+            ApplyLoadedOverrides();
         }
     }
 
@@ -126,7 +126,7 @@ public class ControlManager : MonoBehaviour
         });
     }
 
-    private void OverrideOnStart()
+    private void ApplyLoadedOverrides()
     {
         // Clears all overrides first so bindings absent from the file revert to the asset defaults
         // instead of keeping stale overrides.

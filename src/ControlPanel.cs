@@ -120,10 +120,10 @@ public class ControlPanel : MonoBehaviour
 
     public void Trigger()
     {
-        PanelLightState requestPlay = PanelLightState.Ready | PanelLightState.Powered;
+        PanelLightState requiredState = PanelLightState.Ready | PanelLightState.Powered;
         // The state must match exactly. Ready|Powered plus any other flag, such as InUse, blocks
         // the event.
-        if (State != requestPlay)
+        if (State != requiredState)
             return;
 
         trigger.Invoke();

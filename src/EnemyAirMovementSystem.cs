@@ -232,8 +232,8 @@ public partial struct EnemyAirMovementSystem : ISystem
             float3 forward = math.forward(transform.Rotation);
             if (tracking.target != Entity.Null)
             {
-                float primaryTerrainY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
-                float altError = primaryTerrainY - pos.y;
+                float preferredY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
+                float altError = preferredY - pos.y;
                 float bias = math.max(0f, air.altitudeBias);
                 // The aim point is lifted or lowered by the altitude error scaled by altitudeBias;
                 // for example an error of 4 with bias 0.5 aims 2 above the target.
@@ -266,8 +266,8 @@ public partial struct EnemyAirMovementSystem : ISystem
             float3 delta = moveForward * speed * dt;
             // Flying bodies sink by the same free-fall step as hovering ones but without the
             // MaxFallSpeed cap.
-            float dropper = -0.5f * Gravity * dt * dt; // same as natural fall
-            float3 newPos = pos + delta + new float3(0f, dropper, 0f);
+            float gravityDrop = -0.5f * Gravity * dt * dt; // same as natural fall
+            float3 newPos = pos + delta + new float3(0f, gravityDrop, 0f);
 
             float minY = desiredGroundY;
 

@@ -353,7 +353,7 @@ public class EnemyDirector : MonoBehaviour
     /// <summary>
     /// True, wenn für den heutigen Tag noch mindestens eine weitere Welle ansteht.
     /// Arbeitet mit dem bestehenden Schedule (nextWaveTime + waveIntervalHours), berücksichtigt firstWaveDay und maxWavesPerDay.
-    /// outWaves: wie viele sind heute noch erwartet; outNext: nächste Welle-Uhrzeit (falls >= 0).
+    /// remainingWaves: wie viele sind heute noch erwartet; nextWaveHour: nächste Welle-Uhrzeit (falls >= 0).
     /// </summary>
     public bool HasMoreWavesToday(out int remainingWaves, out float nextWaveHour)
     {

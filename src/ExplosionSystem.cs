@@ -31,7 +31,7 @@ public partial struct ExplosionSystem : ISystem
         aliveLookup.Update(ref state);
         transformLookup.Update(ref state);
         // Throws unless exactly one Base entity exists.
-        var Base = SystemAPI.GetSingletonEntity<Base>();
+        var baseEntity = SystemAPI.GetSingletonEntity<Base>();
         var targets = SystemAPI
             .QueryBuilder()
             .WithAll<CombatEntity, Alive, LocalTransform>()
@@ -70,7 +70,7 @@ public partial struct ExplosionSystem : ISystem
             BaseLookup = baseLookup,
             TransformLookup = transformLookup,
             AliveLookup = aliveLookup,
-            baseEntity = Base,
+            baseEntity = baseEntity,
             targets = targets,
             VFXList = VFXList.AsParallelWriter(),
             ECB = ECB.AsParallelWriter()

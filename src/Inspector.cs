@@ -321,13 +321,13 @@ public class Inspector : MonoBehaviour
         Vector3 newPosition = snapshot.transform.position + movement;
 
         // Position des Spawnpunkts als Referenz
-        Vector3 localPosition = Pos.transform.position;
+        Vector3 spawnPosition = Pos.transform.position;
 
         // Begrenzung der Bewegung innerhalb eines Bereichs um den Spawnpunkt
         Vector3 borderedPosition = new Vector3(
-            Mathf.Clamp(newPosition.x, localPosition.x - borderDistance, localPosition.x + borderDistance),
+            Mathf.Clamp(newPosition.x, spawnPosition.x - borderDistance, spawnPosition.x + borderDistance),
             newPosition.y,
-            Mathf.Clamp(newPosition.z, localPosition.z - borderDistance, localPosition.z + borderDistance)
+            Mathf.Clamp(newPosition.z, spawnPosition.z - borderDistance, spawnPosition.z + borderDistance)
         );
 
         // Anwenden der neuen Position
@@ -345,10 +345,10 @@ public class Inspector : MonoBehaviour
 
         Vector3 newPosition = snapshot.transform.position + movement;
 
-        Vector3 localPosition = Pos.transform.position;
+        Vector3 spawnPosition = Pos.transform.position;
 
         Vector3 borderedPosition = new Vector3(
-            Mathf.Clamp(newPosition.x, localPosition.x - borderDistance, localPosition.x + borderDistance),
+            Mathf.Clamp(newPosition.x, spawnPosition.x - borderDistance, spawnPosition.x + borderDistance),
             newPosition.y,
             newPosition.z
         );

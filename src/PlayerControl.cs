@@ -76,16 +76,16 @@ public class PlayerControl : MonoBehaviour
     {
         get
         {
-            // BoxCast receives halfExtents / 2, so the cast box measures 0.2 x 0.01 x 0.2.
+            // BoxCast receives boxSize / 2, so the cast box measures 0.2 x 0.01 x 0.2.
             // Starting 0.02 up and sweeping 0.04 down, it reaches 0.02 below the pivot.
-            Vector3 halfExtents = new Vector3(0.2f, 0.01f, 0.2f);
+            Vector3 boxSize = new Vector3(0.2f, 0.01f, 0.2f);
             Vector3 origin = Player.transform.position + Vector3.up * 0.02f;
             Vector3 direction = Vector3.down;
             float maxDistance = 0.04f;
 
             RaycastHit hit;
 
-            _grounded = Physics.BoxCast(origin, halfExtents / 2f, direction, out hit, Quaternion.identity, maxDistance);
+            _grounded = Physics.BoxCast(origin, boxSize / 2f, direction, out hit, Quaternion.identity, maxDistance);
             return _grounded;
         }
     }
@@ -293,16 +293,16 @@ public class PlayerControl : MonoBehaviour
             if (crouch_step == 0) crouch_step = 5; // Only set default if starting fresh
 
             // crouch_steps must be above zero, otherwise the weight becomes infinite or NaN.
-            float offset = (float)crouch_step / PO.crouch_steps;
-            currentCrouchTask = UpdateCrouchLayerWeightAsync(offset);
+            float targetWeight = (float)crouch_step / PO.crouch_steps;
+            currentCrouchTask = UpdateCrouchLayerWeightAsync(targetWeight);
         }
         else if (ctx.canceled)
         {
             Remove(PlayerMoveState.Crouch);
             crouch_step = 0; // Reset to 0 when stopping crouch
 
-            float offset = (float)crouch_step / PO.crouch_steps;
-            currentCrouchTask = UpdateCrouchLayerWeightAsync(offset);
+            float targetWeight = (float)crouch_step / PO.crouch_steps;
+            currentCrouchTask = UpdateCrouchLayerWeightAsync(targetWeight);
         }
     }
     /// <summary>
@@ -573,7 +573,7 @@ public class PlayerControl : MonoBehaviour
     {
         if (Player == null) return;
 
-        Vector3 halfExtents = new Vector3(0.2f, 0.01f, 0.2f);
+        Vector3 boxSize = new Vector3(0.2f, 0.01f, 0.2f);
         Vector3 origin = Player.transform.position + Vector3.up * 0.02f; // lift it a bit off the ground
         Vector3 direction = Vector3.down;
         float maxDistance = 0.04f;
@@ -582,7 +582,7 @@ public class PlayerControl : MonoBehaviour
 
         // Draw box from bottom center
         Gizmos.matrix = Matrix4x4.TRS(origin, Quaternion.identity, Vector3.one);
-        Gizmos.DrawWireCube(Vector3.down * maxDistance / 2f, halfExtents); // half-down from origin
+        Gizmos.DrawWireCube(Vector3.down * maxDistance / 2f, boxSize); // half-down from origin
     }
     #endregion
 

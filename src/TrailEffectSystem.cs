@@ -104,7 +104,7 @@ public partial class TrailEffectSystem : SystemBase
                 var req        = playData[i];
 
                 // 无 Template → 只清除 Request
-                if (!templateMap.TryGetValue((byte)req.type, out var inst))
+                if (!templateMap.TryGetValue((byte)req.type, out var templateEntity))
                 {
                     // Requests with no matching template are still consumed, so they are not
                     // retried every frame.
@@ -134,7 +134,7 @@ public partial class TrailEffectSystem : SystemBase
                 }
 
                 // 新建 VFX 实例
-                var tpl = em.GetComponentData<TrailVFXTemplate>(inst);
+                var tpl = em.GetComponentData<TrailVFXTemplate>(templateEntity);
                 if (tpl.prefab == Entity.Null)
                 {
                     ecb.RemoveComponent<TrailPlayRequest>(source);

@@ -58,14 +58,14 @@ public class UIControlOptions : MonoBehaviour
         VisualElement root = controlDocument.rootVisualElement;
         VisualElement container = root.Q<VisualElement>("BindingsContainer");
         
-        VisualElement bindings_1 = container.Q<VisualElement>("menus");
-        VisualElement bindings_2 = container.Q<VisualElement>("movement");
-        VisualElement bindings_3 = container.Q<VisualElement>("weapon");
+        VisualElement menuBindings = container.Q<VisualElement>("menus");
+        VisualElement movementBindings = container.Q<VisualElement>("movement");
+        VisualElement weaponBindings = container.Q<VisualElement>("weapon");
 
         // Emptied first because this method runs again after every rebind.
-        bindings_1.Clear();
-        bindings_2.Clear();
-        bindings_3.Clear();
+        menuBindings.Clear();
+        movementBindings.Clear();
+        weaponBindings.Clear();
         
         int count = 0;
         
@@ -149,19 +149,19 @@ public class UIControlOptions : MonoBehaviour
             // Entries counted past brackets[2] match no bracket and are not added.
             if (count <= brackets[0])
             {
-                bindings_1.Add(entryRoot);
+                menuBindings.Add(entryRoot);
                 continue;
             }
             
             if (count > brackets[0] && count <= brackets[1])
             {
-                bindings_2.Add(entryRoot);
+                movementBindings.Add(entryRoot);
                 continue;
             }
             
             if (count > brackets[1] && count <= brackets[2])
             {
-                bindings_3.Add(entryRoot);
+                weaponBindings.Add(entryRoot);
                 continue;
             }
         }

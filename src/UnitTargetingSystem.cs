@@ -157,10 +157,10 @@ public partial struct UnitTargetingSystem : ISystem
             {
                 int2 cell = centerCell + new int2(x, y);
                 var cellWorldMin = new float2(cell.x, cell.y) * CellSize;
-                float2 cellMin = math.clamp(unit2D, cellWorldMin, cellWorldMin + CellSize) - unit2D;
+                float2 toNearestPoint = math.clamp(unit2D, cellWorldMin, cellWorldMin + CellSize) - unit2D;
 
                 // Cells are skipped by the distance to their nearest point.
-                if (math.lengthsq(cellMin) > maxRangeSq) continue;
+                if (math.lengthsq(toNearestPoint) > maxRangeSq) continue;
 
                 if (!Grid.TryGetFirstValue(cell, out Entity enemy, out var it)) continue;
                 do

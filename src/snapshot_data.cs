@@ -104,7 +104,7 @@ public class snapshot_data : MonoBehaviour
     /// Repeats the stepped scan from where the previous pass stopped until a pass adds nothing, so
     /// the count can grow past one pass of steps.
     /// </summary>
-    private async Task<int> Cast(Vector3 position, Vector3 corrector, Vector3 size)
+    private async Task<int> Cast(Vector3 stepVector, Vector3 corrector, Vector3 size)
     {
         if (isDestroyed) return 0;
 
@@ -115,7 +115,7 @@ public class snapshot_data : MonoBehaviour
         {
             if (isDestroyed) break;
 
-            counter += await Cast(position, corrector, size, counter);
+            counter += await Cast(stepVector, corrector, size, counter);
             if (isDestroyed) break;
 
             if (counter == previus) break;
@@ -125,7 +125,7 @@ public class snapshot_data : MonoBehaviour
         return counter;
     }
 
-    private async Task<int> Cast(Vector3 position, Vector3 corrector, Vector3 size, int countered)
+    private async Task<int> Cast(Vector3 stepVector, Vector3 corrector, Vector3 size, int startStep)
     {
         if (isDestroyed) return 0;
 
@@ -157,7 +157,7 @@ public class snapshot_data : MonoBehaviour
             isDestroyed = true;
             return counter;
         }
-        UnityEngine.Vector3 midPos = rootPos + position * (midStep + countered) + corrector;
+        UnityEngine.Vector3 midPos = rootPos + stepVector * (midStep + startStep) + corrector;
         // Half extents are divided by slightly more than 2 so that neighbouring slabs do not quite
         // touch.
         bool midHit = UnityEngine.Physics.OverlapBox(midPos, size / 2.001f).Any(hit =>
@@ -172,7 +172,7 @@ public class snapshot_data : MonoBehaviour
             if (isDestroyed) return counter;
             try { rootPos = transform.position; }
             catch (MissingReferenceException) { isDestroyed = true; return counter; }
-            UnityEngine.Vector3 skipPos = rootPos + position * (midStep + quarterStep + countered) + corrector;
+            UnityEngine.Vector3 skipPos = rootPos + stepVector * (midStep + quarterStep + startStep) + corrector;
             if (UnityEngine.Physics.OverlapBox(skipPos, size / 2.001f).Any(hit =>
             {
                 if (isDestroyed || colliders == null) return false;
@@ -185,7 +185,7 @@ public class snapshot_data : MonoBehaviour
             if (isDestroyed) return counter;
             try { rootPos = transform.position; }
             catch (MissingReferenceException) { isDestroyed = true; return counter; }
-            UnityEngine.Vector3 skipPos = rootPos + position * (quarterStep + countered) + corrector;
+            UnityEngine.Vector3 skipPos = rootPos + stepVector * (quarterStep + startStep) + corrector;
             if (UnityEngine.Physics.OverlapBox(skipPos, size / 2.001f).Any(hit =>
             {
                 if (isDestroyed || colliders == null) return false;
@@ -195,14 +195,14 @@ public class snapshot_data : MonoBehaviour
         }
 
         // Linear scan
-        for (int i = counter + countered; i < steps + countered; i++)
+        for (int i = counter + startStep; i < steps + startStep; i++)
         {
             if (isDestroyed) break;
 
             try { rootPos = transform.position; }
             catch (MissingReferenceException) { isDestroyed = true; break; }
 
-            Vector3 castPos = rootPos + position * i + corrector;
+            Vector3 castPos = rootPos + stepVector * i + corrector;
             Collider[] hits = UnityEngine.Physics.OverlapBox(castPos, size / 2.001f);
 
             if (System.Array.Exists(hits,
@@ -258,13 +258,13 @@ public class snapshot_data : MonoBehaviour
 
     }
 
-    private int Cast_Editor(Vector3 position, Vector3 corrector, Vector3 size)
+    private int Cast_Editor(Vector3 stepVector, Vector3 corrector, Vector3 size)
     {
         int counter = 0, fail = 0;
         if (colliders == null || colliders.Length == 0) colliders = GetComponentsInChildren<Collider>();
         for (int i = 0; i < steps; i++)
         {
-            Vector3 castPos = transform.position + position * i + corrector;
+            Vector3 castPos = transform.position + stepVector * i + corrector;
             Collider[] hits = UnityEngine.Physics.OverlapBox(castPos, size / 2.001f);
             if (System.Array.Exists(hits, hit => System.Array.Exists(colliders, c => c == hit)))
             {

@@ -17,7 +17,7 @@ public class AssignSubScene : MonoBehaviour
             Flags = SceneLoadFlags.NewInstance
         };
 
-        var sceneEntity = SceneSystem.LoadSceneAsync(
+        SceneSystem.LoadSceneAsync(
             World.DefaultGameObjectInjectionWorld.Unmanaged,
             subSceneToLoad.SceneGUID,
             loadParams

@@ -110,8 +110,7 @@ public class CameraGlitchController : MonoBehaviour
                 // Cancellation from CancelRunning lands here as OperationCanceledException, which
                 // is swallowed below; the finally block still zeroes intensity and flash.
                 token.ThrowIfCancellationRequested();
-                var dt = Time.deltaTime;
-                t += dt;
+                t += Time.deltaTime;
                 float x = Mathf.Clamp01(t / runDuration);
                 float k = curve.Evaluate(x);
 

@@ -86,8 +86,7 @@ public partial struct EnemyAirMovementSystem : ISystem
                 float dist = math.length(toT);
                 // A directAttackDistance of zero or less means no range limit: any tracked target
                 // triggers the dive.
-                bool distOK = air.directAttackDistance <= 0f || dist <= air.directAttackDistance;
-                doDirect = distOK;
+                doDirect = air.directAttackDistance <= 0f || dist <= air.directAttackDistance;
             }
                 
 
@@ -156,8 +155,7 @@ public partial struct EnemyAirMovementSystem : ISystem
 
             // Hover height is agl clamped to [0, maxAGL]; for example agl 5 and maxAGL 3 give 3
             // above ground. A maxAGL of zero or less pins the height to the ground.
-            float defaultTargetGroundY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
-            float targetGroundY = defaultTargetGroundY;
+            float targetGroundY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
 
             float altError = targetGroundY - pos.y;
             // altitudeDamping of 1 or more removes the correction entirely, leaving only gravity,

@@ -190,8 +190,7 @@ public class EnemyDirector : MonoBehaviour
             var e = entryList[i];
             if (threat < e.ThreatMin) continue;
             allowed.Add(e);
-            int w = Mathf.Max(1, e.Weight);
-            totalWeight += w;
+            totalWeight += Mathf.Max(1, e.Weight);
         }
         if (allowed.Count == 0)
         {
@@ -432,8 +431,7 @@ public class EnemyDirector : MonoBehaviour
     /// </summary>
     private int ComputeWaveBudget(int threat)
     {
-        int b = Mathf.RoundToInt(baseBudget + threat * budgetPerThreat);
-        return Mathf.Max(0, b);
+        return Mathf.Max(0, Mathf.RoundToInt(baseBudget + threat * budgetPerThreat));
     }
 
     /// <summary>

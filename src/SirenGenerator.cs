@@ -24,8 +24,7 @@ public class SirenGenerator : MonoBehaviour
     {
         // From the editor's context menu outside play mode Awake has not run yet.
         if (audioSource == null) Awake();
-        AudioClip sirenClip = GenerateSingleSirenClip();
-        audioSource.clip = sirenClip;
+        audioSource.clip = GenerateSingleSirenClip();
         audioSource.Play();
     }
 

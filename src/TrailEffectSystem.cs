@@ -48,8 +48,7 @@ public partial class TrailEffectSystem : SystemBase
     protected override void OnUpdate()
     {
         var em   = EntityManager;
-        var time = CheckedStateRef.WorldUnmanaged.Time;
-        double now = time.ElapsedTime;
+        double now = CheckedStateRef.WorldUnmanaged.Time.ElapsedTime;
 
         // ════════════════════════════════════════════════════════════════════
         // 步骤 0：建立 Template 映射（TrailType → VFX prefab entity）

@@ -504,8 +504,7 @@ public class UIInventoryInteract : MonoBehaviour
         if (interactionScriptObjField == null)
             return null;
 
-        var value = interactionScriptObjField.GetValue(interaction);
-        return value as Interaction_ScriptObj;
+        return interactionScriptObjField.GetValue(interaction) as Interaction_ScriptObj;
     }
 
     /// <summary>

@@ -144,9 +144,7 @@ public class UIPlayerEquipment : MonoBehaviour
 
         foreach (var kv in slotElements)
         {
-            var slot = kv.Key;
-            var root = kv.Value;
-            RenderSlot(slot, root);
+            RenderSlot(kv.Key, kv.Value);
         }
     }
 

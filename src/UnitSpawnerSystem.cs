@@ -34,10 +34,9 @@ public partial struct UnitSpawnerSystem : ISystem
                 // every unit lands exactly at the spawner position.
                 float len = UnityEngine.Random.value * spawner.ValueRO.radius;
                 float3 offset = new float3( math.cos(angle), 0f, math.sin(angle) ) * len;
-                float3 finalPos = pos + offset;
                 ecb.SetComponent(unit, new LocalTransform
                 {
-                    Position = finalPos,
+                    Position = pos + offset,
                     Rotation = spawner.ValueRO.rotation,
                     Scale = 1f
                 });

@@ -241,7 +241,7 @@ public partial struct EnemyAirMovementSystem : ISystem
                 forward = math.normalizesafe(toT, forward);
             }
 
-            // extra. bank toward the turn
+            // Bank toward the turn
             quaternion lookRot = quaternion.LookRotationSafe(forward, math.up());
             if (air.bankAmount > 0f)
             {

@@ -122,7 +122,7 @@ public class PlayerControl : MonoBehaviour
     private bool Has(PlayerMoveState flag) => (moveState & flag) != 0;
     private void Add(PlayerMoveState flag) => moveState |= flag;
     private void Remove(PlayerMoveState flag) => moveState &= ~flag;
-    private bool AnyPose => (moveState & (PlayerMoveState.Walk | PlayerMoveState.Crouch | PlayerMoveState.Crawl)) != 0;
+    private bool AnyPose => (moveState & PoseMask) != 0;
     /// <summary>
     /// Crawl is checked before Crouch, and Crouch before Walk. With none of them set, the label is
     /// "Run".

@@ -49,7 +49,7 @@ public partial class WeaponEffectPlaybackSystem : SystemBase
             if (ownerEntity == Entity.Null) continue;
             EntityWeapon ew = em.GetComponentData<EntityWeapon>(ownerEntity);
 
-            // 1. 动态同步射速参数
+            // 动态同步射速参数
             eff.SetFloat("FireRate", ew.fireRate);
             // The position is read once per entity and used as the sound's origin.
             Vector3 position = eff.transform.position;

@@ -155,9 +155,9 @@ public partial struct EnemyAirMovementSystem : ISystem
 
             // Hover height is agl clamped to [0, maxAGL]; for example agl 5 and maxAGL 3 give 3
             // above ground. A maxAGL of zero or less pins the height to the ground.
-            float targetGroundY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
+            float preferredY = groundY + math.min(math.max(air.agl, 0f), math.max(air.maxAGL, 0f));
 
-            float altError = targetGroundY - pos.y;
+            float altError = preferredY - pos.y;
             // altitudeDamping of 1 or more removes the correction entirely, leaving only gravity,
             // so the body sinks until the ground clamp holds it.
             float damping = math.saturate(1f - air.altitudeDamping);
